@@ -1,0 +1,506 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace nivonatts
+{
+	/// <summary>
+	/// TTS Streamer object
+	/// </summary>
+	public class NQuarotoStreamer
+	{
+		/// <summary>
+		/// Handle of the first voice. start() passes this field, not its own voice argument, to
+		/// tts_streamer_start, so both constructors set it before calling start().
+		/// </summary>
+		private IntPtr pVoice;
+
+		/// <summary>
+		/// Zero means not started or already stopped. Every public member except stop() and
+		/// Dispose() throws on zero.
+		/// </summary>
+		private IntPtr pStreamer;
+		private Encoding m_encUTF8;
+
+		/// <summary>
+		/// Create QUAROTO streamer
+		/// </summary>
+		/// <param name="voices">Array of peers of NQuarotoVoice</param>
+		/// <param name="text">Input text</param>
+		/// <param name="speed">Voice speed to be applied to voices</param>
+		public NQuarotoStreamer(NQuarotoVoice[] voices, string text, float speed)
+		{
+			// An empty array is rejected before any native call. voices[0] opens the streamer and
+			// the rest are attached afterwards in array order, because addVoice needs a live
+			// streamer.
+			if (voices.Length == 0)
+				QUAROTOExceptions.throw_illegalargument("List of voices cannot be empty");
+
+			// Must be set before start(), which encodes the text with it.
+			m_encUTF8 = Encoding.GetEncoding("UTF-8");
+			pVoice = voices[0].getpVoice();
+			if (pVoice == IntPtr.Zero)
+				QUAROTOExceptions.throw_nullpointer("Voice pointer is null");
+			if (text == null)
+				QUAROTOExceptions.throw_nullpointer("Input text cannot be null");
+
+			//Create default streamer
+			start(voices[0], text, speed);
+
+			//Add voices to streamer
+			for (int i = 1; i < voices.Length; i++)
+				addVoice(voices[i]);
+		}
+
+		/// <summary>
+		/// Create QUAROTO streamer
+		/// </summary>
+		/// <param name="voice">Peer of NQuarotoVoice</param>
+		/// <param name="text">Input text</param>
+		/// <param name="speed">Voice speed to be applied to voice</param>
+		public NQuarotoStreamer(NQuarotoVoice voice, string text, float speed)
+		{
+			m_encUTF8 = Encoding.GetEncoding("UTF-8");
+			pVoice = voice.getpVoice();
+			if (pVoice == IntPtr.Zero)
+				QUAROTOExceptions.throw_nullpointer("Voice pointer is null");
+			if (text == null)
+				QUAROTOExceptions.throw_nullpointer("Input text cannot be null");
+
+			//Create default streamer
+			start(voice, text, speed);
+		}
+		/// <summary>
+		/// Get streamer warnings
+		/// </summary>
+		/// <returns>Array of peers of InputWarning</returns>
+		public InputWarning[] getWarnings()
+		{
+			Encoding m_encUTF8 = Encoding.GetEncoding("UTF-8");
+
+			List<InputWarning> warnings_list = new List<InputWarning>();
+			tts_input_warning_code code = tts_input_warning_code.TTS_INPUT_WARNING_XML;
+			int offset = -1, line = -1;
+			string message = "null";
+			IntPtr pMessage = Marshal.StringToHGlobalUni(message);
+			if (pStreamer == IntPtr.Zero)
+				QUAROTOExceptions.throw_runtime("Streamer not started");
+
+			// Reads warnings one at a time until the engine returns 0. Each call refreshes offset,
+			// line and message, and the message pointer is decoded as UTF-8 up to its first zero
+			// byte.
+			while ((code = QUAROTOCore.tts_get_input_warning(pStreamer, ref offset, ref line, ref pMessage)) != 0)
+			{
+				message = QUAROTOStructs.PtrToString(pMessage, m_encUTF8);
+				// The value the engine writes to byte_offset is passed on as characterOffset.
+				InputWarning warning = new InputWarning((int)code, line, offset, message);
+				warnings_list.Add(warning);
+			}
+
+			return warnings_list.ToArray();
+		}
+
+		/// <summary>
+		/// Jump in milliseconds
+		/// </summary>
+		/// <param name="length">Length to jump in milliseconds</param>
+		/// <returns>Return number of samples jumped</returns>
+		public int jump(int length)
+		{
+			if (pStreamer == IntPtr.Zero)
+				QUAROTOExceptions.throw_runtime("Streamer not started");
+
+			// Zero samples jumped is treated as failure. If tts_errno then reports OK or a code
+			// with no case in throw_tts_engine_exception, nothing is thrown and 0 is returned.
+			int retval = QUAROTOCore.tts_streamer_jump(pStreamer, length);
+			if (retval == 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+
+			return retval;
+		}
+
+		#region IDisposable Members
+
+		/// <summary>
+		/// Stop streamer
+		/// </summary>
+		public void stop()
+		{
+			// Does nothing once stopped. pStreamer is cleared only after a successful native stop,
+			// so if the stop throws, the handle stays set and a later call tries again.
+			if (pStreamer != IntPtr.Zero)
+			{
+
+				int ret = QUAROTOCore.tts_streamer_stop(pStreamer);
+				if (ret == 0)
+					QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+				pStreamer = IntPtr.Zero;
+			}
+		}
+
+		/// <summary>
+		/// Synthesize waveform
+		/// </summary>
+		/// <param name="numSamples">Number of samples</param>
+		/// <returns>Peer of NQuarotoWave</returns>
+		public NQuarotoWave synth(int numSamples)
+		{
+			if (pStreamer == IntPtr.Zero)
+				QUAROTOExceptions.throw_runtime("Streamer not started");
+
+			// The engine owns the returned wave until tts_wave_delete below.
+			IntPtr pWave = QUAROTOCore.tts_streamer_synth(pStreamer, numSamples);
+			if (pWave == IntPtr.Zero)
+			{
+				// A missing wave with tts_errno at 0 is not an error, and synth returns null
+				// instead of throwing.
+				if ((int)QUAROTOCore.tts_errno() != 0)
+					QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+				return null;
+			}
+
+			//Parse results
+			QUAROTOStructs.tts_wave ttsWave = QUAROTOStructs.PtrToTTSWave(pWave);
+			// Text offsets arrive as UInt32 and are cast to int, while sample offsets widen to
+			// long without loss.
+			NQuarotoBoundaryMark[] boundaryMarks = new NQuarotoBoundaryMark[ttsWave.num_marks];
+			for (uint i = 0; i < ttsWave.num_marks; i++)
+			{
+				boundaryMarks[i] = new NQuarotoBoundaryMark((int)ttsWave.marks[i].type,
+					ttsWave.marks[i].name,
+					(int)ttsWave.marks[i].start_text_offset,
+					(int)ttsWave.marks[i].end_text_offset,
+					ttsWave.marks[i].sample_offset);
+			}
+			// Each sample takes two bytes, so 441 samples arrive as 882 bytes and become 441
+			// shorts. BlockCopy keeps the machine byte order.
+			short[] samples = new short[ttsWave.samples.Length / 2];
+			Buffer.BlockCopy(ttsWave.samples, 0, samples, 0, ttsWave.samples.Length);
+			// By this point everything has been copied into managed arrays, so the native wave can
+			// be freed right after.
+			NQuarotoWave nivonaWave = new NQuarotoWave(ttsWave.sample_rate, samples, boundaryMarks);
+
+			//Delete tts_wave structure
+			QUAROTOCore.tts_wave_delete(pWave);
+
+			return nivonaWave;
+		}
+
+		/// <summary>
+		/// Synthesize waveform to raw array of samples
+		/// </summary>
+		/// <param name="numSamples">Number of samples</param>
+		/// <returns>Array of samples</returns>
+		public short[] synthSamples(int numSamples)
+		{
+			if (pStreamer == IntPtr.Zero)
+				QUAROTOExceptions.throw_runtime("Streamer not started");
+
+			// The buffer holds two bytes per requested sample, so 1024 samples need 2048 bytes.
+			byte[] bytes = new byte[numSamples * 2];
+			int retval = QUAROTOCore.tts_streamer_synth0(pStreamer, bytes, numSamples);
+			// The return is the number of samples written. Zero raises ArgumentException, and a
+			// negative value raises the exception mapped from tts_errno.
+			if (retval == 0)
+				QUAROTOExceptions.throw_illegalargument("Number of samples cannot be zero");
+			if (retval < 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+
+			short[] samples = new short[retval];
+			// Only the written part is copied, so 300 of 1024 samples gives 600 bytes and a
+			// 300-element result.
+			Buffer.BlockCopy(bytes, 0, samples, 0, retval * 2);
+
+			return samples;
+		}
+		/// <summary>
+		/// Delegates to stop(), so it can throw, and a second call does nothing.
+		/// </summary>
+		public void Dispose()
+		{
+			stop();
+			GC.SuppressFinalize(this);
+		}
+
+		#endregion
+
+		private void start(NQuarotoVoice voice, string text, float speed)
+		{
+			if (voice == null)
+				QUAROTOExceptions.throw_nullpointer("NIvonavoice cannot be null");
+			if (text == null)
+				QUAROTOExceptions.throw_nullpointer("Input text cannot be null");
+			if (voice.getpVoice() == IntPtr.Zero)
+				QUAROTOExceptions.throw_nullpointer("Voice pointer is null");
+			// The text reaches the engine as UTF-8 bytes, so mark and warning offsets refer to
+			// that encoding, not to string indexes.
+			pStreamer = QUAROTOCore.tts_streamer_start(pVoice, m_encUTF8.GetBytes(text), speed);
+			if (pStreamer == IntPtr.Zero)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+		}
+		private void addVoice(NQuarotoVoice voice)
+		{
+			if (pStreamer == IntPtr.Zero)
+				QUAROTOExceptions.throw_nullpointer("tts_streamer pointer is NULL");
+			// A return of 0 means the voice was not attached.
+			if (QUAROTOCore.tts_streamer_add_voice(pStreamer, voice.getpVoice()) == 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+		}
+	}
+
+	/// <summary>
+	/// TTS Voice object
+	/// 
+	/// QUAROTOVoice represents a TTS voice that has been loaded into memory from external files.
+	/// To conserve memory, applications should destroy voices that are not being used.
+	/// </summary>
+	public class NQuarotoVoice : IDisposable
+	{
+		private IntPtr pInstance;
+		private IntPtr m_pVoice;
+		private QUAROTOStructs.tts_voice m_ttsVoice;
+
+		private string m_pLang;
+		private string m_pLangCodes;
+		private string m_pGender;
+		private string m_pLector;
+		private string m_pVersion;
+		private string m_pVoxRevision;
+
+		private Encoding m_encUTF8;
+
+		/// <summary>
+		/// Voice constructor
+		/// </summary>
+		/// <param name="instance">QUAROTO instance</param>
+		/// <param name="filename">Voice library</param>
+		public NQuarotoVoice(NQuarotoInstance instance, string filename)
+		{
+			pInstance = instance.getInstance();
+			if (pInstance == IntPtr.Zero)
+				QUAROTOExceptions.throw_nullpointer("Instance hasn't been initialized");
+
+			m_encUTF8 = Encoding.GetEncoding("UTF-8");
+			// The working directory at construction time is passed as the library path, so the
+			// result depends on the process directory at that moment.
+			string path = Directory.GetCurrentDirectory();
+			m_pVoice = QUAROTOCore.tts_load_voice(instance.getInstance(), m_encUTF8.GetBytes(path), m_encUTF8.GetBytes(filename));
+
+			if (m_pVoice == IntPtr.Zero)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+
+			// The voice description is copied into managed strings once, here. The m_p fields do
+			// not follow later native changes.
+			m_ttsVoice = QUAROTOStructs.PtrToTTSVoice(m_pVoice);
+
+			//Set voice parameters
+			m_pLang = m_ttsVoice.voice.language;
+			m_pLangCodes = m_ttsVoice.voice.lang_codes;
+			m_pGender = m_ttsVoice.voice.gender;
+			m_pLector = m_ttsVoice.voice.lector;
+			m_pVersion = m_ttsVoice.voice.version;
+			m_pVoxRevision = m_ttsVoice.voice.vox_internals;
+		}
+
+		/// <summary>
+		/// Retrieve description of a parameter associated with the voice.
+		/// </summary>
+		/// <param name="command">is a ?SPACE? separated list of commands and settings.</param>
+		/// <param name="val">is an input (and possibly output) value of the parameter.</param>
+		/// <returns>The return value is negative on error and nonnegative on success. If the command cannot be satisfied,
+		/// the “input status” is changed to NIVONA_TTS_STATUS_INV_CMD but the return value remains non-negative.</returns>
+		public int voiceParam(string command, ref IntPtr val)
+		{
+			// The command is encoded as UTF-16, unlike the UTF-8 file names elsewhere in this
+			// class. A negative return throws, and a nonnegative return passes through even when
+			// the command was not satisfied.
+			int retval = QUAROTOCore.tts_voice_param(m_pVoice, Encoding.Unicode.GetBytes(command), ref val);
+			if (retval < 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+
+			return retval;
+		}
+
+		/// <summary>
+		/// Load of the PLS lexicon file
+		/// </summary>
+		/// <param name="filename">PLS lexicon file</param>
+		/// <returns>PLS ID, used by the unload() method</returns>
+		public int plsLoad(String filename)
+		{
+			// Zero means failure. Any other value is the ID that NQuarotoPlsLexicon.unload passes
+			// back.
+			int retval = QUAROTOCore.tts_pls_load(m_pVoice, m_encUTF8.GetBytes(filename));
+			if (retval == 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+
+			return retval;
+		}
+		/// <summary>
+		/// Delete all dict entries in a voice object.
+		/// </summary>
+		public void dictCleanup()
+		{
+			// The native call returns no status, so nothing is checked here.
+			QUAROTOCore.tts_dict_cleanup(m_pVoice);
+		}
+
+		/// <summary>
+		/// Insert new rule into custom dictionary.
+		/// </summary>
+		/// <param name="rule">pattern to match</param>
+		/// <param name="changeWith">replacement to make to the Speech Text</param>
+		/// <param name="index">position in custom dictionary array. A value of 0 is the first entry</param>
+		public void dictInsert(string rule, string changeWith, int index)
+		{
+			// Rule and replacement are sent as UTF-16, matching the rule text described in
+			// tts_dict_entry_core. A return of 0 means the entry was not inserted.
+			int retval = QUAROTOCore.tts_dict_insert(m_pVoice, Encoding.Unicode.GetBytes(rule), Encoding.Unicode.GetBytes(changeWith), index);
+			if (retval == 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+		}
+
+		/// <summary>
+		/// Load custom dictionary from external file into voice.
+		/// </summary>
+		/// <param name="filename">path to dictionary file</param>
+		public void dictLoad(string filename)
+		{
+			int retval = QUAROTOCore.tts_dict_load(m_pVoice, m_encUTF8.GetBytes(filename));
+			if (retval == 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+		}
+
+		/// <summary>
+		/// Save custom dictionary to external file from the voice.
+		/// </summary>
+		/// <param name="filename">path to dictionary file</param>
+		/// <param name="dictId">the ID of the custom dictionary</param>
+		public void dictSave(string filename, string dictId)
+		{
+			int retval = QUAROTOCore.tts_dict_save(m_pVoice, m_encUTF8.GetBytes(filename), m_encUTF8.GetBytes(dictId));
+			if (retval == 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+		}
+
+		/// <summary>
+		/// Retrieve the number of dict entries in a voice's custom dictionary
+		/// </summary>
+		/// <returns>The number of entries or a negative integer on error.</returns>
+		public int dictnumEntries()
+		{
+			// Zero is a valid count for an empty dictionary, and only negative values throw.
+			int retval = QUAROTOCore.tts_dict_num_entries(m_pVoice);
+			if (retval < 0)
+				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+
+			return retval;
+		}
+
+		/// <summary>
+		/// Get peer of tts_voice
+		/// </summary>
+		/// <returns></returns>
+		public IntPtr getpVoice()
+		{
+			return m_pVoice;
+		}
+
+		#region IDisposable Members
+
+		public void Dispose()
+		{
+			// A second call is a no-op. The handle is cleared only after a successful unload, so a
+			// failed unload leaves it set for a retry.
+			if (m_pVoice != IntPtr.Zero)
+			{
+				int ret = QUAROTOCore.tts_unload_voice(m_pVoice);
+				if (ret == 0)
+					QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
+				m_pVoice = IntPtr.Zero;
+				GC.SuppressFinalize(this);
+			}
+		}
+
+		#endregion
+	}
+
+	public class NQuarotoCertificate
+	{
+		internal QUAROTOStructs.tts_certificate cert;
+		private IntPtr instance;
+		private Encoding m_encUTF8;
+
+		private NQuarotoCertificate() { }
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		/// <param name="instance">NQuaroto instance pointer</param>
+		public NQuarotoCertificate(IntPtr instance)
+		{
+			this.instance = instance;
+			m_encUTF8 = Encoding.GetEncoding("UTF-8");
+		}
+		/// <summary>
+		/// Return attribute value from loaded customer certificate
+		/// </summary>
+		/// <param name="attribute">attribute value from loaded customer certificate</param>
+		/// <returns>Attribute value from loaded customer certificate or NULL in case of illegal attribute</returns>
+		public string get(string attribute)
+		{
+			// Unlike NQuarotoInstance.certificateGet, an unknown attribute gives null here instead
+			// of an exception.
+			IntPtr pAttr = QUAROTOCore.tts_certificate_get(instance, m_encUTF8.GetBytes(attribute));
+			return QUAROTOStructs.PtrToString(pAttr, m_encUTF8);
+		}
+	}
+
+	/// <summary>
+	/// PLS lexicon for specific voice
+	/// </summary>
+	public class NQuarotoPlsLexicon
+	{
+		private NQuarotoVoice voice;
+		private int plsId;
+		private IntPtr pVoice;
+
+		/// <summary>
+		/// PLS instance constructor
+		/// </summary>
+		/// <param name="voice">NQuarotoVoice that uses this lexicon</param>
+		/// <param name="plsId">ID of the loaded lexicon</param>
+		public NQuarotoPlsLexicon(NQuarotoVoice voice, int plsId)
+		{
+			this.voice = voice;
+			this.plsId = plsId;
+			// The handle is captured once, and disposing the voice later does not update it.
+			pVoice = voice.getpVoice();
+		}
+
+		/// <summary>
+		/// Get the NQuarotoVoice using this lexicon
+		/// </summary>
+		/// <returns>NQuarotoVoice</returns>
+		public NQuarotoVoice getVoice()
+		{
+			return voice;
+		}
+
+		/// <summary>
+		/// Unload PLS lexicon from voice.
+		/// </summary>
+		public void unload()
+		{
+			// The engine's return value is discarded.
+			QUAROTOCore.tts_pls_unload(pVoice, plsId);
+		}
+	}
+
+	public interface IQuarotoFetch
+	{
+		FetchResponse fetch(FetchRequest request);
+	}
+}

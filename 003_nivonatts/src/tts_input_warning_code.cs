@@ -1,0 +1,24 @@
+namespace nivonatts
+{
+  /// <summary>
+  /// These numbers must match the engine's input warning codes. Zero means no warning, so do not
+  /// renumber.
+  /// </summary>
+  enum tts_input_warning_code 
+  {
+    TTS_INPUT_WARNING_NONE = 0,
+    TTS_INPUT_WARNING_UNSUPPORTED_ALPHABET = 1,
+    TTS_INPUT_WARNING_UNSUPPORTED_LANG = 2,
+    TTS_INPUT_WARNING_UNSUPPORTED_LEXICON = 3,
+    TTS_INPUT_WARNING_UNSUPPORTED_VERSION = 4,
+    TTS_INPUT_WARNING_ATTR_MISSING = 5,
+    TTS_INPUT_WARNING_ATTR_INVALID = 6,
+    TTS_INPUT_WARNING_SSML_STRUCTURE = 7,
+    TTS_INPUT_WARNING_XML = 8,
+    TTS_INPUT_WARNING_FETCH_FAILED = 9,
+    TTS_INPUT_WARNING_INVALID_URI = 10,
+    TTS_INPUT_WARNING_LOOKUP_IGNORED = 11,
+    TTS_INPUT_WARNING_UNSUPPORTED_AUDIO = 12,
+    TTS_INPUT_WARNING_UNSUPPORTED_VOICE = 13
+  }
+}
