@@ -8,10 +8,9 @@ namespace nivonatts
 /// Wraps one loaded native voice; every call except the constructor requires the voice handle to be
 /// nonzero.
 /// </summary>
-public class NQuarotoVoice : IDisposable
+public partial class NQuarotoVoice : IDisposable
 {
   private IntPtr tts_instance;
-  private Encoding m_encUTF8;
 
   public NQuarotoVoice(NQuarotoInstance instance,
     String libFileName, String voxFileName)
@@ -51,14 +50,6 @@ public class NQuarotoVoice : IDisposable
     }
   }
 
-  public void  dictCleanup() 
-  {
-    if(pVoice == IntPtr.Zero)
-    {
-        QUAROTOExceptions.throw_runtime("voice not loaded");
-    }
-    int ret = QUAROTOCore.tts_dict_cleanup(pVoice);
-  }
   
   
   public void  dictInsert(DictEntry entry) 
@@ -377,20 +368,7 @@ public class NQuarotoVoice : IDisposable
     }
   }   
     
-  private  IntPtr pVoice;
-
-  /// <summary>
-  /// Returns the raw native handle, which is valid only while the voice is loaded.
-  /// </summary>
-  public IntPtr getpVoice()
-  {
-    return pVoice;
-  }
-  public void Dispose()
-  {
-      // Dispose unloads the voice, so it throws if the voice is not loaded.
-      this.unload();
-      GC.SuppressFinalize(this);
-  }
+  // The handle is kept in m_pVoice (api2.cs), which getpVoice returns and Dispose clears.
+  private IntPtr pVoice { get { return m_pVoice; } set { m_pVoice = value; } }
 }
 }

@@ -214,26 +214,4 @@ namespace nivonatts
 		TTS_MARK_SSML_MARK,
 		TTS_MARK_VISEME
 	}
-
-	public enum tts_input_warning_code
-	{
-		/// <summary>
-		/// Values are cast by number into InputWarning.Type, which lists the same thirteen codes in
-		/// the same order. getWarnings stops reading when the engine returns 0, so this code never
-		/// reaches an InputWarning through it.
-		/// </summary>
-		TTS_INPUT_WARNING_UNSUPPORTED_ALPHABET = 0,
-		TTS_INPUT_WARNING_UNSUPPORTED_LANG,
-		TTS_INPUT_WARNING_UNSUPPORTED_LEXICON,
-		TTS_INPUT_WARNING_UNSUPPORTED_VERSION,
-		TTS_INPUT_WARNING_ATTR_MISSING,
-		TTS_INPUT_WARNING_ATTR_INVALID,
-		TTS_INPUT_WARNING_SSML_STRUCTURE,
-		TTS_INPUT_WARNING_XML,
-		TTS_INPUT_WARNING_FETCH_FAILED,
-		TTS_INPUT_WARNING_INVALID_URL,
-		TTS_INPUT_WARNING_LOOKUP_IGNORED,
-		TTS_INPUT_WARNING_UNSUPPORTED_AUDIO,
-		TTS_INPUT_WARNING_UNSUPPORTED_VOICE
-	}
 }

@@ -256,7 +256,7 @@ namespace nivonatts
 	/// QUAROTOVoice represents a TTS voice that has been loaded into memory from external files.
 	/// To conserve memory, applications should destroy voices that are not being used.
 	/// </summary>
-	public class NQuarotoVoice : IDisposable
+	public partial class NQuarotoVoice : IDisposable
 	{
 		private IntPtr pInstance;
 		private IntPtr m_pVoice;
@@ -324,21 +324,6 @@ namespace nivonatts
 		}
 
 		/// <summary>
-		/// Load of the PLS lexicon file
-		/// </summary>
-		/// <param name="filename">PLS lexicon file</param>
-		/// <returns>PLS ID, used by the unload() method</returns>
-		public int plsLoad(String filename)
-		{
-			// Zero means failure. Any other value is the ID that NQuarotoPlsLexicon.unload passes
-			// back.
-			int retval = QUAROTOCore.tts_pls_load(m_pVoice, m_encUTF8.GetBytes(filename));
-			if (retval == 0)
-				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
-
-			return retval;
-		}
-		/// <summary>
 		/// Delete all dict entries in a voice object.
 		/// </summary>
 		public void dictCleanup()
@@ -358,17 +343,6 @@ namespace nivonatts
 			// Rule and replacement are sent as UTF-16, matching the rule text described in
 			// tts_dict_entry_core. A return of 0 means the entry was not inserted.
 			int retval = QUAROTOCore.tts_dict_insert(m_pVoice, Encoding.Unicode.GetBytes(rule), Encoding.Unicode.GetBytes(changeWith), index);
-			if (retval == 0)
-				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
-		}
-
-		/// <summary>
-		/// Load custom dictionary from external file into voice.
-		/// </summary>
-		/// <param name="filename">path to dictionary file</param>
-		public void dictLoad(string filename)
-		{
-			int retval = QUAROTOCore.tts_dict_load(m_pVoice, m_encUTF8.GetBytes(filename));
 			if (retval == 0)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
 		}

@@ -105,12 +105,12 @@ namespace nivonatts
 	public class InputWarning
 	{
 		/// <summary>
-		/// This enum has the same order as tts_input_warning_code, from which values are cast by
-		/// number. INVALID_URI sits at 9, where INVALID_URL is there.
+		/// This enum has the same order and numbers as tts_input_warning_code, from which values are
+		/// cast by number; 0 is the engine's "no warning", which never reaches an InputWarning.
 		/// </summary>
 		public enum Type
 		{
-			UNSUPPORTED_ALPHABET = 0,
+			UNSUPPORTED_ALPHABET = 1,
 			UNSUPPORTED_LANG,
 			UNSUPPORTED_LEXICON,
 			UNSUPPORTED_VERSION,

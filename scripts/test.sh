@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds the solution and runs the tests under Mono. On a clean Debian machine it first installs
+# what the run needs (Mono, gcc, openssl).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+SUDO=; [ "$(id -u)" = 0 ] || SUDO=sudo
+need=()
+command -v mono >/dev/null || need+=(mono-devel ca-certificates-mono)
+command -v gcc >/dev/null || need+=(gcc)
+command -v openssl >/dev/null || need+=(openssl)
+if [ ${#need[@]} -gt 0 ]; then
+  $SUDO apt-get update -qq
+  $SUDO env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+dotnet build AppWriter.sln
+dotnet test tests/AppWriter.Tests --no-build
