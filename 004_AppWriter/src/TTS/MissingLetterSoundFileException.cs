@@ -1,0 +1,11 @@
+using System;
+
+namespace AppWriter.TTS
+{
+    /// <summary>
+    /// The voice has no embedded sound for the letter.
+    /// </summary>
+    public class MissingLetterSoundFileException : Exception
+    {
+    }
+}
