@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Net.WebSockets;
 using System.Threading;
 using AppWriter.WebSockets.EventArgs;
 
@@ -99,16 +100,14 @@ namespace AppWriter.WebSockets
 
             var request = obj.ToString();
 
-            _connection.Send(request);
-
             var mre = new ManualResetEvent(false);
-
-            // The wait handle is registered only after sending, so a very fast reply can arrive
-            // before it is found and be answered with an invalid-request error instead.
             _requests.TryAdd(requestId, mre);
+
+            _connection.Send(request);
 
             if (!mre.WaitOne(RequestTimeout))
             {
+                _requests.TryRemove(requestId, out _);
                 throw new WebSocketException("Request timed out");
             }
 
