@@ -16,7 +16,7 @@ using AppWriter.Exceptions;
 using AppWriter.Helpers;
 using AppWriter.PDFReader;
 using AppWriter.Resources;
-using AppWriter.TaskbarIcon;
+using H.NotifyIcon;
 using AppWriter.Windows;
 using AppWriter.Windows.LoginWindows;
 using AppWriter.Xaml.Elements;

@@ -1,3 +1,4 @@
+using AppWriter.Core;
 using AppWriter.PDFReader;
 using AppWriter.Windows;
 using System;

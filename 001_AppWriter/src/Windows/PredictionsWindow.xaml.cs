@@ -1,3 +1,4 @@
+using AppWriter.Core;
 using AppWriter.Extensions;
 using AppWriter.Helpers;
 using AppWriter.Interop;

@@ -3,7 +3,6 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using AppWriter.Helpers;
-using wAppWriter.Core;
 
 using WinApi = AppWriter.Interop.WinApi;
 using Texthelp.Components.GoogleAnalytics4;

@@ -9,7 +9,6 @@ namespace AppWriter.Windows.LoginWindows
     using AppWriter.Helpers;
     using AppWriter.Login;
     using AppWriter.Resources;
-    using AppWriter.Xaml.Elements.Extensions;
     using AppWriter.Xaml.Elements.Translation;
 
     public partial class SolleriaLoginWindow
