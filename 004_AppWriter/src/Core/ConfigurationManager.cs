@@ -5,6 +5,7 @@ namespace AppWriter.Core
         public enum ConfigurationType
         {
             Standard,
+            User = Standard,
             Portable
         }
         public static IConfiguration Configuration { get; private set; }

@@ -1,3 +1,5 @@
+using System;
+using System.Windows;
 using AppWriter.GarveTec_API;
 
 namespace AppWriter.Core
@@ -17,6 +19,22 @@ namespace AppWriter.Core
         string SessionId { get; set; }
         /// <summary>Gets or sets the user info.</summary>
         UserInfo UserInfo { get; set; }
+        /// <summary>Gets or sets the date before which no update is offered again.</summary>
+        DateTime UpdateRemindDate { get; set; }
+        /// <summary>Gets or sets whether the toolbar is docked at a screen edge.</summary>
+        bool IsToolbarDocked { get; set; }
+        /// <summary>Gets or sets the location of the undocked toolbar.</summary>
+        Point ToolbarLocation { get; set; }
+        /// <summary>Gets or sets whether the keyboard shortcuts are disabled.</summary>
+        bool IsShortcutsDisabled { get; set; }
+        /// <summary>Gets or sets whether predictions are read aloud.</summary>
+        bool ReadPredictions { get; set; }
+        /// <summary>Gets or sets whether the predictions follow the caret.</summary>
+        bool ShowPredictionsAtCaret { get; set; }
+        /// <summary>Gets or sets whether the limited context message has been viewed.</summary>
+        bool LimitedContextMessageViewed { get; set; }
+        /// <summary>Gets or sets the location of the predictions window when it does not follow the caret.</summary>
+        Point PredictionsLocation { get; set; }
         /// <summary>Persists the configuration.</summary>
         void Save();
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows;
 using AppWriter.Helpers;
 using AppWriter.GarveTec_API;
 using Newtonsoft.Json;
@@ -15,6 +16,14 @@ namespace AppWriter.Core
         private string _profileName = "";
         private Profiles _profiles = new Profiles() { };
         private UserInfo _userInfo = null;
+        private DateTime _updateRemindDate;
+        private bool _isToolbarDocked;
+        private Point _toolbarLocation;
+        private bool _isShortcutsDisabled;
+        private bool _readPredictions;
+        private bool _showPredictionsAtCaret;
+        private bool _limitedContextMessageViewed;
+        private Point _predictionsLocation;
 
         /// <summary>
         /// Gets or sets the session id.
@@ -86,6 +95,110 @@ namespace AppWriter.Core
             }
         }
 
+        /// <summary>
+        /// Gets or sets the date before which no update is offered again.
+        /// </summary>
+        public DateTime UpdateRemindDate
+        {
+            get => _updateRemindDate;
+            set
+            {
+                _updateRemindDate = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the toolbar is docked at a screen edge.
+        /// </summary>
+        public bool IsToolbarDocked
+        {
+            get => _isToolbarDocked;
+            set
+            {
+                _isToolbarDocked = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the location of the undocked toolbar.
+        /// </summary>
+        public Point ToolbarLocation
+        {
+            get => _toolbarLocation;
+            set
+            {
+                _toolbarLocation = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the keyboard shortcuts are disabled.
+        /// </summary>
+        public bool IsShortcutsDisabled
+        {
+            get => _isShortcutsDisabled;
+            set
+            {
+                _isShortcutsDisabled = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether predictions are read aloud.
+        /// </summary>
+        public bool ReadPredictions
+        {
+            get => _readPredictions;
+            set
+            {
+                _readPredictions = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the predictions follow the caret.
+        /// </summary>
+        public bool ShowPredictionsAtCaret
+        {
+            get => _showPredictionsAtCaret;
+            set
+            {
+                _showPredictionsAtCaret = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the limited context message has been viewed.
+        /// </summary>
+        public bool LimitedContextMessageViewed
+        {
+            get => _limitedContextMessageViewed;
+            set
+            {
+                _limitedContextMessageViewed = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the location of the predictions window when it does not follow the caret.
+        /// </summary>
+        public Point PredictionsLocation
+        {
+            get => _predictionsLocation;
+            set
+            {
+                _predictionsLocation = value;
+                Save();
+            }
+        }
+
         public PortableConfiguration(string path = null)
         {
             if (string.IsNullOrWhiteSpace(path))
@@ -147,6 +260,27 @@ namespace AppWriter.Core
             {
                 Logger.LogExeption(exception, exception.Message);
             }
+            _updateRemindDate = Read(jObject, "updateRemindDate", _updateRemindDate);
+            _isToolbarDocked = Read(jObject, "isToolbarDocked", _isToolbarDocked);
+            _toolbarLocation = Read(jObject, "toolbarLocation", _toolbarLocation);
+            _isShortcutsDisabled = Read(jObject, "isShortcutsDisabled", _isShortcutsDisabled);
+            _readPredictions = Read(jObject, "readPredictions", _readPredictions);
+            _showPredictionsAtCaret = Read(jObject, "showPredictionsAtCaret", _showPredictionsAtCaret);
+            _limitedContextMessageViewed = Read(jObject, "limitedContextMessageViewed", _limitedContextMessageViewed);
+            _predictionsLocation = Read(jObject, "predictionsLocation", _predictionsLocation);
+        }
+
+        private static T Read<T>(JObject jObject, string name, T value)
+        {
+            try
+            {
+                return jObject[name] == null ? value : jObject[name].ToObject<T>();
+            }
+            catch (Exception exception)
+            {
+                Logger.LogExeption(exception, exception.Message);
+                return value;
+            }
         }
         private JObject Load()
         {
@@ -190,6 +324,14 @@ namespace AppWriter.Core
             jObject["profileName"] = _profileName;
             jObject["profiles"] = JsonConvert.SerializeObject(_profiles);
             jObject["userInfo"] = JsonConvert.SerializeObject(_userInfo);
+            jObject["updateRemindDate"] = JToken.FromObject(_updateRemindDate);
+            jObject["isToolbarDocked"] = JToken.FromObject(_isToolbarDocked);
+            jObject["toolbarLocation"] = JToken.FromObject(_toolbarLocation);
+            jObject["isShortcutsDisabled"] = JToken.FromObject(_isShortcutsDisabled);
+            jObject["readPredictions"] = JToken.FromObject(_readPredictions);
+            jObject["showPredictionsAtCaret"] = JToken.FromObject(_showPredictionsAtCaret);
+            jObject["limitedContextMessageViewed"] = JToken.FromObject(_limitedContextMessageViewed);
+            jObject["predictionsLocation"] = JToken.FromObject(_predictionsLocation);
             File.WriteAllText(_filePath, JsonConvert.SerializeObject(jObject));
         }
     }

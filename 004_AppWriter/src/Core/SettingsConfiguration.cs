@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using System;
 using System.Configuration;
 using System.IO;
+using System.Windows;
 
 namespace AppWriter.Core
 {
@@ -115,6 +116,110 @@ namespace AppWriter.Core
                 {
                     Settings.Default.UserInfo = JsonConvert.SerializeObject(value);
                 }
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the date before which no update is offered again.
+        /// </summary>
+        public DateTime UpdateRemindDate
+        {
+            get => Settings.Default.UpdateRemindDate;
+            set
+            {
+                Settings.Default.UpdateRemindDate = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the toolbar is docked at a screen edge.
+        /// </summary>
+        public bool IsToolbarDocked
+        {
+            get => Settings.Default.IsToolbarDocked;
+            set
+            {
+                Settings.Default.IsToolbarDocked = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the location of the undocked toolbar.
+        /// </summary>
+        public Point ToolbarLocation
+        {
+            get => Settings.Default.ToolbarLocation;
+            set
+            {
+                Settings.Default.ToolbarLocation = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the keyboard shortcuts are disabled.
+        /// </summary>
+        public bool IsShortcutsDisabled
+        {
+            get => Settings.Default.IsShortcutsDisabled;
+            set
+            {
+                Settings.Default.IsShortcutsDisabled = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether predictions are read aloud.
+        /// </summary>
+        public bool ReadPredictions
+        {
+            get => Settings.Default.ReadPredictions;
+            set
+            {
+                Settings.Default.ReadPredictions = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the predictions follow the caret.
+        /// </summary>
+        public bool ShowPredictionsAtCaret
+        {
+            get => Settings.Default.ShowPredictionsAtCaret;
+            set
+            {
+                Settings.Default.ShowPredictionsAtCaret = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the limited context message has been viewed.
+        /// </summary>
+        public bool LimitedContextMessageViewed
+        {
+            get => Settings.Default.LimitedContextMessageViewed;
+            set
+            {
+                Settings.Default.LimitedContextMessageViewed = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the location of the predictions window when it does not follow the caret.
+        /// </summary>
+        public Point PredictionsLocation
+        {
+            get => Settings.Default.PredictionsLocation;
+            set
+            {
+                Settings.Default.PredictionsLocation = value;
                 Settings.Default.Save();
             }
         }
