@@ -829,7 +829,7 @@ namespace AppWriter.Windows
 					{
 						// In this highlight mode the selection is copied into the read-aloud box,
 						// and reading is started with null instead of the source reader.
-						if (_service.Profile.HighlightType == HighlightType.AllAtTheSameTime)
+						if (_service.Profile.HighlightType == HighlightType.Sentence)
 						{
 							Dispatcher.FromThread(_readAloudWindowThread).Invoke(delegate
 							{

@@ -166,7 +166,7 @@ namespace AppWriter.GarveTec_API
 			PredictionEndpoint Endpoint = new PredictionEndpoint()
 			{
 				Url = (string)response["data"]["wordPredictionUrl"],
-				Api = (string)response["data"]["wordPredictionApi"] == "wordPrediction" ? PredictionApi.WordPrediction : PredictionApi.LinguisticService,
+				Api = (string)response["data"]["wordPredictionApi"] == "wordPrediction" ? PredictionApi.WordPrediction : PredictionApi.GarveTec,
 			};
 
 			return Endpoint;
@@ -993,7 +993,7 @@ namespace AppWriter.GarveTec_API
 						// Each transform is "error:correct"; a value without a colon makes
 						// errType[1] throw IndexOutOfRangeException, which fails the whole call.
 						var errType = err.Split( ':' );
-						errorTypes.Add( new ErrorType( errType[0],errType[1] ) );
+						errorTypes.Add( new ErrorType( errType[0],errType[1],null,true ) );
 					}
 					res.SpeechModelPredictions.Add( new Prediction( (string)jo["word"],errorTypes,(bool)jo["isPermutation"] ) );
 				}
@@ -1072,7 +1072,7 @@ namespace AppWriter.GarveTec_API
 				{
 					var err = (string)jt;
 					var errType = err.Split( ':' );
-					errorTypes.Add( new ErrorType( errType[0],errType[1] ) );
+					errorTypes.Add( new ErrorType( errType[0],errType[1],null,true ) );
 				}
 				// The same constructor argument is read from "isSpellCorrected" here but from
 				// "isPermutation" in GetPredictions.
@@ -1309,7 +1309,7 @@ namespace AppWriter.GarveTec_API
 			}
 			JArray predictions = new JArray();
 
-			if ( type == PredictionType.WordPrediction )
+			if ( type == PredictionType.SpeechModel )
 			{
 				foreach (var pred in predictionResult.SpeechModelPredictions) {
 					JObject p = new JObject();

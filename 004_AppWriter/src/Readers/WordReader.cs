@@ -383,7 +383,7 @@ namespace AppWriter.Readers
 			{
 				var range = GetRange();
 
-				if (selectionBoundary == SelectionBoundary.start)
+				if (selectionBoundary == SelectionBoundary.Start)
 				{
 					SetCursorPosition((int)BindingWrapper.GetProperty(GetRange(), "Start"));
 				} else

@@ -153,7 +153,7 @@ namespace AppWriter.TTS
                         {
                             foreach (NQuarotoBoundaryMark boundaryMark in waveObj.getMarks())
                             {
-                                if (boundaryMark.getType() == NQuarotoBoundaryMark.Type.ivBoundaryTypeWord)
+                                if (boundaryMark.getType() == NQuarotoBoundaryMark.Type.WORD)
                                 {
                                     TTSMark part = new TTSMark();
                                     part.TextIndex = boundaryMark.getStartTextOffset();

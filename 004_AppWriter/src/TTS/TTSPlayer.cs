@@ -231,7 +231,7 @@ namespace AppWriter.TTS
 
         public void ReadLetter(string voice, string letter, ReadLettersType readLettersType)
         {
-            if (readLettersType == ReadLettersType.None)
+            if (readLettersType == ReadLettersType.Off)
             {
                 return;
             }
