@@ -99,9 +99,9 @@ namespace AppWriter.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("0,0")]
-        public global::System.Windows.Point ToolbarLocation {
+        public string ToolbarLocation {
             get {
-                return ((global::System.Windows.Point)(this["ToolbarLocation"]));
+                return ((string)(this["ToolbarLocation"]));
             }
             set {
                 this["ToolbarLocation"] = value;
@@ -154,9 +154,9 @@ namespace AppWriter.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("0,0")]
-        public global::System.Windows.Point PredictionsLocation {
+        public string PredictionsLocation {
             get {
-                return ((global::System.Windows.Point)(this["PredictionsLocation"]));
+                return ((string)(this["PredictionsLocation"]));
             }
             set {
                 this["PredictionsLocation"] = value;

@@ -4,6 +4,7 @@ using AppWriter.Properties;
 using Newtonsoft.Json;
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 
@@ -151,10 +152,10 @@ namespace AppWriter.Core
         /// </summary>
         public Point ToolbarLocation
         {
-            get => Settings.Default.ToolbarLocation;
+            get => string.IsNullOrEmpty(Settings.Default.ToolbarLocation) ? new Point() : Point.Parse(Settings.Default.ToolbarLocation);
             set
             {
-                Settings.Default.ToolbarLocation = value;
+                Settings.Default.ToolbarLocation = value.ToString(CultureInfo.InvariantCulture);
                 Settings.Default.Save();
             }
         }
@@ -216,10 +217,10 @@ namespace AppWriter.Core
         /// </summary>
         public Point PredictionsLocation
         {
-            get => Settings.Default.PredictionsLocation;
+            get => string.IsNullOrEmpty(Settings.Default.PredictionsLocation) ? new Point() : Point.Parse(Settings.Default.PredictionsLocation);
             set
             {
-                Settings.Default.PredictionsLocation = value;
+                Settings.Default.PredictionsLocation = value.ToString(CultureInfo.InvariantCulture);
                 Settings.Default.Save();
             }
         }
