@@ -38,17 +38,25 @@ namespace AppWriter.Tests
 		[Fact]
 		public void UserConfigurationKeepsWhatIsSetAcrossANewInstance()
 		{
-			ConfigurationManager.InstantiateConfiguration(ConfigurationManager.ConfigurationType.User);
-			SetValues(ConfigurationManager.Configuration);
-			new Profiles().Save();
-
-			// Forget what is in memory: the new instance reads the saved user settings.
 			var settings = (ApplicationSettingsBase)typeof(SettingsConfiguration).Assembly.GetType("AppWriter.Properties.Settings").GetProperty("Default").GetValue(null);
-			settings.Reload();
-			ConfigurationManager.InstantiateConfiguration(ConfigurationManager.ConfigurationType.User);
+			try
+			{
+				ConfigurationManager.InstantiateConfiguration(ConfigurationManager.ConfigurationType.User);
+				SetValues(ConfigurationManager.Configuration);
+				new Profiles { { "da-DK", new Profile() } }.Save();
 
-			AssertValues(ConfigurationManager.Configuration);
-			Assert.Empty(ConfigurationManager.Configuration.Profiles);
+				// Forget what is in memory: the new instance reads the saved user settings.
+				settings.Reload();
+				ConfigurationManager.InstantiateConfiguration(ConfigurationManager.ConfigurationType.User);
+
+				AssertValues(ConfigurationManager.Configuration);
+				Assert.Equal(new[] { "da-DK" }, ConfigurationManager.Configuration.Profiles.Keys);
+			}
+			finally
+			{
+				// Leave no session behind for other tests.
+				settings.Reset();
+			}
 		}
 
 		[Fact]
