@@ -12,5 +12,9 @@ if [ ${#need[@]} -gt 0 ]; then
   $SUDO apt-get update -qq
   $SUDO env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
+# The native stand-ins (stubs/nlp, stubs/tts_engine) for this machine; the build puts them beside the assemblies.
+for lib in nlp tts_engine; do
+  mkdir -p stubs/$lib/build && gcc -O2 -shared -fPIC -o stubs/$lib/build/lib$lib.so stubs/$lib/$lib.c
+done
 dotnet build AppWriter.sln
 dotnet test tests/AppWriter.Tests --no-build

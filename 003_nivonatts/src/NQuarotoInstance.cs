@@ -79,7 +79,7 @@ namespace nivonatts
 
 			if (attribute == null)
 				QUAROTOExceptions.throw_nullpointer("Certificate attribute name is null");
-			IntPtr pAttr = QUAROTOCore.tts_certificate_get(instance, m_encUTF8.GetBytes(attribute));
+			IntPtr pAttr = QUAROTOCore.tts_certificate_get(instance, m_encUTF8.GetBytesZ(attribute));
 			// Throws on a null result, whereas NQuarotoCertificate.get returns null.
 			if (pAttr == IntPtr.Zero)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
@@ -121,7 +121,7 @@ namespace nivonatts
 			if (instance == IntPtr.Zero)
 				QUAROTOExceptions.throw_nullpointer("instance not loaded");
 
-			IntPtr pCert = QUAROTOCore.tts_load_certificate_file(instance, m_encUTF8.GetBytes(certificateFileName));
+			IntPtr pCert = QUAROTOCore.tts_load_certificate_file(instance, m_encUTF8.GetBytesZ(certificateFileName));
 			if (pCert == IntPtr.Zero)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
 

@@ -40,7 +40,7 @@ public partial class NQuarotoVoice : IDisposable
 
     // Paths go to the engine as UTF-8 bytes; a zero handle means the load failed.
     pVoice = QUAROTOCore.tts_load_voice(tts_instance,
-            m_encUTF8.GetBytes(libFileName), m_encUTF8.GetBytes(voxFileName));
+            m_encUTF8.GetBytesZ(libFileName), m_encUTF8.GetBytesZ(voxFileName));
 
     if(pVoice == IntPtr.Zero)
     {
@@ -72,7 +72,7 @@ public partial class NQuarotoVoice : IDisposable
     int ret;
     // Pattern and substitution are passed as UTF-8 bytes; a result of -1 means failure.
     ret = QUAROTOCore.tts_dict_insert(pVoice, 
-      m_encUTF8.GetBytes(pattern), m_encUTF8.GetBytes(substitution), -1);  
+      m_encUTF8.GetBytesZ(pattern), m_encUTF8.GetBytesZ(substitution), -1);  
     
     if(ret == -1)
     {
@@ -88,7 +88,7 @@ public partial class NQuarotoVoice : IDisposable
         QUAROTOExceptions.throw_runtime("voice not loaded");
     }
 
-    int ret = QUAROTOCore.tts_dict_load(pVoice, m_encUTF8.GetBytes(filename));
+    int ret = QUAROTOCore.tts_dict_load(pVoice, m_encUTF8.GetBytesZ(filename));
     if(ret == -1)
     {
       QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
@@ -106,7 +106,7 @@ public partial class NQuarotoVoice : IDisposable
     }
     
     int ret = QUAROTOCore.tts_dict_save(pVoice, 
-                  m_encUTF8.GetBytes(filename), m_encUTF8.GetBytes(""));
+                  m_encUTF8.GetBytesZ(filename), m_encUTF8.GetBytesZ(""));
     if(ret == -1)
     {
       QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
@@ -179,7 +179,7 @@ public partial class NQuarotoVoice : IDisposable
     }
     param += name;
     res = QUAROTOCore.tts_voice_param(pVoice, 
-                                m_encUTF8.GetBytes(param), ref ptr);
+                                m_encUTF8.GetBytesZ(param), ref ptr);
     if(res == 0)
     {
       QUAROTOExceptions.throw_tts_engine_exception(
@@ -240,7 +240,7 @@ public partial class NQuarotoVoice : IDisposable
     IntPtr ptr = Marshal.StringToHGlobalUni(result);
     // On success the engine replaces ptr with its own text, which is decoded as UTF-8.
     res = QUAROTOCore.tts_voice_param(pVoice, 
-                                    m_encUTF8.GetBytes(param), ref ptr );
+                                    m_encUTF8.GetBytesZ(param), ref ptr );
     if(res == 0)
     {
       QUAROTOExceptions.throw_tts_engine_exception(
@@ -264,7 +264,7 @@ public partial class NQuarotoVoice : IDisposable
     }
 
     int lexicon = QUAROTOCore.tts_pls_load(pVoice, 
-                                        m_encUTF8.GetBytes(filename));
+                                        m_encUTF8.GetBytesZ(filename));
         
     if(lexicon == -1)
     {
@@ -313,7 +313,7 @@ public partial class NQuarotoVoice : IDisposable
     }
     param += name;
     res = QUAROTOCore.tts_voice_param(pVoice, 
-                              m_encUTF8.GetBytes(param), ref ptr );
+                              m_encUTF8.GetBytesZ(param), ref ptr );
     if(res == 0)
     {
       QUAROTOExceptions.throw_tts_engine_exception(
@@ -342,7 +342,7 @@ public partial class NQuarotoVoice : IDisposable
     // The value is marshaled as ANSI and the buffer is freed after the call.
     IntPtr ptr = Marshal.StringToHGlobalAnsi(val);   
     res = QUAROTOCore.tts_voice_param(pVoice, 
-                                    m_encUTF8.GetBytes(param), ref ptr );
+                                    m_encUTF8.GetBytesZ(param), ref ptr );
     if(res == 0)
     {
       QUAROTOExceptions.throw_tts_engine_exception(

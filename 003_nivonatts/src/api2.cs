@@ -236,7 +236,7 @@ namespace nivonatts
 				QUAROTOExceptions.throw_nullpointer("Voice pointer is null");
 			// The text reaches the engine as UTF-8 bytes, so mark and warning offsets refer to
 			// that encoding, not to string indexes.
-			pStreamer = QUAROTOCore.tts_streamer_start(pVoice, m_encUTF8.GetBytes(text), speed);
+			pStreamer = QUAROTOCore.tts_streamer_start(pVoice, m_encUTF8.GetBytesZ(text), speed);
 			if (pStreamer == IntPtr.Zero)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
 		}
@@ -286,7 +286,7 @@ namespace nivonatts
 			// The working directory at construction time is passed as the library path, so the
 			// result depends on the process directory at that moment.
 			string path = Directory.GetCurrentDirectory();
-			m_pVoice = QUAROTOCore.tts_load_voice(instance.getInstance(), m_encUTF8.GetBytes(path), m_encUTF8.GetBytes(filename));
+			m_pVoice = QUAROTOCore.tts_load_voice(instance.getInstance(), m_encUTF8.GetBytesZ(path), m_encUTF8.GetBytesZ(filename));
 
 			if (m_pVoice == IntPtr.Zero)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
@@ -316,7 +316,7 @@ namespace nivonatts
 			// The command is encoded as UTF-16, unlike the UTF-8 file names elsewhere in this
 			// class. A negative return throws, and a nonnegative return passes through even when
 			// the command was not satisfied.
-			int retval = QUAROTOCore.tts_voice_param(m_pVoice, Encoding.Unicode.GetBytes(command), ref val);
+			int retval = QUAROTOCore.tts_voice_param(m_pVoice, Encoding.Unicode.GetBytesZ(command), ref val);
 			if (retval < 0)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
 
@@ -342,7 +342,7 @@ namespace nivonatts
 		{
 			// Rule and replacement are sent as UTF-16, matching the rule text described in
 			// tts_dict_entry_core. A return of 0 means the entry was not inserted.
-			int retval = QUAROTOCore.tts_dict_insert(m_pVoice, Encoding.Unicode.GetBytes(rule), Encoding.Unicode.GetBytes(changeWith), index);
+			int retval = QUAROTOCore.tts_dict_insert(m_pVoice, Encoding.Unicode.GetBytesZ(rule), Encoding.Unicode.GetBytesZ(changeWith), index);
 			if (retval == 0)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
 		}
@@ -354,7 +354,7 @@ namespace nivonatts
 		/// <param name="dictId">the ID of the custom dictionary</param>
 		public void dictSave(string filename, string dictId)
 		{
-			int retval = QUAROTOCore.tts_dict_save(m_pVoice, m_encUTF8.GetBytes(filename), m_encUTF8.GetBytes(dictId));
+			int retval = QUAROTOCore.tts_dict_save(m_pVoice, m_encUTF8.GetBytesZ(filename), m_encUTF8.GetBytesZ(dictId));
 			if (retval == 0)
 				QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
 		}
@@ -427,7 +427,7 @@ namespace nivonatts
 		{
 			// Unlike NQuarotoInstance.certificateGet, an unknown attribute gives null here instead
 			// of an exception.
-			IntPtr pAttr = QUAROTOCore.tts_certificate_get(instance, m_encUTF8.GetBytes(attribute));
+			IntPtr pAttr = QUAROTOCore.tts_certificate_get(instance, m_encUTF8.GetBytesZ(attribute));
 			return QUAROTOStructs.PtrToString(pAttr, m_encUTF8);
 		}
 	}

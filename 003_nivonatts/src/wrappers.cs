@@ -72,6 +72,20 @@ namespace nivonatts
 	}
 
 	/// <summary>
+	/// Strings go to the engine as C strings: their bytes followed by one zero character of the
+	/// same encoding.
+	/// </summary>
+	internal static class QUAROTOEncoding
+	{
+		public static byte[] GetBytesZ(this Encoding enc, string s)
+		{
+			byte[] bytes = enc.GetBytes(s);
+			Array.Resize(ref bytes, bytes.Length + enc.GetByteCount("\0"));
+			return bytes;
+		}
+	}
+
+	/// <summary>
 	/// QUAROTO structures
 	/// </summary>
 	///

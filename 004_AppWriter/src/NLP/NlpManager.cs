@@ -300,7 +300,7 @@ namespace AppWriter.NLP
 
             try
             {                
-                resultPtr = GetGlossaryPredictions(Encoding.UTF8.GetBytes(text), Encoding.UTF8.GetBytes(glossaryWords));
+                resultPtr = GetGlossaryPredictions(Encoding.UTF8.GetBytes(text + "\0"), Encoding.UTF8.GetBytes(glossaryWords + "\0"));
                 jsonString = resultPtr.PtrToStringUTF8();
                 // Free runs only when the call and the UTF-8 read succeed; if either throws, the
                 // buffer is not freed here. A failure gives an empty list, so online predictions
@@ -351,7 +351,7 @@ namespace AppWriter.NLP
 
             try
             {
-                resultPtr = GetPredictions(AppWriterService.OfflineContentManager.DictionariesFolder, language, Encoding.UTF8.GetBytes(text), Encoding.UTF8.GetBytes(transforms), Encoding.UTF8.GetBytes(glossaryWords));
+                resultPtr = GetPredictions(AppWriterService.OfflineContentManager.DictionariesFolder, language, Encoding.UTF8.GetBytes(text + "\0"), Encoding.UTF8.GetBytes(transforms + "\0"), Encoding.UTF8.GetBytes(glossaryWords + "\0"));
                 jsonString = resultPtr.PtrToStringUTF8();
                 Free(resultPtr);
             }
@@ -408,7 +408,7 @@ namespace AppWriter.NLP
             {
                 // The native side returns a UTF-8 JSON buffer that is read into a string and then
                 // freed. Failures are logged and rethrown, so callers must handle them.
-                var resultPtr = InnerParseText(Encoding.UTF8.GetBytes(text));
+                var resultPtr = InnerParseText(Encoding.UTF8.GetBytes(text + "\0"));
                 var jsonString = resultPtr.PtrToStringUTF8();
                 Free(resultPtr);
 
@@ -444,7 +444,7 @@ namespace AppWriter.NLP
                 var replacements = _ttsReplacements.Where(r => (r.LocaleOrVoice == locale || r.LocaleOrVoice == voice) && replacementCategories.Contains(r.Category)).ToList();
                 var csvTtsReaplcement = TtsReplacementsToCsv(replacements);
 
-                var resultPtr = InnerGenerateSsml(Encoding.UTF8.GetBytes(text), prosodyRate, Encoding.UTF8.GetBytes(csvTtsReaplcement));
+                var resultPtr = InnerGenerateSsml(Encoding.UTF8.GetBytes(text + "\0"), prosodyRate, Encoding.UTF8.GetBytes(csvTtsReaplcement + "\0"));
                 var jsonString = resultPtr.PtrToStringUTF8();
                 Free(resultPtr);
 
@@ -473,7 +473,7 @@ namespace AppWriter.NLP
                 // gives an empty string.
                 var csvTtsMarks = string.Join("", ttsMarks.Select(m => m.ToCsv() + "\n"));
                 var commaSeparatedOriginalindices = string.Join(",", ssmlResult.OriginalIndices);
-                var resultPtr = InnerConvertTtsMarks(Encoding.UTF8.GetBytes(csvTtsMarks), Encoding.UTF8.GetBytes(commaSeparatedOriginalindices));
+                var resultPtr = InnerConvertTtsMarks(Encoding.UTF8.GetBytes(csvTtsMarks + "\0"), Encoding.UTF8.GetBytes(commaSeparatedOriginalindices + "\0"));
                 var jsonString = resultPtr.PtrToStringUTF8();
                 Free(resultPtr);
 

@@ -5,7 +5,7 @@ namespace AppWriter.NLP
     public string Text;
     public string Ssml;
     /// <summary>
-    /// One entry per character of Text.
+    /// One entry per byte of Ssml (UTF-8): the index in Text it comes from, -1 for markup.
     /// </summary>
     public int[] OriginalIndices; 
   }

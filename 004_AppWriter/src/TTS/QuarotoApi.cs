@@ -55,7 +55,7 @@ namespace AppWriter.TTS
         private QuarotoApi()
         {
             string certificateValue = DecryptBytes(_byteCertificateEncrypted, _certificatePassword);
-            _byteCertificate = Encoding.UTF8.GetBytes(certificateValue);
+            _byteCertificate = Encoding.UTF8.GetBytes(certificateValue + "\0");
         }
 
         /// <summary>
