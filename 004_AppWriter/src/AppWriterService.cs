@@ -1,8 +1,11 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Net;
 using AppWriter.Dictionary;
+using AppWriter.Exceptions;
 using AppWriter.GarveTec_API;
+using AppWriter.Helpers;
 using AppWriter.Login;
 using AppWriter.NLP;
 using AppWriter.OfflineContent;
@@ -85,14 +88,26 @@ namespace AppWriter
             Directory.CreateDirectory(DATA_DIRECTORY);
 
             ApiRequests = new ApiRequests();
+            // A failed request asks whether the server can still be reached; a refused session signs out.
+            ApiRequests.OnConnectionError += (sender, e) => Reconnect();
+            ApiRequests.OnInvalidSessionIdError += (sender, e) =>
+            {
+                SignOut(null);
+                InvalidSessionIdError?.Invoke(this, EventArgs.Empty);
+            };
             NlpManager = new NlpManager(this);
             SttManager = new SttManager(this);
             OfflineContentManager = new OfflineContentManager(this, DATA_DIRECTORY);
+            OfflineContentManager.OnConnectionError += (sender, e) => Reconnect();
             _dictionaryManager = new DictionaryManager(OfflineContentManager.GeneralDictionariesFolder);
+            // The browser sign-in has checked the licence already.
             BrowserLoginManager = new BrowserLoginManager(this);
+            BrowserLoginManager.LoginSucceeded += (sender, e) => SignIn(e.UserInfo, true);
+            BrowserLoginManager.LoginFailed += (sender, e) => LoginFailed?.Invoke(this, e);
             GoogleAnalyticsHelper = new GoogleAnalyticsHelper(Globals.GoogleAnalyticsTrackingId);
 
             Profiles = Core.ConfigurationManager.Configuration.Profiles ?? new Profiles();
+            HasInternetConnection = CheckInternetConnection();
 
             OnCreated();
         }
@@ -100,6 +115,12 @@ namespace AppWriter
         /// <summary>Called by MainWindow after the windows exist and before the automatic sign-in.</summary>
         public void Initialize()
         {
+            // Downloads left in the queue by the last run go on.
+            if (HasInternetConnection && OfflineContentManager.DownloadQueue != null)
+            {
+                OfflineContentManager.StartDownloads();
+            }
+
             OnInitialized();
         }
 
@@ -112,6 +133,306 @@ namespace AppWriter
             OfflineContentManager.Close();
             NlpManager.Uninitialize();
         }
+
+        /// <summary>The tray menu's Test item (test accounts only): writes the service's state to the log.</summary>
+        public void Test()
+        {
+            Logger.Log("Test: version " + Version + ", connection " + HasInternetConnection + ", signed in " + IsLoggedIn + " as " + UserInfo.Email
+                + ", profile " + Core.ConfigurationManager.Configuration.ProfileName + " of [" + string.Join(", ", Profiles.Keys) + "], offline voices ["
+                + string.Join(", ", OfflineContentManager.OfflineVoices) + "], dictionaries [" + string.Join(", ", OfflineContentManager.OfflineDictionaries) + "]");
+        }
+
+        #region Connection
+
+        /// <summary>Checks the connection again (ReconnectWindow); InternetConnectionStatusChanged tells a change.</summary>
+        public void Reconnect()
+        {
+            var hasInternetConnection = CheckInternetConnection();
+            if (hasInternetConnection != HasInternetConnection)
+            {
+                HasInternetConnection = hasInternetConnection;
+                Logger.Log("Internet connection: " + hasInternetConnection);
+                InternetConnectionStatusChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        /// <summary>The services server can be reached when it answers at all, whatever the status.</summary>
+        private static bool CheckInternetConnection()
+        {
+            try
+            {
+                var request = WebRequestFactory.CreateWebRequest(APPWRITER_SCHEME + "://services." + APPWRITER_HOST + "/");
+                request.Method = "HEAD";
+                request.Timeout = 5000;
+                using (request.GetResponse())
+                {
+                    return true;
+                }
+            }
+            catch (WebException e)
+            {
+                Logger.LogExeption(e, e.Message);
+                e.Response?.Close();
+                return e.Response != null;
+            }
+        }
+
+        private void RequireInternetConnection()
+        {
+            if (!HasInternetConnection)
+            {
+                throw new NoInternetConnectionException();
+            }
+        }
+
+        #endregion
+
+        #region Sign-in
+
+        /// <summary>The sign-in at start-up, from the stored session (or the Solmerix api key); false when there is none.</summary>
+        public bool AutoLogin()
+        {
+            var configuration = Core.ConfigurationManager.Configuration;
+            if (string.IsNullOrWhiteSpace(IS_SOLMERIX ? configuration.ApiKey : configuration.SessionId))
+            {
+                return false;
+            }
+            RequireInternetConnection();
+            SignIn(ValidateLicense(IS_SOLMERIX ? ApiRequests.SolmerixLogin(configuration.ApiKey, IS_PORTABLE) : ApiRequests.GetUserInfo()), false);
+            return true;
+        }
+
+        /// <summary>Signs in with user name and password: LoggedIn, or LoginFailed with the server's or the licence's error code.</summary>
+        public void Login(string username, string password)
+        {
+            RequireInternetConnection();
+            UserInfo userInfo;
+            try
+            {
+                userInfo = ValidateLicense(ApiRequests.Login(username, password));
+            }
+            catch (Exception e) when (!(e is WebException))
+            {
+                Logger.LogExeption(e, e.Message);
+                LoginFailed?.Invoke(this, new LoginFailedEventArgs(e.Message));
+                return;
+            }
+            SignIn(userInfo, true);
+        }
+
+        /// <summary>Signs out at the server (when it can be reached) and here; LoggedOut carries the server's logout URL.</summary>
+        public void Logout()
+        {
+            string thirdPartyLogoutUrl = null;
+            if (HasInternetConnection)
+            {
+                try
+                {
+                    thirdPartyLogoutUrl = ApiRequests.Logout();
+                }
+                catch (Exception e)
+                {
+                    Logger.LogExeption(e, e.Message);
+                }
+            }
+            SignOut(thirdPartyLogoutUrl);
+        }
+
+        public void ForgotUsernameOrPassword(string email, string cultureName)
+        {
+            RequireInternetConnection();
+            ApiRequests.ForgotUsernameOrPassword(email, cultureName);
+        }
+
+        public bool UsernameAvailable(string username)
+        {
+            return ApiRequests.UsernameAvailable(username);
+        }
+
+        /// <summary>Activates a Solmerix licence key; the api key it gives is kept for SolmerixLogin. Throws the server's error code.</summary>
+        public void ActivateSolmerixLicense(string licenseKey)
+        {
+            RequireInternetConnection();
+            Core.ConfigurationManager.Configuration.ApiKey = ApiRequests.ActivateSolmerixLicense(licenseKey, IS_PORTABLE);
+        }
+
+        /// <summary>Signs in with the kept api key; throws the server's or the licence's error code.</summary>
+        public void SolmerixLogin()
+        {
+            RequireInternetConnection();
+            SignIn(ValidateLicense(ApiRequests.SolmerixLogin(Core.ConfigurationManager.Configuration.ApiKey, IS_PORTABLE)), true);
+        }
+
+        /// <summary>Forgets the api key, so that the licence must be activated again.</summary>
+        public void DeactivateSolmerixLicense()
+        {
+            Core.ConfigurationManager.Configuration.ApiKey = null;
+        }
+
+        /// <summary>A licence that LicenseValidator refuses throws its error code and drops the session.</summary>
+        private static UserInfo ValidateLicense(UserInfo userInfo)
+        {
+            var result = LicenseValidator.Validate(userInfo.AWLicenseInfo);
+            if (!result.IsValid)
+            {
+                Core.ConfigurationManager.Configuration.SessionId = null;
+                throw new LicenseValidationException(result.ErrorCode);
+            }
+            return userInfo;
+        }
+
+        private void SignIn(UserInfo userInfo, bool isFreshLogin)
+        {
+            UserInfo = userInfo;
+            userInfo.Save();
+            IsLoggedIn = true;
+            LoggedIn?.Invoke(this, new LoggedInEventArgs(isFreshLogin));
+        }
+
+        private void SignOut(string thirdPartyLogoutUrl)
+        {
+            Core.ConfigurationManager.Configuration.SessionId = null;
+            if (!IsLoggedIn)
+            {
+                return;
+            }
+            IsLoggedIn = false;
+            UserInfo = new EmptyUserInfo();
+            LoggedOut?.Invoke(this, new LoggedOutEventArgs { ThirdPartyLogoutUrl = thirdPartyLogoutUrl });
+        }
+
+        #endregion
+
+        #region Profiles and settings
+
+        /// <summary>Fetches the user's profiles from the server.</summary>
+        public void UpdateProfiles()
+        {
+            RequireInternetConnection();
+            Profiles = ApiRequests.GetProfiles() ?? throw new Exception(ApiRequests.GetError());
+            if (Profiles.TryGetValue(Core.ConfigurationManager.Configuration.ProfileName, out var profile))
+            {
+                Profile = profile;
+            }
+            Profiles.Save();
+            ProfileUpdateDone?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>Makes the server profile of a language (from the server's own for that language) and adds it here.</summary>
+        public void CreateProfile(string language)
+        {
+            RequireInternetConnection();
+            if (!ApiRequests.CopyProfile(language, language))
+            {
+                throw new Exception(ApiRequests.GetError());
+            }
+            Profiles[language] = ApiRequests.GetProfile(language) ?? throw new Exception(ApiRequests.GetError());
+            Profiles.Save();
+            ProfileUpdateDone?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>Makes the profile of a language the current one.</summary>
+        public void ChangeProfile(string culture)
+        {
+            Profile = Profiles[culture];
+            Core.ConfigurationManager.Configuration.ProfileName = culture;
+            OnReadSettingsChanged();
+            ProfileChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>A profile can be used when it exists and the server can be reached or its language is downloaded.</summary>
+        public bool IsProfileAvailable(string profileName)
+        {
+            return Profiles.ContainsKey(profileName ?? "")
+                && (HasInternetConnection || OfflineContentManager.GetLanguageStatus(profileName) == OfflineContentManager.LanguageItemStatus.Offline);
+        }
+
+        public void SetProsodyRate(int prosodyRate)
+        {
+            SaveProfileSetting("prosodyRate", prosodyRate, profile => profile.ProsodyRate = prosodyRate);
+            OnReadSettingsChanged();
+        }
+
+        public void SetReaderVoice(string voiceName)
+        {
+            SaveProfileSetting("readerVoice", voiceName, profile => profile.ReaderVoice = voiceName);
+            OnReadSettingsChanged();
+        }
+
+        public void SetHighlightType(HighlightType highlightType)
+        {
+            SaveProfileSetting("highlightType", highlightType, profile => profile.HighlightType = highlightType);
+            OnReadSettingsChanged();
+        }
+
+        public void ToggleReadStopAfterSentence()
+        {
+            var value = !Profile.ReadStopAfterSentence;
+            SaveProfileSetting("readStopAfterSentence", value, profile => profile.ReadStopAfterSentence = value);
+        }
+
+        public void ToggleReadMath()
+        {
+            var value = !Profile.ReadMath;
+            SaveProfileSetting("readMath", value, profile => profile.ReadMath = value);
+            OnReadSettingsChanged();
+        }
+
+        public void ToggleReadLatin()
+        {
+            var value = !Profile.ReadLatin;
+            SaveProfileSetting("readLatin", value, profile => profile.ReadLatin = value);
+            OnReadSettingsChanged();
+        }
+
+        public void ToggleScreenReader()
+        {
+            var value = !Profile.ScreenReader;
+            SaveProfileSetting("screenReader", value, profile => profile.ScreenReader = value);
+        }
+
+        /// <summary>Sets one property of the current profile on the server, then in the local copy.</summary>
+        private void SaveProfileSetting(string property, object value, Action<Profile> setLocally)
+        {
+            RequireInternetConnection();
+            if (!ApiRequests.SetProfileSetting(Core.ConfigurationManager.Configuration.ProfileName, "set", property, null, value))
+            {
+                throw new Exception(ApiRequests.GetError());
+            }
+            setLocally(Profile);
+            Profiles.Save();
+            ProfileUpdateDone?.Invoke(this, EventArgs.Empty);
+        }
+
+        #endregion
+
+        #region Services
+
+        /// <summary>Refreshes UserInfo.OCRRequests, the user's used and total OCR pages.</summary>
+        public void GetOCRRequests()
+        {
+            RequireInternetConnection();
+            UserInfo.OCRRequests = ApiRequests.GetUserOCRRequests() ?? throw new Exception(ApiRequests.GetError());
+        }
+
+        public void OCRForSingleFile(string language, string inputPath, string outputPath, string format, OCRProvider ocrProvider)
+        {
+            OCRForSingleFile(language, inputPath, null, outputPath, format, ocrProvider);
+        }
+
+        /// <summary>Recognises the text of a file into outputPath in the given format (pdf, word or text); throws the server's error code.</summary>
+        public void OCRForSingleFile(string language, string inputPath, string password, string outputPath, string format, OCRProvider ocrProvider)
+        {
+            RequireInternetConnection();
+            ApiRequests.OCRForSingleFile(language, inputPath, password, outputPath, format, ocrProvider);
+        }
+
+        public void SetMachineId(string mid)
+        {
+            ApiRequests.SetMachineId(mid);
+        }
+
+        #endregion
 
         /// <summary>Releases the language engine's data, so that its dictionary folders can be removed.</summary>
         public void UninitializeNlpManager()

@@ -87,6 +87,7 @@ app.MapPost("/{service}/{action}", async (HttpContext ctx, string service, strin
 		case "user/extendSession": return Ok(false);
 		case "user/logout": return Ok("");
 		case "user/forgotUsernameOrPassword": return Ok(null);
+		case "misc/getLatestVersion": return Ok(builder.Configuration["latestVersion"] ?? "1.0.0.0");	// the update check
 	}
 	var sid = Sid(ctx);
 	if (string.IsNullOrWhiteSpace(sid)) return Err("USER_SID_NOT_SET", "No session id given.");

@@ -35,6 +35,8 @@ namespace AppWriter.Core
         bool LimitedContextMessageViewed { get; set; }
         /// <summary>Gets or sets the location of the predictions window when it does not follow the caret.</summary>
         Point PredictionsLocation { get; set; }
+        /// <summary>Gets or sets the api key of the activated Solmerix licence.</summary>
+        string ApiKey { get; set; }
         /// <summary>Persists the configuration.</summary>
         void Save();
     }

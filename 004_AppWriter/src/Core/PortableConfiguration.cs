@@ -24,6 +24,7 @@ namespace AppWriter.Core
         private bool _showPredictionsAtCaret;
         private bool _limitedContextMessageViewed;
         private Point _predictionsLocation;
+        private string _apiKey;
 
         /// <summary>
         /// Gets or sets the session id.
@@ -199,6 +200,19 @@ namespace AppWriter.Core
             }
         }
 
+        /// <summary>
+        /// Gets or sets the api key of the activated Solmerix licence.
+        /// </summary>
+        public string ApiKey
+        {
+            get => _apiKey;
+            set
+            {
+                _apiKey = value;
+                Save();
+            }
+        }
+
         public PortableConfiguration(string path = null)
         {
             if (string.IsNullOrWhiteSpace(path))
@@ -268,6 +282,7 @@ namespace AppWriter.Core
             _showPredictionsAtCaret = Read(jObject, "showPredictionsAtCaret", _showPredictionsAtCaret);
             _limitedContextMessageViewed = Read(jObject, "limitedContextMessageViewed", _limitedContextMessageViewed);
             _predictionsLocation = Read(jObject, "predictionsLocation", _predictionsLocation);
+            _apiKey = Read(jObject, "apiKey", _apiKey);
         }
 
         private static T Read<T>(JObject jObject, string name, T value)
@@ -332,6 +347,7 @@ namespace AppWriter.Core
             jObject["showPredictionsAtCaret"] = JToken.FromObject(_showPredictionsAtCaret);
             jObject["limitedContextMessageViewed"] = JToken.FromObject(_limitedContextMessageViewed);
             jObject["predictionsLocation"] = JToken.FromObject(_predictionsLocation);
+            jObject["apiKey"] = _apiKey;
             File.WriteAllText(_filePath, JsonConvert.SerializeObject(jObject));
         }
     }

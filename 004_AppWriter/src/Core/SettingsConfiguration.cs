@@ -225,6 +225,19 @@ namespace AppWriter.Core
             }
         }
 
+        /// <summary>
+        /// Gets or sets the api key of the activated Solmerix licence.
+        /// </summary>
+        public string ApiKey
+        {
+            get => Settings.Default.ApiKey;
+            set
+            {
+                Settings.Default.ApiKey = value;
+                Settings.Default.Save();
+            }
+        }
+
         public SettingsConfiguration()
         {
             try

@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using AppWriter.Core;
+using AppWriter.Exceptions;
+using AppWriter.GarveTec_API;
+using AppWriter.Helpers;
+using AppWriter.Login;
+using Xunit;
+using ConfigurationManager = AppWriter.Core.ConfigurationManager;
+
+namespace AppWriter.Tests
+{
+	/// <summary>
+	/// The service as MainWindow creates it, against the services stand-in (scripts/stand-ins.sh), which
+	/// refuses every sign-in and licence: the tests behind it set a session id themselves.
+	/// </summary>
+	public class ServiceTests : IDisposable
+	{
+		private readonly AppWriterService _service;
+
+		public ServiceTests()
+		{
+			UseEmptyUserConfiguration();
+			_service = new AppWriterService(false, false);
+		}
+
+		public void Dispose()
+		{
+			_service.Close();
+			UseEmptyUserConfiguration();
+		}
+
+		/// <summary>The user configuration MainWindow instantiates, emptied; a machine id, as the program always has one after its first reply.</summary>
+		internal static void UseEmptyUserConfiguration()
+		{
+			((ApplicationSettingsBase)typeof(SettingsConfiguration).Assembly.GetType("AppWriter.Properties.Settings").GetProperty("Default").GetValue(null)).Reset();
+			ConfigurationManager.InstantiateConfiguration(ConfigurationManager.ConfigurationType.User);
+			ConfigurationManager.Configuration.MachineId = "test-machine";
+		}
+
+		[Fact]
+		public void SignInAndLicencesAreRefused()
+		{
+			var loggedIn = false;
+			var failures = new List<string>();
+			_service.LoggedIn += (sender, e) => loggedIn = true;
+			_service.LoginFailed += (sender, e) => failures.Add(e.ErrorCode);
+
+			Assert.True(_service.HasInternetConnection);
+			Assert.False(_service.AutoLogin());
+
+			_service.Login("someone", "wrong password");
+			Assert.Equal(new[] { "USER_LOGIN_FAILED" }, failures);
+
+			var refused = Assert.ThrowsAny<Exception>(() => _service.ActivateSolmerixLicense("AAAA-BBBB-CCCC"));
+			Assert.Equal("LICENSE_LICENSE_KEY_INVALID", refused.Message);
+			Assert.True(string.IsNullOrEmpty(ConfigurationManager.Configuration.ApiKey));
+
+			// A stored session whose user has no licence: the licence check refuses it and drops the session.
+			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
+			Assert.Equal("NO_LICENSE", Assert.Throws<LicenseValidationException>(() => _service.AutoLogin()).Message);
+			Assert.True(string.IsNullOrEmpty(ConfigurationManager.Configuration.SessionId));
+
+			Assert.False(loggedIn);
+			Assert.False(_service.IsLoggedIn);
+			Assert.IsType<EmptyUserInfo>(_service.UserInfo);
+		}
+
+		[Fact]
+		public void BehindTheSignInProfilesSettingsAndOcrReachTheServer()
+		{
+			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
+			var profileChanges = 0;
+			_service.ProfileChanged += (sender, e) => profileChanges++;
+
+			_service.CreateProfile("da-DK");
+			_service.ChangeProfile("da-DK");
+
+			Assert.Equal(1, profileChanges);
+			Assert.Equal("da-DK", ConfigurationManager.Configuration.ProfileName);
+			Assert.True(_service.IsProfileAvailable("da-DK"));
+			Assert.False(_service.IsProfileAvailable("en-GB"));
+			Assert.Equal("da_mads", _service.Profile.ReaderVoice);
+
+			_service.SetHighlightType(HighlightType.Sentence);
+
+			Assert.Equal(HighlightType.Sentence, _service.ApiRequests.GetProfile("da-DK").HighlightType);
+			Assert.Equal(HighlightType.Sentence, ConfigurationManager.Configuration.Profiles["da-DK"].HighlightType);
+
+			// As the OCR window: the user's pages, then a small file recognised into a PDF.
+			_service.GetOCRRequests();
+			Assert.True(_service.UserInfo.OCRRequests.Used < _service.UserInfo.OCRRequests.Total);
+			var input = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+			var output = Path.ChangeExtension(input, ".pdf");
+			File.WriteAllBytes(input, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+			try
+			{
+				_service.OCRForSingleFile("da-DK", input, output, "pdf", OCRProvider.ABBYY);
+				Assert.StartsWith("%PDF-", File.ReadAllText(output));
+			}
+			finally
+			{
+				File.Delete(input);
+				File.Delete(output);
+			}
+		}
+
+		[Fact]
+		public void AnExpiredSessionReachesInvalidSessionIdError()
+		{
+			ConfigurationManager.Configuration.SessionId = "expired-" + Guid.NewGuid();
+			var invalidSession = false;
+			_service.InvalidSessionIdError += (sender, e) => invalidSession = true;
+
+			Assert.Throws<InvalidSessionIdException>(() => _service.UpdateProfiles());
+
+			Assert.True(invalidSession);
+			Assert.True(string.IsNullOrEmpty(ConfigurationManager.Configuration.SessionId));
+			Assert.True(_service.HasInternetConnection);
+		}
+
+		[Fact]
+		public void TheUpdateCheckComparesWithTheServersVersion()
+		{
+			Assert.True(VersionControl.IsNewVersionAvailable("0.9"));
+			Assert.False(VersionControl.IsNewVersionAvailable("1.0.0.0"));
+		}
+	}
+}
