@@ -27,7 +27,7 @@ start)
   stop
   mkdir -p $dir
   if ! openssl x509 -in $dir/server.crt -noout -ext subjectAltName 2>/dev/null | grep -q "DNS:services.$host,"; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=AppWriter stand-in CA" -keyout $dir/ca.key -out $dir/ca.crt 2>/dev/null
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=AppWriter stand-in CA $(date +%s%N)" -keyout $dir/ca.key -out $dir/ca.crt 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=services.$host" -keyout $dir/server.key -out $dir/server.csr 2>/dev/null
     printf 'basicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\nsubjectAltName=%s\n' "$(printf 'DNS:%s,' $names | sed 's/,$//')" > $dir/server.ext
     openssl x509 -req -in $dir/server.csr -CA $dir/ca.crt -CAkey $dir/ca.key -CAcreateserial -days 3650 -extfile $dir/server.ext -out $dir/server.crt 2>/dev/null
