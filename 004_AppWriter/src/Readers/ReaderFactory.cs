@@ -30,12 +30,13 @@ namespace AppWriter.Readers
             // wins.
             foreach (var type in _readerTypes)
             {
-                // Every subclass needs a public constructor taking a single IntPtr, or this throws
-                // outside the try.
-                reader = (Reader)Activator.CreateInstance(type, hWnd);
-
                 try
                 {
+                    // Every subclass needs a public constructor taking a single IntPtr. A reader
+                    // whose constructor fails (the window's application can't be reached) is
+                    // skipped like one that does not parse.
+                    reader = (Reader)Activator.CreateInstance(type, hWnd);
+
                     if (reader.TryParse())
                     {
                         return reader;

@@ -6,6 +6,7 @@ using AppWriter.Interop;
 using AppWriter.NLP;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Windows.Automation;
 using AppWriter.Helpers;
 using Guid = System.Guid;
 
@@ -35,16 +36,14 @@ namespace AppWriter.Readers
             // handle in hWordWindow.
             EnumChildWindows(_hWnd, cb, ref hWordWindow);
 
-            var automation = new UIAutomationClient.CUIAutomationClass();
-
             if (hWordWindow != IntPtr.Zero)
 			{
-                var element = automation.GetFocusedElement();
+                var element = AutomationElement.FocusedElement;
 
                 // The object model is fetched only if the focused UI Automation element is that
                 // document window; otherwise _wordApp stays null and every member returns its
                 // default.
-                if (element?.CurrentClassName == "_WwG")
+                if (element?.Current.ClassName == "_WwG")
 				{
 					_wordApp = GetApplication(hWordWindow);
 				}
