@@ -15,9 +15,20 @@ namespace AppWriter.Readers
 
         static ReaderFactory()
         {
+            Type[] assemblyTypes;
+            try
+            {
+                assemblyTypes = Assembly.GetExecutingAssembly().GetTypes();
+            }
+            catch (ReflectionTypeLoadException exc)
+            {
+                // Where WPF is missing (Mono) the windows' types can't load; the readers can.
+                assemblyTypes = exc.Types.Where(t => t != null).ToArray();
+            }
+
             // The two general fallbacks are left out here so they are only tried last and in a
             // fixed order.
-            var types = Assembly.GetExecutingAssembly().GetTypes().Where(t => t.IsSubclassOf(typeof(Reader)) &&
+            var types = assemblyTypes.Where(t => t.IsSubclassOf(typeof(Reader)) &&
                 t.Name != typeof(AutomationReader).Name && t.Name != typeof(DefaultReader).Name && t.Name != typeof(Reader).Name);
             _readerTypes = types.ToList();
         }
