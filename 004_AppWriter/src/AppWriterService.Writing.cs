@@ -81,45 +81,48 @@ namespace AppWriter
         }
 
         /// <summary>
-        /// A key the application got. Typed characters and Backspace keep the typed text; other keys
-        /// (arrows, shortcuts, ...) may move the caret, so the typed text starts anew. Predictions
-        /// follow every key but modifiers.
+        /// A key the application got. Typing (characters, Backspace, Delete) keeps the typed text
+        /// and brings predictions; any other key (arrows, Return, shortcuts, ...) may move the
+        /// caret or change the text elsewhere, so the typed text starts anew.
         /// </summary>
         private void OnKeyTyped(WithInjectedKeyEventArgs e, char character)
         {
+            var isTyping = !e.Control && !e.Alt && (character != '\0' || e.KeyCode == Keys.Back || e.KeyCode == Keys.Delete);
+
             lock (_typedText)
             {
-                if (e.KeyCode == Keys.Back)
+                if (!isTyping)
+                {
+                    _typedText.Clear();
+                }
+                else if (e.KeyCode == Keys.Back)
                 {
                     if (_typedText.Length > 0)
                     {
                         _typedText.Length--;
                     }
                 }
-                else if (character != '\0' && !e.Control && !e.Alt)
+                else if (character != '\0')
                 {
                     _typedText.Append(character);
                 }
-                else
-                {
-                    _typedText.Clear();
-                }
-            }
 
-            if (!e.Injected)
-            {
-                lock (_typedText)
+                if (!e.Injected)
                 {
                     _keypressTimes.Add(Now());
                 }
-                if (char.IsLetter(character) && !e.Control && !e.Alt)
+            }
+
+            if (isTyping)
+            {
+                if (!e.Injected && char.IsLetter(character))
                 {
                     ReadTypedLetter(character.ToString());
                 }
-            }
 
-            SetEngineState(ENGINE_STATE.ENGINE_ACTIVE);
-            RequestPredictions();
+                SetEngineState(ENGINE_STATE.ENGINE_ACTIVE);
+                RequestPredictions();
+            }
         }
 
         /// <summary>
