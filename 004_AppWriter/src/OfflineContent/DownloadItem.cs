@@ -432,9 +432,7 @@ namespace AppWriter.OfflineContent
                 {
                     foreach (string voxFile in System.IO.Directory.GetFiles(voxFolderPath))
                     {
-                        // Keeps only the part after the last backslash, so this assumes Windows
-                        // separators.
-                        string filename = voxFile.Remove(0, voxFile.LastIndexOf('\\') + 1);
+                        string filename = Path.GetFileName(voxFile);
                         System.IO.File.Move(voxFile, Path.Combine(containingFolderPath, filename));
                     }
                     System.IO.Directory.Delete(voxFolderPath);

@@ -217,7 +217,7 @@ namespace AppWriter.OfflineContent
             {
                 // Keeps only the last path segment, e.g. "...\GeneralDictionaries\en-GB" gives
                 // "en-GB".
-                var folderName = dir.Remove(0, dir.LastIndexOf('\\') + 1);
+                var folderName = Path.GetFileName(dir);
                 var folder = Path.Combine(GeneralDictionariesFolder, folderName);
                 if (OfflineContentHelper.IsValidGeneralDictionary(folderName))
                 {
@@ -257,7 +257,7 @@ namespace AppWriter.OfflineContent
 			string[] directories = Directory.GetDirectories(DictionariesFolder);
 			foreach (string dir in directories)
 			{
-				var folderName = dir.Remove(0, dir.LastIndexOf('\\') + 1);
+				var folderName = Path.GetFileName(dir);
                 var folder = Path.Combine(DictionariesFolder, folderName);
                 if (OfflineContentHelper.IsValidDictionary(folderName))
 				{
@@ -302,7 +302,7 @@ namespace AppWriter.OfflineContent
 			string[] directories = Directory.GetDirectories(VoicesFolder);
 			foreach (string dir in directories)
 			{
-				var folderName = dir.Remove(0, dir.LastIndexOf('\\') + 1);
+				var folderName = Path.GetFileName(dir);
 				if (OfflineContentHelper.IsValidVoice(folderName))
 				{
 					var folder = Path.Combine(VoicesFolder, folderName);
