@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Interop;
+
+namespace AppWriter.Windows.ContextMenuWindows
+{
+    /// <summary>
+    /// The toolbar's menu. The toolbar handles its items' clicks.
+    /// </summary>
+    public partial class MenuContextMenuWindow : Window
+    {
+        private AppWriterService _service;
+
+        public MenuContextMenuWindow(AppWriterService service)
+        {
+            InitializeComponent();
+
+            _service = service;
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            AppWriterService.AddWindowToIgnoreList(new WindowInteropHelper(this).Handle);
+        }
+    }
+}
