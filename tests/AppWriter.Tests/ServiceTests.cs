@@ -1,12 +1,19 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Configuration;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
 using AppWriter.Core;
 using AppWriter.Exceptions;
 using AppWriter.GarveTec_API;
 using AppWriter.Helpers;
 using AppWriter.Login;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using ConfigurationManager = AppWriter.Core.ConfigurationManager;
 
@@ -53,6 +60,9 @@ namespace AppWriter.Tests
 
 			_service.Login("someone", "wrong password");
 			Assert.Equal(new[] { "USER_LOGIN_FAILED" }, failures);
+			// The user name window marks the password of a name that is taken, else the name.
+			Assert.False(_service.UsernameAvailable("someone"));
+			Assert.True(_service.UsernameAvailable("abc"));
 
 			var refused = Assert.ThrowsAny<Exception>(() => _service.ActivateSolmerixLicense("AAAA-BBBB-CCCC"));
 			Assert.Equal("LICENSE_LICENSE_KEY_INVALID", refused.Message);
@@ -66,6 +76,94 @@ namespace AppWriter.Tests
 			Assert.False(loggedIn);
 			Assert.False(_service.IsLoggedIn);
 			Assert.IsType<EmptyUserInfo>(_service.UserInfo);
+		}
+
+		/// <summary>The pages the login window gives the browser after a browser sign-in.</summary>
+		private class HtmlResponse : IHtmlResponse
+		{
+			public string GetLoginSuccessHtml(string cultureName) => "signed in";
+			public string GetLoginFailureHtml(string cultureName, string errorCode) => "refused: " + errorCode;
+		}
+
+		[Fact]
+		public void TheBrowserSignInsCallbackCarriesTheRefusal()
+		{
+			var failures = new BlockingCollection<string>();
+			_service.LoginFailed += (sender, e) => failures.Add(e.ErrorCode);
+
+			// As the login window starts it. Mono here finds xdg-open but never runs it, so Process.Start
+			// throws and the test is the browser: it opens the sign-in page with the local callback.
+			try
+			{
+				_service.BrowserLoginManager.Login(ThirdPartyLoginProvider.Google, new HtmlResponse(), 60000);
+			}
+			catch (Win32Exception)
+			{
+			}
+			var listener = (HttpListener)typeof(BrowserLoginManager).GetField("_httpListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service.BrowserLoginManager);
+			var parameters = new JObject { { "provider", "Google" }, { "redirect", listener.Prefixes.First() + "login" }, { "direct", true } };
+			string page;
+			using (var browser = new WebClient())
+			{
+				page = browser.DownloadString(AppWriterService.APPWRITER_SCHEME + "://services." + AppWriterService.APPWRITER_HOST
+					+ "/user/getOpenIdLoginUrl?parameters=" + Uri.EscapeDataString(parameters.ToString(Formatting.None)) + "&application=appwriter_windows");
+			}
+
+			Assert.Equal("refused: LICENSE_NO_LICENSE_AVAILABLE", page);
+			Assert.True(failures.TryTake(out var errorCode, 5000));
+			Assert.Equal("LICENSE_NO_LICENSE_AVAILABLE", errorCode);
+			Assert.False(_service.IsLoggedIn);
+		}
+
+		[Fact]
+		public void AForgottenUserNameOrPasswordIsSentFor()
+		{
+			_service.ForgotUsernameOrPassword("user@appwriter.test", "da-DK");
+		}
+
+		[Fact]
+		public void LogoutEndsTheSession()
+		{
+			// Behind the sign-in: a session and a user the test sets itself, as a sign-in does.
+			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
+			typeof(AppWriterService).GetMethod("SignIn", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(_service, new object[] { new UserInfo("user", "User", "user@appwriter.test", "da-DK"), true });
+			LoggedOutEventArgs loggedOut = null;
+			_service.LoggedOut += (sender, e) => loggedOut = e;
+
+			_service.Logout();
+
+			// The server's answer: no third-party logout page for this sign-in.
+			Assert.Equal("", loggedOut.ThirdPartyLogoutUrl);
+			Assert.False(_service.IsLoggedIn);
+			Assert.IsType<EmptyUserInfo>(_service.UserInfo);
+			Assert.True(string.IsNullOrEmpty(ConfigurationManager.Configuration.SessionId));
+		}
+
+		[Fact]
+		public void AFailedRequestTellsALostConnectionAndReconnectARegainedOne()
+		{
+			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
+			var changes = new List<bool>();
+			_service.InternetConnectionStatusChanged += (sender, e) => changes.Add(_service.HasInternetConnection);
+			var proxy = WebRequest.DefaultWebProxy;
+			try
+			{
+				// The way to the server is cut: requests go through a proxy that is not there.
+				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+				Assert.Throws<WebException>(() => _service.UpdateProfiles());
+				Assert.Throws<NoInternetConnectionException>(() => _service.UpdateProfiles());
+				_service.Reconnect();
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = proxy;
+			}
+			// As the reconnect window, once the way is back.
+			_service.Reconnect();
+			_service.Reconnect();
+
+			Assert.Equal(new[] { false, true }, changes);
 		}
 
 		[Fact]

@@ -81,18 +81,25 @@ namespace AppWriter.Windows.LoginWindows
             {
                 ErrorMessage.Visibility = Visibility.Collapsed;
                 ResetWindow();
+                _solleriaLoginWindow.Hide();
                 Hide();
             });
         }
 
         private void _service_LoginFailed(object sender, LoginFailedEventArgs e)
         {
-            // Failures of the user name sign-in are shown by its own window.
-            if (!_browserLoginRunning)
-                return;
+            Dispatcher.Invoke(() =>
+            {
+                // The user name window marks a wrong name or password itself; a licence refused
+                // there is shown here, as is every failure of the browser sign-in.
+                if (!_browserLoginRunning && (e.ErrorCode == "USER_LOGIN_FAILED" || !_solleriaLoginWindow.IsVisible))
+                    return;
 
-            Dispatcher.Invoke(ResetWindow);
-            SetErrorMessage(GetErrorMessageFromCode(e.ErrorCode));
+                ResetWindow();
+                _solleriaLoginWindow.Hide();
+                Show();
+                SetErrorMessage(GetErrorMessageFromCode(e.ErrorCode));
+            });
         }
 
         private void UsernameLogin_Click(object sender, RoutedEventArgs e)
