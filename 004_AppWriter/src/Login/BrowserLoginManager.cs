@@ -124,6 +124,8 @@ namespace AppWriter.Login
                         {
                             // The server's refusal: the browser gets the failure page, the window the code.
                             var failure = Encoding.UTF8.GetBytes(_htmlResponse.GetLoginFailureHtml(loginData["locale"], loginData["errorCode"]));
+                            context.Response.KeepAlive = false;
+                            context.Response.ContentLength64 = failure.Length;
                             context.Response.ContentType = "text/html; charset=UTF-8";
                             context.Response.OutputStream.Write(failure, 0, failure.Length);
                             context.Response.OutputStream.Close();

@@ -97,14 +97,13 @@ namespace AppWriter.Windows.LoginWindows
 
                 ResetWindow();
                 _solleriaLoginWindow.Hide();
-                Show();
                 SetErrorMessage(GetErrorMessageFromCode(e.ErrorCode));
             });
         }
 
         private void UsernameLogin_Click(object sender, RoutedEventArgs e)
         {
-            Hide();
+            // This window stays behind, so closing the user name window comes back to it.
             _solleriaLoginWindow.Show();
             _solleriaLoginWindow.Activate();
         }
