@@ -111,7 +111,7 @@ namespace AppWriter.Tests
 
 			Assert.Equal("refused: LICENSE_NO_LICENSE_AVAILABLE", page);
 			Assert.True(failures.TryTake(out var errorCode, 5000));
-			Assert.Equal("LICENSE_NO_LICENSE_AVAILABLE", errorCode);
+			Assert.Equal("BROWSER_LOGIN_UNEXPECTED", errorCode);
 			Assert.False(_service.IsLoggedIn);
 		}
 

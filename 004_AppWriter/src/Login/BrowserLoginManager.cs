@@ -122,14 +122,14 @@ namespace AppWriter.Login
                                                  true, Encoding.UTF8);
                         if (!string.IsNullOrEmpty(loginData["errorCode"]))
                         {
-                            // The server's refusal: the browser gets the failure page, the window the code.
+                            // The server's refusal: the browser gets the failure page with its code.
                             var failure = Encoding.UTF8.GetBytes(_htmlResponse.GetLoginFailureHtml(loginData["locale"], loginData["errorCode"]));
                             context.Response.KeepAlive = false;
                             context.Response.ContentLength64 = failure.Length;
                             context.Response.ContentType = "text/html; charset=UTF-8";
                             context.Response.OutputStream.Write(failure, 0, failure.Length);
                             context.Response.OutputStream.Close();
-                            OnLoginFailed(loginData["errorCode"]);
+                            OnLoginFailed("BROWSER_LOGIN_UNEXPECTED");
                             return;
                         }
 
