@@ -133,7 +133,7 @@ app.MapPost("/{service}/{action}", async (HttpContext ctx, string service, strin
 			return Ok(spellings[Lang((string)p["language"])].Select(s => new { from = s.Error, to = s.Correct, wordStart = s.WordStart, category = s.Category }));
 		case "dictionary/lookup": return Ok(DictionaryPage((string)p["language"], (string)p["word"]));
 		case "tts/getTtsReplacements":
-			return Ok(abbreviations[Lang((string)p["language"])].Select(a => new { localeOrVoice = (string)p["language"], category = "abbreviations", searchText = a[0],
+			return Ok(abbreviations[Lang((string)p["language"])].Select(a => new { localeOrVoice = (string)p["language"], category = "General", searchText = a[0],
 				replacement = a[1], type = "Text", isCaseSensitive = false, prependSpace = false, appendSpace = false }));
 		case "tts/synthesize":
 		case "tts/startJob":

@@ -60,7 +60,7 @@ namespace AppWriter.Tests
 
         /// <summary>
         /// A browser add-in on the service's bridge (the appSetting WebSocketPort), answering the
-        /// program's requests; it records their names.
+        /// program's requests; it records their names, with their parameters when they have any.
         /// </summary>
         private ConcurrentQueue<string> ConnectPeer(Func<string, JToken> answer)
         {
@@ -69,7 +69,7 @@ namespace AppWriter.Tests
             _peer.OnMessage += (s, e) =>
             {
                 var msg = JObject.Parse(e.Data);
-                requests.Enqueue((string)msg["method"]);
+                requests.Enqueue((string)msg["method"] + (msg["params"] != null ? " " + msg["params"].ToString(Newtonsoft.Json.Formatting.None) : ""));
                 _peer.Send(new JObject { { "jsonrpc", "2.0" }, { "id", msg["id"] }, { "result", answer((string)msg["method"]) } }.ToString());
             };
             _peer.Connect();
@@ -169,7 +169,7 @@ namespace AppWriter.Tests
 
             // So did its TTS replacements; a mark on a word of the SSML maps back to the text.
             const string text = "Se f.eks. bogen";
-            var ssml = nlp.GenerateSsml("da_mads", text, 100, new List<string> { "abbreviations" });
+            var ssml = nlp.GenerateSsml("da_mads", text, 100, new List<string> { "General" });
             Assert.Contains("for eksempel bogen", ssml.Ssml);
             var index = Encoding.UTF8.GetByteCount(ssml.Ssml.Substring(0, ssml.Ssml.IndexOf("bogen")));
             var marks = nlp.ConvertTtsMarks(new List<TTSMark> { new TTSMark { TextIndex = index, TextLength = 5, AudioTime = 1, AudioDuration = 0.5f } }, ssml);
@@ -198,6 +198,26 @@ namespace AppWriter.Tests
                 Directory.Delete(folder, true);
                 AppWriterService.OfflineContentManager.UpdateOfflineContent();
             }
+        }
+
+        [Fact]
+        public void InsertPrediction_WritesTheWordOverTheTypedPartBeforeTheCaretOfTheBrowser()
+        {
+            var requests = ConnectPeer(method => method == "IsActive" || method == "CanEdit" ? true : method == "GetCursorPosition" ? (JToken)13 : null);
+            const string text = "Han har en bo";
+            var result = _service.NlpManager.GetPredictions(text, _service.Profile.WordPredictionsLanguage, new Glossaries(), new ErrorTypes());
+            result.GlossaryPredictions.Add("bogstav");
+
+            // As the predictions window: a click on "bog", then Return on the glossary word.
+            _service.InsertPrediction(result, PredictionType.SpeechModel, result.SpeechModelPredictions.FindIndex(p => p.Word == "bog"), false);
+            _service.InsertPrediction(result, PredictionType.Glossary, 0, true);
+
+            var edits = requests.Where(r => r.StartsWith("ReplaceText") || r.StartsWith("SetCursorPosition"));
+            Assert.Equal(new[]
+            {
+                "ReplaceText {\"startIndex\":\"11\",\"length\":\"2\",\"replacement\":\"bog \"}", "SetCursorPosition {\"index\":\"15\"}",
+                "ReplaceText {\"startIndex\":\"11\",\"length\":\"2\",\"replacement\":\"bogstav \"}", "SetCursorPosition {\"index\":\"19\"}",
+            }, edits);
         }
 
         [Fact]

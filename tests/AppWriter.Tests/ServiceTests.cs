@@ -108,6 +108,54 @@ namespace AppWriter.Tests
 		}
 
 		[Fact]
+		public void APdfJobAsTheOcrWindowRunsIt_IsDoneDownloadedAndRemoved_OrCancelledAsAborted()
+		{
+			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
+			var api = _service.ApiRequests;
+			var input = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+			var output = Path.ChangeExtension(input, ".ocr");
+			File.WriteAllText(input, "%PDF-1.4\n%%EOF\n");
+			try
+			{
+				var fileId = api.StartOcrPdf(input, "da-DK", new List<int>());
+				var statuses = new List<string>();
+				do
+				{
+					statuses.Add(api.GetOcrPdfStatus(fileId));
+				}
+				while (statuses[statuses.Count - 1] != "DONE" && statuses.Count < 10);
+				Assert.Equal(new[] { "QUEUED", "OCR_50", "DONE" }, statuses);
+				api.GetOcrPdf(fileId, output);
+				Assert.StartsWith("%PDF-", File.ReadAllText(output));
+				api.RemoveOcrPdf(fileId);
+				Assert.Equal("OCR_FILE_NOT_FOUND", Assert.ThrowsAny<Exception>(() => api.GetOcrPdfStatus(fileId)).Message);
+
+				// The window's Cancel: the job ends ABORTED, and there is nothing to download.
+				fileId = api.StartOcrPdf(input, "da-DK", new List<int>());
+				api.CancelOcrPdf(fileId);
+				Assert.Equal("ABORTED", api.GetOcrPdfStatus(fileId));
+				Assert.Equal("OCR_FILE_NOT_FOUND", Assert.ThrowsAny<Exception>(() => api.GetOcrPdf(fileId, output)).Message);
+			}
+			finally
+			{
+				File.Delete(input);
+				File.Delete(output);
+			}
+		}
+
+		[Fact]
+		public void SpeechToText_GetsItsTokenBehindTheSignIn_ThenOpensTheRecognizerStream()
+		{
+			// As SpeechToTextWindow: the token, then the stream, then the microphone. The stand-in has
+			// no recognizer stream (Windows' part), so the session ends there, past the token.
+			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
+			var session = _service.SttManager.StreamingRecognizeAsync("da-DK", result => { });
+
+			var error = Assert.Throws<AggregateException>(() => session.Wait(20000)).InnerException;
+			Assert.IsAssignableFrom<System.Net.WebSockets.WebSocketException>(error);
+		}
+
+		[Fact]
 		public void AnExpiredSessionReachesInvalidSessionIdError()
 		{
 			ConfigurationManager.Configuration.SessionId = "expired-" + Guid.NewGuid();

@@ -17,7 +17,7 @@ namespace AppWriter.TTS
 
         private readonly object _outputLock = new object();
         private WaveOutEvent _output;
-        private PlaybackState _state = PlaybackState.Loading;
+        private volatile PlaybackState _state = PlaybackState.Loading;
 
         public AudioPlayer(Stream stream, Codec codec)
         {
@@ -40,31 +40,11 @@ namespace AppWriter.TTS
         public bool IsCancelled { get; private set; }
 
         /// <summary>
-        /// Loading until Play starts the device, Stopped once Play has ended.
+        /// Loading until Play starts the device, Playing until PlaybackStopped has been raised,
+        /// then Stopped: a caller that waits for the end (TTSPlayer's highlighting) still holds
+        /// this player while its PlaybackStopped handler runs.
         /// </summary>
-        public PlaybackState State
-        {
-            get
-            {
-                lock (_outputLock)
-                {
-                    if (_output == null)
-                    {
-                        return _state;
-                    }
-                    switch (_output.PlaybackState)
-                    {
-                        case NAudio.Wave.PlaybackState.Playing:
-                            return PlaybackState.Playing;
-                        case NAudio.Wave.PlaybackState.Paused:
-                            // Play still blocks while the device is paused.
-                            return PlaybackState.Playing;
-                        default:
-                            return PlaybackState.Stopped;
-                    }
-                }
-            }
-        }
+        public PlaybackState State => _state;
 
         /// <summary>
         /// Seconds played. While the device plays this is its position, which the decoder runs
@@ -114,8 +94,14 @@ namespace AppWriter.TTS
             }
             finally
             {
-                _state = PlaybackState.Stopped;
-                PlaybackStopped?.Invoke(this, EventArgs.Empty);
+                try
+                {
+                    PlaybackStopped?.Invoke(this, EventArgs.Empty);
+                }
+                finally
+                {
+                    _state = PlaybackState.Stopped;
+                }
             }
         }
 
@@ -128,6 +114,7 @@ namespace AppWriter.TTS
                 {
                     _output = output;
                 }
+                _state = PlaybackState.Playing;
                 PlaybackStarted?.Invoke(this, EventArgs.Empty);
 
                 // The device's own stopped event is posted to the creating thread's
