@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using AppWriter.Dictionary;
 using Xunit;
+using ConfigurationManager = AppWriter.Core.ConfigurationManager;
 
 namespace AppWriter.Tests
 {
@@ -80,6 +81,29 @@ namespace AppWriter.Tests
 			}
 			Assert.Contains("<h2>hus <small>sb</small></h2><p>bygning at bo i</p>", page);
 			Assert.DoesNotContain("give husly", page);
+		}
+
+		[Fact]
+		public void LookupOnlineGivesTheServicesPageOfTheWordForTheSession()
+		{
+			ServiceTests.UseEmptyUserConfiguration();
+			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
+			try
+			{
+				// Asked for online (the toolbar does with the online dictionaries' licence), the
+				// installed language is passed over.
+				var uri = _manager.Lookup("da-DK", "bog", true);
+
+				Assert.Equal("services." + AppWriterService.APPWRITER_HOST, uri.Host);
+				using (var client = new WebClient { Encoding = Encoding.UTF8 })
+				{
+					Assert.Contains("bog: a word of the da-DK word list.", client.DownloadString(uri));
+				}
+			}
+			finally
+			{
+				ServiceTests.UseEmptyUserConfiguration();
+			}
 		}
 
 		[Fact]

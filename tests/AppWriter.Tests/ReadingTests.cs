@@ -208,9 +208,9 @@ namespace AppWriter.Tests
             var result = _service.NlpManager.GetPredictions(text, _service.Profile.WordPredictionsLanguage, new Glossaries(), new ErrorTypes());
             result.GlossaryPredictions.Add("bogstav");
 
-            // As the predictions window: a click on "bog", then Return on the glossary word.
+            // As the predictions window: a click on "bog", then one on the glossary word.
             _service.InsertPrediction(result, PredictionType.SpeechModel, result.SpeechModelPredictions.FindIndex(p => p.Word == "bog"), false);
-            _service.InsertPrediction(result, PredictionType.Glossary, 0, true);
+            _service.InsertPrediction(result, PredictionType.Glossary, 0, false);
 
             var edits = requests.Where(r => r.StartsWith("ReplaceText") || r.StartsWith("SetCursorPosition"));
             Assert.Equal(new[]
