@@ -146,8 +146,9 @@ namespace AppWriter.Tests
 		[Fact]
 		public void SpeechToText_GetsItsTokenBehindTheSignIn_ThenOpensTheRecognizerStream()
 		{
-			// As SpeechToTextWindow: the token, then the stream, then the microphone. The stand-in has
-			// no recognizer stream (Windows' part), so the session ends there, past the token.
+			// As SpeechToTextWindow: the token, then the stream, then the microphone. The stand-in serves no
+			// recognizer stream (the session is followed through the code from there on), so it ends there,
+			// past the token and before the microphone.
 			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
 			var session = _service.SttManager.StreamingRecognizeAsync("da-DK", result => { });
 
