@@ -86,8 +86,10 @@ namespace AppWriter.Tests
 			_manager.AddDictionaryDownload("da-DK");
 			_manager.AddGeneralDictionaryDownload("da-DK");
 			Assert.Equal(OfflineContentManager.LanguageItemStatus.Downloading, _manager.GetLanguageStatus("da-DK"));
-			// An item leaves the queue only once it is unzipped.
-			WaitUntil(() => _manager.DownloadQueue.Count == 0);
+			// An item leaves the queue only once it is unzipped; the lists follow at the rescan after it
+			// (the 10 s rescan running at the same time may hand in an older list for one round).
+			WaitUntil(() => _manager.DownloadQueue.Count == 0 && _manager.OfflineVoices.Count() == 2
+				&& _manager.OfflineDictionaries.Any() && _manager.OfflineGeneralDictionaries.Any());
 
 			Assert.Equal(new[] { "da_mads", "da_naja" }, _manager.OfflineVoices.OrderBy(v => v));
 			Assert.Equal(new[] { "da-DK" }, _manager.OfflineDictionaries);

@@ -42,7 +42,18 @@ namespace AppWriter.Tests
 		/// <summary>The user configuration MainWindow instantiates, emptied; a machine id, as the program always has one after its first reply.</summary>
 		internal static void UseEmptyUserConfiguration()
 		{
-			((ApplicationSettingsBase)typeof(SettingsConfiguration).Assembly.GetType("AppWriter.Properties.Settings").GetProperty("Default").GetValue(null)).Reset();
+			var settings = (ApplicationSettingsBase)typeof(SettingsConfiguration).Assembly.GetType("AppWriter.Properties.Settings").GetProperty("Default").GetValue(null);
+			try
+			{
+				settings.Reset();
+			}
+			catch (ConfigurationErrorsException e)
+			{
+				// As SettingsConfiguration does at the program's start: an unreadable user configuration is dropped.
+				File.Delete(e.Filename);
+				settings.Reload();
+				settings.Reset();
+			}
 			ConfigurationManager.InstantiateConfiguration(ConfigurationManager.ConfigurationType.User);
 			ConfigurationManager.Configuration.MachineId = "test-machine";
 		}

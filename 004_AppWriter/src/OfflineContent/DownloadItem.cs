@@ -169,8 +169,9 @@ namespace AppWriter.OfflineContent
                         {
                             Size = size;
                             // A local file that already has the full length is treated as
-                            // complete, so no download is needed.
-                            if (Size == Downloaded)
+                            // complete, so no download is needed. An item that has left Pending
+                            // meanwhile (downloaded, unzipping) keeps its status.
+                            if (Size == Downloaded && Status == DownloadItemStatus.Pending)
                                 Status = DownloadItemStatus.Downloaded;
                         }
                         this.TriggerSizeFetched();
