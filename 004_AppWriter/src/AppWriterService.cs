@@ -99,6 +99,8 @@ namespace AppWriter
             SttManager = new SttManager(this);
             OfflineContentManager = new OfflineContentManager(this, DATA_DIRECTORY);
             OfflineContentManager.OnConnectionError += (sender, e) => Reconnect();
+            // A network coming or going is checked at once, so windows waiting offline hear of it.
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += (sender, e) => Reconnect();
             _dictionaryManager = new DictionaryManager(OfflineContentManager.GeneralDictionariesFolder);
             // The browser sign-in has checked the licence already.
             BrowserLoginManager = new BrowserLoginManager(this);
