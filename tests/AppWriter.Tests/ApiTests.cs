@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using AppWriter.GarveTec_API;
 using AppWriter.GarveTec_API.TTS;
 using Xunit;
@@ -42,6 +43,23 @@ namespace AppWriter.Tests
 			Assert.Contains(result.SpeechModelPredictions, p => p.Word == "read" && !p.IsSpellCorrected);
 			Assert.Contains(result.SpeechModelPredictions, p => p.Word == "write" && p.IsSpellCorrected && p.ErrorTypes.Single().Correct == "wr");
 			Assert.All(result.SpeechModelPredictions, p => Assert.True(p.Word.StartsWith("r") || p.Word.StartsWith("wr")));
+		}
+
+		[Fact]
+		public void PredictionStatsGoThroughOneAfterAnother()
+		{
+			// As InsertPrediction sends them: an insertion's statistics, then its key presses, then the next
+			// insertion's. A request whose response is left unread keeps its connection, and the third waits.
+			var result = new PredictionResult("I like to r");
+			result.GlossaryPredictions.Add("read");
+			var sent = Task.Run(() =>
+			{
+				_api.SendWordPredictionStats(result.Text, "en-GB", result, PredictionType.Glossary, 0, false);
+				_api.SendKeyPressStats(new List<long> { 1000, 1150, 1400 });
+				_api.SendWordPredictionStats(result.Text, "en-GB", result, PredictionType.Glossary, 0, false);
+			});
+
+			Assert.True(sent.Wait(30000));
 		}
 
 		[Fact]

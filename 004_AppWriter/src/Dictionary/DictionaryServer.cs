@@ -83,7 +83,7 @@ namespace AppWriter.Dictionary
                 results = _dictionaryManager.SearchByLemmaAndVariation(cultureCode, word);
             }
 
-            var html = new StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\"><title>")
+            var html = new StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>")
                 .Append(WebUtility.HtmlEncode(word)).Append("</title></head><body>");
             foreach (var result in results)
             {

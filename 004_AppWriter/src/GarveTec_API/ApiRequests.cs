@@ -1273,11 +1273,17 @@ namespace AppWriter.GarveTec_API
 				string parameters = "data=" + UriHelper.EscapeDataString(pkg.ToString(Newtonsoft.Json.Formatting.None));
 				byte[] parameterBytes = Encoding.UTF8.GetBytes(parameters);
 				request.ContentLength = parameterBytes.Length;
-				// Only the request body is written and no response is read; failures are logged
-				// and never reach the caller.
+				// The response is read and closed, so the connection is given back; failures are
+				// logged and never reach the caller.
 				using( var reqStream = request.GetRequestStream() )
 				{
 					reqStream.Write( parameterBytes,0,parameterBytes.Length );
+				}
+				using( var resp = (HttpWebResponse)request.GetResponse() )
+				using( var resStream = resp.GetResponseStream() )
+				using( var readingStream = new StreamReader( resStream,Encoding.UTF8 ) )
+				{
+					readingStream.ReadToEnd();
 				}
 			}
 			catch( WebException e )
@@ -1365,6 +1371,12 @@ namespace AppWriter.GarveTec_API
 					{
 						reqStream.Write( parameterBytes,0,parameterBytes.Length );
 					}
+				}
+				using( var resp = (HttpWebResponse)request.GetResponse() )
+				using( var resStream = resp.GetResponseStream() )
+				using( var readingStream = new StreamReader( resStream,Encoding.UTF8 ) )
+				{
+					readingStream.ReadToEnd();
 				}
 			}
 			catch( WebException e )
