@@ -1,7 +1,7 @@
 // Stand-in for the AppWriter services server (services.<host>), the download server
 // (downloads.example/get.php) and the stats server (stats.appwriterlog.example), which cannot be had
-// here. It serves HTTPS on 127.0.0.1:443 and answers by Host header; <host> itself is only the
-// cookie domain of the MID cookie. scripts/stand-ins.sh makes and trusts the certificate, maps the
+// here. It serves HTTPS on 127.0.0.1:443 and answers by Host header; <host> itself is the cookie
+// domain of the MID cookie and serves the speech-to-text stream (wss). scripts/stand-ins.sh makes and trusts the certificate, maps the
 // names to 127.0.0.1 and starts it:
 //   dotnet ServicesServer.dll --host appwriter.test --cert server.crt --key server.key
 // Sign-in and licences always refuse. Everything behind them needs a non-empty session id and does
@@ -11,8 +11,10 @@
 // password was wrong), a shorter one as available. A session id that starts with "expired" counts as
 // expired (USER_SID_INVALID), and no session is ever extended.
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO.Compression;
 using System.Net;
+using System.Net.WebSockets;
 using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -62,6 +64,7 @@ var ttsJobs = new ConcurrentDictionary<string, Job>();
 var ocrFiles = new ConcurrentDictionary<string, Job>();
 var ocrCounts = new ConcurrentDictionary<string, int>();
 var packs = new ConcurrentDictionary<string, byte[]>();
+var sttTokens = new ConcurrentDictionary<string, string>();
 
 // A missing or empty machine id cookie is issued anew, as the program reads MID back after each reply.
 app.Use(async (ctx, next) =>
@@ -70,6 +73,30 @@ app.Use(async (ctx, next) =>
 		ctx.Response.Cookies.Append("MID", Guid.NewGuid().ToString("N"), new CookieOptions { Domain = host, Path = "/" });
 	await next();
 });
+
+// Speech to text, on <host> itself: a token stt/getToken issued opens one stream, any other is refused.
+// A plain stand-in of a recognizer: each piece of 16 kHz 16-bit mono audio is answered with the seconds
+// heard so far, final at each full second.
+app.UseWebSockets();
+app.Map("/stt/recognize", async (HttpContext ctx) =>
+{
+	if (!ctx.WebSockets.IsWebSocketRequest || !sttTokens.TryRemove(ctx.Request.Query["accessToken"].ToString(), out _))
+	{
+		ctx.Response.StatusCode = 401;
+		return;
+	}
+	using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
+	var buffer = new byte[8192];
+	long heard = 0;
+	for (var r = await socket.ReceiveAsync(buffer, default); r.MessageType != WebSocketMessageType.Close; r = await socket.ReceiveAsync(buffer, default))
+	{
+		var isFinal = (heard + r.Count) / 32000 > heard / 32000;
+		heard += r.Count;
+		var result = new JsonObject { ["text"] = (heard / 32000.0).ToString("0.0", CultureInfo.InvariantCulture) + " s", ["isFinal"] = isFinal };
+		await socket.SendAsync(Encoding.UTF8.GetBytes(result.ToJsonString()), WebSocketMessageType.Text, true, default);
+	}
+	await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", default);
+}).RequireHost(host);
 
 app.MapPost("/{service}/{action}", async (HttpContext ctx, string service, string action) =>
 {
@@ -86,7 +113,10 @@ app.MapPost("/{service}/{action}", async (HttpContext ctx, string service, strin
 		case "user/validateSession":
 		case "user/extendSession": return Ok(false);
 		case "user/logout": return Ok("");
-		case "user/forgotUsernameOrPassword": return Ok(null);
+		case "user/forgotUsernameOrPassword":
+			var email = (string)p["email"] ?? "";
+			return email == "" ? Err("USER_EMAIL_NOT_SET", "No e-mail address given.")
+				: !Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$") ? Err("USER_EMAIL_INVALID", "Not an e-mail address.") : Ok(null);
 		case "misc/getLatestVersion": return Ok(builder.Configuration["latestVersion"] ?? "1.0.0.0");	// the update check
 	}
 	var sid = Sid(ctx);
@@ -159,7 +189,7 @@ app.MapPost("/{service}/{action}", async (HttpContext ctx, string service, strin
 			if (status == "Done") audio.TryAdd((string)p["jobKey"], Speak(job.Text, job.Rate).Mp3);
 			return Ok(new { status });
 		}
-		case "stt/getToken": return Ok(Convert.ToHexString(RandomNumberGenerator.GetBytes(16)));
+		case "stt/getToken": return Ok(sttTokens.GetOrAdd(Convert.ToHexString(RandomNumberGenerator.GetBytes(16)), t => t));
 		case "ocr/ocrFile":
 		case "ocr/ocrPdf":
 		{

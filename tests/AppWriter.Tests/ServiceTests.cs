@@ -127,9 +127,13 @@ namespace AppWriter.Tests
 		}
 
 		[Fact]
-		public void AForgottenUserNameOrPasswordIsSentFor()
+		public void AForgottenUserNameOrPasswordIsSentFor_AndAMissingOrWrongAddressRefused()
 		{
 			_service.ForgotUsernameOrPassword("user@appwriter.test", "da-DK");
+
+			// The codes the login window matches its messages on.
+			Assert.Equal("USER_EMAIL_NOT_SET", Assert.ThrowsAny<Exception>(() => _service.ForgotUsernameOrPassword("", "da-DK")).Message);
+			Assert.Equal("USER_EMAIL_INVALID", Assert.ThrowsAny<Exception>(() => _service.ForgotUsernameOrPassword("user", "da-DK")).Message);
 		}
 
 		[Fact]
@@ -255,14 +259,14 @@ namespace AppWriter.Tests
 		[Fact]
 		public void SpeechToText_GetsItsTokenBehindTheSignIn_ThenOpensTheRecognizerStream()
 		{
-			// As SpeechToTextWindow: the token, then the stream, then the microphone. The stand-in serves no
-			// recognizer stream (the session is followed through the code from there on), so it ends there,
-			// past the token and before the microphone.
+			// As SpeechToTextWindow: the token, then the stream, then the microphone, which is not here
+			// (no WASAPI under Mono), so the session ends there, past the token and the stream.
 			ConfigurationManager.Configuration.SessionId = Guid.NewGuid().ToString();
 			var session = _service.SttManager.StreamingRecognizeAsync("da-DK", result => { });
 
 			var error = Assert.Throws<AggregateException>(() => session.Wait(20000)).InnerException;
-			Assert.IsAssignableFrom<System.Net.WebSockets.WebSocketException>(error);
+			Assert.IsNotAssignableFrom<System.Net.WebSockets.WebSocketException>(error);
+			Assert.Contains("WasapiCapture", error.ToString());
 		}
 
 		[Fact]
