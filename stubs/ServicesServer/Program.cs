@@ -1,8 +1,8 @@
 // Stand-in for the AppWriter services server (services.<host>), the download server
 // (downloads.example/get.php) and the stats server (stats.appwriterlog.example), which cannot be had
 // here. It serves HTTPS on 127.0.0.1:443 and answers by Host header; <host> itself is the cookie
-// domain of the MID cookie and serves the speech-to-text stream (wss). scripts/stand-ins.sh makes and trusts the certificate, maps the
-// names to 127.0.0.1 and starts it:
+// domain of the MID cookie and serves the speech-to-text stream (wss). scripts/stand-ins.sh makes and
+// trusts the certificate, maps the names to 127.0.0.1 and starts it:
 //   dotnet ServicesServer.dll --host appwriter.test --cert server.crt --key server.key
 // Sign-in and licences always refuse. Everything behind them needs a non-empty session id and does
 // plain work in memory: profiles per session, predictions by prefix from the word lists below, silent
