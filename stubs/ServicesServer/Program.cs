@@ -9,7 +9,7 @@
 // MP3 audio whose length follows the text, OCR documents made from the uploaded file.
 // user/usernameAvailable: a name of 4 or more characters counts as taken (an existing account whose
 // password was wrong), a shorter one as available. A session id that starts with "expired" counts as
-// expired (USER_SID_INVALID), and no session is ever extended.
+// expired (USER_SID_INVALID, also when extending it), and no session is ever extended.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -110,8 +110,8 @@ app.MapPost("/{service}/{action}", async (HttpContext ctx, string service, strin
 		case "user/usernameAvailable": return Ok(((string)p["username"] ?? "").Length < 4);
 		case "user/getOpenIdLoginUrl": return Ok(svcUrl + "/user/getOpenIdLoginUrl?parameters=" + Uri.EscapeDataString(new JsonObject { ["provider"] = (string)p["provider"] }.ToJsonString()));
 		case "user/getUserInfo": return Ok(new { username = "user", name = "User", email = "user@" + host, locale = "da-DK", extraInfo = new object[0] });
-		case "user/validateSession":
-		case "user/extendSession": return Ok(false);
+		case "user/validateSession": return Ok(false);
+		case "user/extendSession": return ((string)p["sessionId"] ?? "").StartsWith("expired") ? Err("USER_SID_INVALID", "The session has expired.") : Ok(false);
 		case "user/logout": return Ok("");
 		case "user/forgotUsernameOrPassword":
 			var email = (string)p["email"] ?? "";

@@ -81,6 +81,10 @@ namespace AppWriter.Tests
 			}
 			Assert.Contains("<h2>hus <small>sb</small></h2><p>bygning at bo i</p>", page);
 			Assert.DoesNotContain("give husly", page);
+			using (var client = new WebClient { Proxy = null, Encoding = Encoding.UTF8 })
+			{
+				Assert.Contains("<title>hus &amp; hjem</title>", client.DownloadString(_manager.Lookup("da-DK", "hus & hjem", false)));
+			}
 		}
 
 		[Fact]
@@ -98,6 +102,7 @@ namespace AppWriter.Tests
 				using (var client = new WebClient { Encoding = Encoding.UTF8 })
 				{
 					Assert.Contains("bog: a word of the da-DK word list.", client.DownloadString(uri));
+					Assert.Contains("No entry for hus &amp; hjem in da-DK.", client.DownloadString(_manager.Lookup("da-DK", "hus & hjem", true)));
 				}
 			}
 			finally
@@ -134,6 +139,12 @@ namespace AppWriter.Tests
 
 			Assert.Equal(new[] { "huse", "hus" }, results.Select(r => r.Inflection));
 			Assert.All(results, r => Assert.Equal("<p>bygning at bo i</p>", r.Content));
+
+			// While another lookup reads the entries.
+			using (File.OpenRead(Path.Combine(_directory, "da-DK", "dictionary.dat")))
+			{
+				Assert.Equal(2, _manager.GetByDictionaryId("da-DK", 42).Count());
+			}
 		}
 	}
 }

@@ -127,6 +127,24 @@ namespace AppWriter.Tests
 		}
 
 		[Fact]
+		public void AnUnfinishedBrowserSignInTimesOutOnce()
+		{
+			var failures = new BlockingCollection<string>();
+			_service.LoginFailed += (sender, e) => failures.Add(e.ErrorCode);
+			try
+			{
+				_service.BrowserLoginManager.Login(ThirdPartyLoginProvider.Google, new HtmlResponse(), 200);
+			}
+			catch (Win32Exception)
+			{
+			}
+
+			Assert.True(failures.TryTake(out var errorCode, 5000));
+			Assert.Equal("BROWSER_LOGIN_TIMEOUT", errorCode);
+			Assert.False(failures.TryTake(out errorCode, 1000));
+		}
+
+		[Fact]
 		public void AForgottenUserNameOrPasswordIsSentFor_AndAMissingOrWrongAddressRefused()
 		{
 			_service.ForgotUsernameOrPassword("user@appwriter.test", "da-DK");

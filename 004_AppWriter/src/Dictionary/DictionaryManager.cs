@@ -85,7 +85,7 @@ namespace AppWriter.Dictionary
 
             if (IsLocal(cultureCode) && !forceOnlineLookup)
             {
-                dictionaryUrl = string.Format(@"http://localhost:{0}/?cultureCode={1}&word={2}", _dictionaryServer.Port, Uri.EscapeUriString(cultureCode), Uri.EscapeUriString(word));
+                dictionaryUrl = string.Format(@"http://localhost:{0}/?cultureCode={1}&word={2}", _dictionaryServer.Port, Uri.EscapeDataString(cultureCode), Uri.EscapeDataString(word));
             }
             else
             {
@@ -93,7 +93,7 @@ namespace AppWriter.Dictionary
                 parameters.Add("language", cultureCode);
                 parameters.Add("word", word);
 
-                dictionaryUrl = string.Format(AppWriterService.APPWRITER_SCHEME + @"://services." + AppWriterService.APPWRITER_HOST + @"/dictionary/lookup?application={0}&sessionId={1}&parameters={2}", @"appwriter_windows", ConfigurationManager.Configuration.SessionId, Uri.EscapeUriString(parameters.ToString(Newtonsoft.Json.Formatting.None)));
+                dictionaryUrl = string.Format(AppWriterService.APPWRITER_SCHEME + @"://services." + AppWriterService.APPWRITER_HOST + @"/dictionary/lookup?application={0}&sessionId={1}&parameters={2}", @"appwriter_windows", ConfigurationManager.Configuration.SessionId, Uri.EscapeDataString(parameters.ToString(Newtonsoft.Json.Formatting.None)));
             }
 
             return new Uri(dictionaryUrl);
@@ -178,7 +178,7 @@ namespace AppWriter.Dictionary
 
             // The file is opened per entry, so a search returning many rows reopens it once for
             // each.
-            using (var reader = new BinaryReader(new FileStream(dictionaryPath, FileMode.Open)))
+            using (var reader = new BinaryReader(new FileStream(dictionaryPath, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 reader.BaseStream.Seek(index.Offset, SeekOrigin.Begin);
                 // Read may return fewer bytes than requested; the rest of the buffer stays zero.

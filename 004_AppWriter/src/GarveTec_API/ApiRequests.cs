@@ -413,7 +413,7 @@ namespace AppWriter.GarveTec_API
 		{
 			JObject parameters = new JObject();
 			parameters.Add( "sessionId",sessionId );
-			var response = SendRequest( "user","extendSession",parameters );
+			var response = SendRequest( "user","extendSession",parameters,true );
 			try
 			{
 				if( response != null && (string)response["status"] == "success" )
@@ -511,7 +511,11 @@ namespace AppWriter.GarveTec_API
 				if( (string)response["data"]["wordPredictionsLanguage"] == "se-SE" ) {
 					response["data"]["wordPredictionsLanguage"] = "sv-SE";
 				}
-				return ParseJsonProfile( profileName,(JObject)response["data"] );
+				var profile = ParseJsonProfile( profileName,(JObject)response["data"] );
+				if( profile.WordPredictionsLanguage == "se-SE" ) {
+					profile.WordPredictionsLanguage = "sv-SE";
+				}
+				return profile;
 			}
 			return null;
 		}
@@ -547,7 +551,7 @@ namespace AppWriter.GarveTec_API
 				{
 					Logger.LogExeption( e,e.Message );
 					// The fallback language uses the server form, so "sv-SE" becomes "se-SE";
-					// GetProfiles maps it back afterwards.
+					// GetProfiles and GetProfile map it back afterwards.
 					profile.WordPredictionsLanguage = profileName == "sv-SE" ? "se-SE" : profileName;
 				}
 				try
@@ -1789,9 +1793,9 @@ namespace AppWriter.GarveTec_API
 						// whitespace-only session id skips the extend call entirely.
 						if( !retry && AppWriter.Core.ConfigurationManager.Configuration.SessionId != null && !( new System.Text.RegularExpressions.Regex( "^\\s*$" ) ).Match( AppWriter.Core.ConfigurationManager.Configuration.SessionId ).Success )
 						{
-							// ExtendSession itself goes through SendRequest; if extending also
-							// reports an invalid session, that inner call throws before this
-							// branch can retry.
+							// ExtendSession itself goes through SendRequest with retry=true; if
+							// extending also reports an invalid session, that inner call throws
+							// instead of extending again.
 							if( ExtendSession( AppWriter.Core.ConfigurationManager.Configuration.SessionId ) )
 							{
 								return SendRequest( service,action,parameters,true,serviceUrl );

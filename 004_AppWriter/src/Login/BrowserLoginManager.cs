@@ -25,6 +25,7 @@ namespace AppWriter.Login
 
         private readonly AppWriterService _service;
         private readonly System.Timers.Timer _loginTimer;
+        private readonly Random _random = new Random();
 
         private IHtmlResponse _htmlResponse;
         private HttpListener _httpListener;
@@ -38,6 +39,7 @@ namespace AppWriter.Login
         {
             _service = service;
             _loginTimer = new System.Timers.Timer();
+            _loginTimer.AutoReset = false;
             _loginTimer.Elapsed += _loginTimer_Elapsed;
         }
 
@@ -78,7 +80,7 @@ namespace AppWriter.Login
             int retryCount = 0;
             while (true)
             {
-                port = new Random().Next(49152, 65535);
+                port = _random.Next(49152, 65535);
                 _httpListener.Prefixes.Clear();
                 _httpListener.Prefixes.Add("http://localhost:" + port + "/");
 
@@ -94,6 +96,7 @@ namespace AppWriter.Login
                     {
                         throw;
                     }
+                    _httpListener = new HttpListener();
                 }
             }
             _requestTask = HandleRequest();
@@ -113,6 +116,7 @@ namespace AppWriter.Login
                         HttpListenerContext context = _httpListener.GetContext();
                         if (context.Request.Url.AbsolutePath.ToLower() != "/login")
                         {
+                            context.Response.Close();
                             continue;
                         }
 
