@@ -215,8 +215,8 @@ namespace AppWriter.Tests
             var edits = requests.Where(r => r.StartsWith("ReplaceText") || r.StartsWith("SetCursorPosition"));
             Assert.Equal(new[]
             {
-                "ReplaceText {\"startIndex\":\"11\",\"length\":\"2\",\"replacement\":\"bog \"}", "SetCursorPosition {\"index\":\"15\"}",
-                "ReplaceText {\"startIndex\":\"11\",\"length\":\"2\",\"replacement\":\"bogstav \"}", "SetCursorPosition {\"index\":\"19\"}",
+                "ReplaceText {\"startIndex\":11,\"length\":2,\"replacement\":\"bog \"}", "SetCursorPosition {\"index\":15}",
+                "ReplaceText {\"startIndex\":11,\"length\":2,\"replacement\":\"bogstav \"}", "SetCursorPosition {\"index\":19}",
             }, edits);
         }
 

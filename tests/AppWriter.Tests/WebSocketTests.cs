@@ -123,7 +123,7 @@ namespace AppWriter.Tests
         }
 
         [Fact]
-        public void SendRequest_TakesReplyBeforeSendReturns_ThrowsErrorReply_RefusesLateReply()
+        public void SendRequest_TakesReplyBeforeSendReturns_ThrowsErrorReply_RefusesLateReply_AnswersNoError()
         {
             var connection = new InstantPeerConnection();
             var webSocket = new JsonRpcWebSocket(connection, "/") { RequestTimeout = 100 };
@@ -143,6 +143,26 @@ namespace AppWriter.Tests
             var refusal = connection.Sent[connection.Sent.Count - 1];
             Assert.Equal(lateId, (string)refusal["id"]);
             Assert.Equal(-32600, (int)refusal["error"]["code"]);
+
+            // The same refusal from a peer (an error for an id not waited for) is not answered.
+            connection.Receive(refusal.ToString());
+            Assert.Same(refusal, connection.Sent[connection.Sent.Count - 1]);
+        }
+
+        [Fact]
+        public void SendNotification_SendRequest_ParamsKeepTheirJsonTypes_NullIncluded()
+        {
+            var connection = new InstantPeerConnection();
+            var webSocket = new JsonRpcWebSocket(connection, "/");
+            var parameters = new Dictionary<string, object> { { "index", 3 }, { "forward", true }, { "text", null } };
+
+            webSocket.SendNotification("Moved", parameters);
+            connection.Reply = request => "{\"jsonrpc\":\"2.0\",\"id\":\"" + request["id"] + "\",\"result\":0}";
+            webSocket.SendRequest("InsertText", parameters);
+
+            Assert.Equal(2, connection.Sent.Count);
+            foreach (var sent in connection.Sent)
+                Assert.Equal("{\"index\":3,\"forward\":true,\"text\":null}", sent["params"].ToString(Newtonsoft.Json.Formatting.None));
         }
 
         /// <summary>

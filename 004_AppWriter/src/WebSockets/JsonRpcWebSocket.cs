@@ -62,9 +62,8 @@ namespace AppWriter.WebSockets
                 var paramsObj = new JObject();
                 foreach (var param in parameters)
                 {
-                    // Every parameter value is sent as its ToString() text, so numbers and
-                    // booleans arrive as strings, and a null value throws here.
-                    paramsObj.Add(param.Key, param.Value.ToString());
+                    // Each value keeps its JSON type (null included); an enum goes as its name.
+                    paramsObj.Add(param.Key, new JValue(param.Value is Enum ? param.Value.ToString() : param.Value));
                 }
                 obj.Add("params", paramsObj);
             }
@@ -93,7 +92,7 @@ namespace AppWriter.WebSockets
                 var paramsObj = new JObject();
                 foreach (var param in parameters)
                 {
-                    paramsObj.Add(param.Key, param.Value.ToString());
+                    paramsObj.Add(param.Key, new JValue(param.Value is Enum ? param.Value.ToString() : param.Value));
                 }
                 obj.Add("params", paramsObj);
             }
@@ -107,9 +106,14 @@ namespace AppWriter.WebSockets
 
             if (!mre.WaitOne(RequestTimeout))
             {
-                _requests.TryRemove(requestId, out _);
+                // A reply that took the entry at the deadline still sets the handle, so it stays open.
+                if (_requests.TryRemove(requestId, out _))
+                {
+                    mre.Dispose();
+                }
                 throw new WebSocketException("Request timed out");
             }
+            mre.Dispose();
 
             // Only a Set from HandleMessage ends the wait early, and it stores the response before
             // signalling, so the entry is present here.
@@ -170,11 +174,13 @@ namespace AppWriter.WebSockets
             // Kept outside the try so the error reply can echo the id even when a later step
             // throws.
             JToken requestId = null;
+            var isNotification = false;
 
             try
             {
                 var jsonRpcMsg = JsonRpcMessage.FromMessageString(e.Message);
                 requestId = jsonRpcMsg.Id;
+                isNotification = jsonRpcMsg.IsNotification;
 
                 if (jsonRpcMsg.Type == JsonRpcMessageType.Request)
                 {
@@ -208,13 +214,14 @@ namespace AppWriter.WebSockets
                 else
                 {
                     // A response is accepted only while its request is still waiting; late or
-                    // unknown ids are answered as an invalid request.
+                    // unknown ids are answered as an invalid request, unless the response is itself
+                    // an error (answering it would start an endless exchange of errors).
                     if (_requests.TryRemove(jsonRpcMsg.Id.ToString(), out var mre))
                     {
                         _responses.TryAdd(jsonRpcMsg.Id.ToString(), jsonRpcMsg);
                         mre.Set();
                     }
-                    else
+                    else if (jsonRpcMsg.Error == null)
                     {
                         throw new InvalidRequestJsonRpcException();
                     }
@@ -223,8 +230,12 @@ namespace AppWriter.WebSockets
             catch (JsonRpcException ex)
             {
                 Logger.LogExeption(ex, ex.Message);
-                // The inner exception's message, if any, goes back to the peer as the error data.
-                SendError(requestId, ex.Code, ex.Message, ex.InnerException?.Message);
+                // The inner exception's message, if any, goes back to the peer as the error data;
+                // a notification gets no reply.
+                if (!isNotification)
+                {
+                    SendError(requestId, ex.Code, ex.Message, ex.InnerException?.Message);
+                }
             }
             catch (Exception ex)
             {
