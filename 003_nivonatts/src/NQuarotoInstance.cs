@@ -149,8 +149,10 @@ namespace nivonatts
 		/// </summary>
 		public void Dispose()
 		{
-			// instance keeps the destroyed handle afterwards, so getInstance still returns it.
-			QUAROTOCore.tts_destroy(instance);
+			// The handle is cleared, so a second call does nothing and getInstance returns zero.
+			if (instance != IntPtr.Zero)
+				QUAROTOCore.tts_destroy(instance);
+			instance = IntPtr.Zero;
 			GC.SuppressFinalize(this);
 		}
 

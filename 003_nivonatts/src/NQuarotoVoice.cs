@@ -237,7 +237,7 @@ public partial class NQuarotoVoice : IDisposable
       QUAROTOExceptions.throw_nullpointer("null param name");
     }
     param += name;
-    IntPtr ptr = Marshal.StringToHGlobalUni(result);
+    IntPtr ptr = IntPtr.Zero;
     // On success the engine replaces ptr with its own text, which is decoded as UTF-8.
     res = QUAROTOCore.tts_voice_param(pVoice, 
                                     m_encUTF8.GetBytesZ(param), ref ptr );
@@ -343,12 +343,12 @@ public partial class NQuarotoVoice : IDisposable
     IntPtr ptr = Marshal.StringToHGlobalAnsi(val);   
     res = QUAROTOCore.tts_voice_param(pVoice, 
                                     m_encUTF8.GetBytesZ(param), ref ptr );
+    Marshal.FreeHGlobal(ptr);
     if(res == 0)
     {
       QUAROTOExceptions.throw_tts_engine_exception(
                         QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
     }
-    Marshal.FreeHGlobal(ptr);
   }
   
   
@@ -366,9 +366,10 @@ public partial class NQuarotoVoice : IDisposable
       QUAROTOExceptions.throw_tts_engine_exception(
                         QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
     }
+    pVoice = IntPtr.Zero;
   }   
     
-  // The handle is kept in m_pVoice (api2.cs), which getpVoice returns and Dispose clears.
+  // The handle is kept in m_pVoice (api2.cs), which getpVoice returns and unload and Dispose clear.
   private IntPtr pVoice { get { return m_pVoice; } set { m_pVoice = value; } }
 }
 }

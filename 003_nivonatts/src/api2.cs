@@ -49,9 +49,17 @@ namespace nivonatts
 			//Create default streamer
 			start(voices[0], text, speed);
 
-			//Add voices to streamer
-			for (int i = 1; i < voices.Length; i++)
-				addVoice(voices[i]);
+			//Add voices to streamer; one that is not attached stops the started streamer
+			try
+			{
+				for (int i = 1; i < voices.Length; i++)
+					addVoice(voices[i]);
+			}
+			catch
+			{
+				stop();
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -84,7 +92,7 @@ namespace nivonatts
 			tts_input_warning_code code = tts_input_warning_code.TTS_INPUT_WARNING_XML;
 			int offset = -1, line = -1;
 			string message = "null";
-			IntPtr pMessage = Marshal.StringToHGlobalUni(message);
+			IntPtr pMessage = IntPtr.Zero;
 			if (pStreamer == IntPtr.Zero)
 				QUAROTOExceptions.throw_runtime("Streamer not started");
 

@@ -138,7 +138,7 @@ namespace nivonatts
 			public int sample_rate;    /* sample rate of synthesized audio waveform data */
 			public UInt32 num_samples;   /* number of synthesized audio waveform data samples */
 			public Byte[] samples;       /* audio waveform data the size of (num_samples * 2) in bytes */
-			public UInt32 num_marks;     /* number of synthesized boundary marks (phonemes, words or sentences), 0xffffffff indicates time offset boundary mark was used*/
+			public UInt32 num_marks;     /* number of synthesized boundary marks (phonemes, words or sentences), 0 where the engine's count is the time offset sentinel 0xffffffff */
 			public tts_marks[] marks;    /* array of synthesized marks the size of (num_marks * sizeof(tts_wave_mark) in bytes */
 
 			private IntPtr data;            /* pointer to vendor-specific data, if any. NULL in this implementation */
@@ -214,7 +214,8 @@ namespace nivonatts
 			tts_wave wave = new tts_wave();
 			wave.sample_rate = wave_core.sample_rate;
 			wave.num_samples = wave_core.num_samples;
-			wave.num_marks = wave_core.num_marks;
+			// The all-ones sentinel says a time offset mark was used; it counts no marks in the array.
+			wave.num_marks = wave_core.num_marks == 0xffffffff ? 0 : wave_core.num_marks;
 
 			//Copy samples
 			int samples_len = (int)wave_core.num_samples * 2;
@@ -226,8 +227,8 @@ namespace nivonatts
 				wave.samples[i] = samples[i];
 
 			//Copy marks
-			wave.marks = new tts_wave.tts_marks[wave_core.num_marks];
-			for (int i = 0; i < wave_core.num_marks; i++)
+			wave.marks = new tts_wave.tts_marks[wave.num_marks];
+			for (int i = 0; i < wave.num_marks; i++)
 			{
 				// Typed pointer arithmetic advances by sizeof(tts_mark_core), so mark 3 is read at
 				// marks + 3 * sizeof. That struct must match the native mark layout exactly.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 
 using nivonatts;
@@ -83,6 +84,34 @@ namespace AppWriter.Tests
                 Assert.Throws<VoiceLoadException>(() => new NQuarotoVoice(instance, _lib, _vox + ".missing"));
                 Assert.Throws<VoiceLoadException>(() => new NQuarotoVoice(instance, _lib + ".missing", _vox));
             }
+        }
+
+        [Fact]
+        public void VoiceAndInstance_AfterUnloadOrDispose_HoldNoHandle()
+        {
+            var instance = new NQuarotoInstance();
+            var voice = new NQuarotoVoice(instance, _lib, _vox);
+            voice.unload();
+            Assert.Equal(IntPtr.Zero, voice.getpVoice());
+            Assert.Equal("voice not loaded", Assert.Throws<Exception>(() => voice.getSampleRate()).Message);
+            voice.Dispose();
+            instance.Dispose();
+            Assert.Throws<NullReferenceException>(() => new NQuarotoVoice(instance, _lib, _vox));
+            instance.Dispose();
+        }
+
+        [Fact]
+        public void Wave_WithTimeOffsetMarkSentinel_HasNoMarks()
+        {
+            // The engine's wave struct with its mark count at the all-ones sentinel and no arrays.
+            var coreType = typeof(NQuarotoInstance).Assembly.GetType("nivonatts.QUAROTOCoreStructs+tts_wave_core");
+            object core = Activator.CreateInstance(coreType);
+            coreType.GetField("num_marks").SetValue(core, 0xffffffffu);
+            IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(coreType));
+            Marshal.StructureToPtr(core, p, false);
+            object wave = typeof(NQuarotoInstance).Assembly.GetType("nivonatts.QUAROTOStructs").GetMethod("PtrToTTSWave").Invoke(null, new object[] { p });
+            Marshal.FreeHGlobal(p);
+            Assert.Empty((Array)wave.GetType().GetField("marks").GetValue(wave));
         }
 
         [Fact]
