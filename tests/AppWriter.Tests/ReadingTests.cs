@@ -123,6 +123,18 @@ namespace AppWriter.Tests
         }
 
         [Fact]
+        public async Task ReadingFromTheCaret_ASentenceLongerThanAChunk_IsReadOnce()
+        {
+            var text = " " + string.Concat(Enumerable.Repeat("ord ", 2400)) + "slut.";
+            var requests = ConnectPeer(method => method == "IsActive" || method == "CanSelect" || method == "HasCursor" ? true
+                : method == "ReadFromCaret" ? text : method == "GetCursorPosition" ? (JToken)0 : null);
+            var reader = await _service.GetLastNonIgnoredWindowReaderAsync();
+
+            Assert.True(_service.ReadFromLastNonIgnoredWindowAsync(reader).Wait(20000));
+            Assert.Single(requests, r => r.StartsWith("ReadFromCaret"));
+        }
+
+        [Fact]
         public async Task ReadText_ReachesTheAudioPlayer_AndStopReadingWhileLoadingEndsIt()
         {
             // The predictions window's read button.

@@ -41,12 +41,12 @@ namespace AppWriter.STT
         /// </summary>
         public Task StreamingRecognizeAsync(string language, Action<SttResult> callback)
         {
+            // Reset before the session's thread starts, so a Cancel left over from an earlier
+            // session does not end this one at once, and a Cancel right after this call is kept.
+            _mre.Reset();
+
             return Task.Factory.StartNew(() =>
             {
-                // Reset first so a Cancel left over from an earlier session does not end this one
-                // at once.
-                _mre.Reset();
-
                 var accessToken = _service.ApiRequests.GetSttToken();
 
                 Exception webSocketException = null;

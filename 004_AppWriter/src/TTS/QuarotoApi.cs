@@ -71,15 +71,17 @@ namespace AppWriter.TTS
         public FileTTSResult SynthesizeToFile(string voiceDllFilePath, string voxFilePath, SsmlResult ssmlResult)
         {
             FileStream fileStream = null;
+            string outputFilePath = null;
             try
             {
                 // GetTempFileName creates the empty file, which is why FileMode.Open succeeds.
-                string outputFilePath = Path.GetTempFileName();
+                outputFilePath = Path.GetTempFileName();
                 fileStream = File.Open(outputFilePath, FileMode.Open, FileAccess.ReadWrite);
                 using (var ttsResult = Synthesize(voiceDllFilePath, voxFilePath, ssmlResult, fileStream))
                 {
                     // Closed before returning so the path can be reopened by whoever receives it.
                     fileStream.Close();
+                    if (ttsResult == null) File.Delete(outputFilePath);
                     return ttsResult == null ? null :
                         new FileTTSResult(ssmlResult.Text, ttsResult.Marks, ttsResult.SoundCodec, outputFilePath);
                 }
@@ -88,6 +90,7 @@ namespace AppWriter.TTS
             {
                 Logger.LogExeption(e, e.Message);
                 fileStream?.Close();
+                if (outputFilePath != null) File.Delete(outputFilePath);
                 throw;
             }
         }

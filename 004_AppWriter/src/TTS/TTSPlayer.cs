@@ -49,7 +49,7 @@ namespace AppWriter.TTS
                 {
                     return;
                 }
-                foreach (var ttsTask in _ttsTasks)
+                foreach (var ttsTask in _ttsTasks.ToArray())
                 {
                     ttsTask.ClearSynthesis();                    
                 }
@@ -371,9 +371,10 @@ namespace AppWriter.TTS
                             }
                             var lastSentence = sentences.Last();
                             // A last sentence ending past 9500 characters may have been cut off by
-                            // the 10000 limit, so it is dropped and read in the next pass;
-                            // otherwise this is the last chunk.
-                            if(lastSentence.Offset + lastSentence.Text.Length > 9500)
+                            // the 10000 limit, so it is dropped and read in the next pass, which
+                            // starts where the selection moved the cursor; otherwise (or when it is
+                            // the only sentence, or the reader cannot select) this is the last chunk.
+                            if(canSelect && sentences.Count > 1 && lastSentence.Offset + lastSentence.Text.Length > 9500)
                             {
                                 sentences.RemoveAt(sentences.Count - 1);
                             }
@@ -498,10 +499,6 @@ namespace AppWriter.TTS
                         }
                     }
                 }
-
-                // After a cancel, tasks still in the queue may hold synthesized audio; they are
-                // disposed here because the loop only disposes dequeued tasks.
-                _ttsTasks.ToArray().ToList().ForEach(t => t.Dispose()); //synthesises could still not be disposed if reading was cancelled
             }
             catch (Exception exc)
             {
@@ -510,6 +507,9 @@ namespace AppWriter.TTS
             }
             finally
             {
+                // After a cancel or an exception, tasks still in the queue may hold synthesized
+                // audio; they are disposed here because the loop only disposes dequeued tasks.
+                _ttsTasks.ToArray().ToList().ForEach(t => t.Dispose()); //synthesises could still not be disposed if reading was cancelled
                 // The queue is cleared even after an exception, so a later ProsodyRate change does
                 // not touch tasks from this reading.
                 _ttsTasks.Clear();
