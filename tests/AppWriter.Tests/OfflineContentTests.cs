@@ -118,5 +118,61 @@ namespace AppWriter.Tests
 			Assert.False(Directory.Exists(Path.Combine(_manager.DictionariesFolder, "en-GB")));
 			Assert.False(Directory.Exists(Path.Combine(_manager.VoicesFolder, "nb_no_liv")));
 		}
+
+		[Theory]
+		[InlineData("")]
+		[InlineData("six")]
+		public void APackWithABadVersionFileCountsAsDeprecatedAndTheScanGoesOn(string version)
+		{
+			var folder = Directory.CreateDirectory(Path.Combine(_manager.DictionariesFolder, "de-DE")).FullName;
+			foreach (var file in new[] { "1grams.dat", "2grams.dat", "3grams.dat", "abbreviations.txt", "constants.dat", "dictionary.dat", "lower-dictionary.dat" })
+				File.WriteAllText(Path.Combine(folder, file), "");
+			File.WriteAllText(Path.Combine(folder, "version.txt"), version);
+			try
+			{
+				_manager.UpdateOfflineContent();
+				Assert.Contains("de-DE", _manager.DeprecatedLanguages);
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+				_manager.UpdateOfflineContent();
+			}
+		}
+
+		[Fact]
+		public void AnItemCancelledPendingOrDownloadedDownloadsWholeAgain()
+		{
+			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			var item = new DownloadItem(folder, DownloadItemType.Voice, "da_mads", false);
+			item.CancelDownload();
+			item.StartDownload();
+			WaitUntil(() => item.Status != DownloadItemStatus.Downloading);
+			Assert.Equal(DownloadItemStatus.Downloaded, item.Status);
+			var whole = File.ReadAllBytes(Path.Combine(folder, item.Filename));
+
+			// A downloaded item loses its archive when cancelled; the next download fetches it from the start.
+			item.CancelDownload();
+			item.StartDownload();
+			WaitUntil(() => item.Status != DownloadItemStatus.Downloading);
+			Assert.Equal(whole, File.ReadAllBytes(Path.Combine(folder, item.Filename)));
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void UnzipOfAMissingOrUnreadableArchiveEndsInAnError()
+		{
+			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			var item = new DownloadItem(folder, DownloadItemType.Voice, "da_mads", false);
+			var errors = 0;
+			item.OnUnzipError += (sender, e) => errors++;
+			item.Unzip(folder);
+			WaitUntil(() => errors == 1);
+			File.WriteAllText(Path.Combine(folder, item.Filename), "not a zip");
+			item.Unzip(folder);
+			WaitUntil(() => errors == 2);
+			Assert.Equal(DownloadItemStatus.Error, item.Status);
+			Directory.Delete(folder, true);
+		}
 	}
 }

@@ -221,6 +221,7 @@ namespace AppWriter.OfflineContent
             if (Status == DownloadItemStatus.Downloading) return;
 
             Status = DownloadItemStatus.Downloading;
+            _downloadCancelled = false;
             Task.Factory.StartNew(new Action(() =>
             {
                 int errorCount = 0;
@@ -247,8 +248,8 @@ namespace AppWriter.OfflineContent
                                         // effect at the next read.
                                         if (_downloadCancelled) break;
 
-                                        Downloaded = Downloaded + count;
                                         stream.Write(buffer, 0, count);
+                                        Downloaded = Downloaded + count;
                                         this.TriggerChunkDownloaded();
                                     }
                                 }
@@ -260,6 +261,7 @@ namespace AppWriter.OfflineContent
                         {
                             Status = DownloadItemStatus.Cancelled;
                             System.IO.File.Delete(Path.Combine(_downloadFolder, Filename));
+                            Downloaded = 0;
                         }
                         else
                         {
@@ -313,6 +315,7 @@ namespace AppWriter.OfflineContent
             if (Status == DownloadItemStatus.Downloaded && System.IO.File.Exists(Path.Combine(_downloadFolder, Filename)))
             {
                 System.IO.File.Delete(Path.Combine(_downloadFolder, Filename));
+                Downloaded = 0;
                 Status = DownloadItemStatus.Cancelled;
             }
         }
@@ -346,6 +349,7 @@ namespace AppWriter.OfflineContent
                     Logger.LogExeption(ex, ex.Message);
                     Logger.Log("Error while creating output folder for download item " + ex.Message);
                     Status = DownloadItemStatus.Error;
+                    this.TriggerUnzipError();
                     return;
                 }
 
@@ -403,6 +407,7 @@ namespace AppWriter.OfflineContent
                     try
                     {
                         System.IO.File.Delete(Path.Combine(_downloadFolder, Filename));
+                        Downloaded = 0;
                         Status = DownloadItemStatus.Pending;
                     }
                     catch (Exception ex)
@@ -440,7 +445,13 @@ namespace AppWriter.OfflineContent
                 }
                 Status = DownloadItemStatus.Unzipped;
                 this.TriggerUnzipped();
-            }));
+            })).ContinueWith(task =>
+            {
+                // An archive that can't be read, or a move or delete that fails, ends in an error.
+                Logger.LogExeption(task.Exception.InnerException, task.Exception.InnerException.Message);
+                Status = DownloadItemStatus.Error;
+                this.TriggerUnzipError();
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
         #endregion
     }

@@ -227,11 +227,9 @@ namespace AppWriter.OfflineContent
                         !File.Exists(Path.Combine(folder, "dictionary.dat")) ||
                         !File.Exists(Path.Combine(folder, "version.txt")))
                         continue;
-                    // int.Parse throws on an empty or non-numeric version.txt, and nothing here
-                    // catches it, so one bad file aborts the whole scan. A pack older than
-                    // GeneralDictionaryVersion goes to DeprecatedLanguages instead of the
-                    // installed list.
-                    if (int.Parse(File.ReadAllText(Path.Combine(folder, "version.txt")).Trim()) < OfflineContentHelper.GeneralDictionaryVersion)
+                    // A pack older than GeneralDictionaryVersion, or whose version.txt is empty or
+                    // not a number, goes to DeprecatedLanguages instead of the installed list.
+                    if (!int.TryParse(File.ReadAllText(Path.Combine(folder, "version.txt")).Trim(), out int version) || version < OfflineContentHelper.GeneralDictionaryVersion)
                         DeprecatedLanguages.Add(folderName);
                     else
                         generalDictionaries.Add(folderName);
@@ -276,7 +274,7 @@ namespace AppWriter.OfflineContent
 						    !File.Exists(Path.Combine(folder, "lower-dictionary.dat")) ||
                             !File.Exists(Path.Combine(folder, "version.txt")))
 							continue;
-						if (int.Parse(File.ReadAllText(Path.Combine(folder, "version.txt")).Trim()) < OfflineContentHelper.DictionaryVersion)
+						if (!int.TryParse(File.ReadAllText(Path.Combine(folder, "version.txt")).Trim(), out int version) || version < OfflineContentHelper.DictionaryVersion)
 							DeprecatedLanguages.Add(folderName);
 						else
 							dictionaries.Add(folderName);
@@ -317,7 +315,7 @@ namespace AppWriter.OfflineContent
 						// The locale of the voice goes into DeprecatedLanguages, not the voice
 						// name. The Contains check keeps the same locale from being added twice
 						// when it has several voices.
-						if (!File.Exists(versionTxt) || int.Parse(File.ReadAllText(versionTxt).Trim()) < OfflineContentHelper.VoiceVersion)
+						if (!File.Exists(versionTxt) || !int.TryParse(File.ReadAllText(versionTxt).Trim(), out int version) || version < OfflineContentHelper.VoiceVersion)
 						{
                             var voice = Globals.Voices.FirstOrDefault(v => v.Name == folderName);
                             if (voice != null && !DeprecatedLanguages.Contains(voice.Locale))
