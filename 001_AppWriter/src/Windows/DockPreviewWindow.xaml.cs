@@ -82,14 +82,14 @@ namespace AppWriter.Windows
                 }
                 else
                 {
-                    rect.top = rect.bottom - edgeSize;
+                    rect.top = windowScreen.WorkingArea.Bottom - edgeSize;
                 }
                 rect.Height = rect.Height - edgeSize;
             }
             else
             {
                 rect.top = windowScreen.WorkingArea.Y;
-                rect.bottom = (int) Math.Round(windowScreen.WorkingArea.Y + windowScreen.WorkingArea.Height * dpiWidthFactor);
+                rect.bottom = (int) Math.Round(windowScreen.WorkingArea.Y + windowScreen.WorkingArea.Height / dpiWidthFactor);
 
                 if (Edge == AppBarEdge.Left)
                 {
@@ -97,7 +97,7 @@ namespace AppWriter.Windows
                 }
                 else
                 {
-                    rect.left = rect.right - edgeSize;
+                    rect.left = windowScreen.WorkingArea.Right - edgeSize;
                 }
                 rect.Width = rect.Width - edgeSize;
             }

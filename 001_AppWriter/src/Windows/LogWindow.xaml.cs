@@ -17,6 +17,10 @@ namespace AppWriter.Windows
 		/// </summary>
 		private bool _rendered = true;
 		private bool _shuttingDown;
+		/// <summary>
+		/// IsVisible as last seen on the UI thread; the render loop cannot read the property itself.
+		/// </summary>
+		private bool _isVisible;
 		private Task _renderThread;
 		private EventHandler<LogEventArgs> _appWriterService_OnLogEntryAddedHandler;
 
@@ -31,7 +35,7 @@ namespace AppWriter.Windows
 			{
 				while(!_shuttingDown)
 				{
-					if(IsVisible)
+					if(_isVisible)
 						RenderLogEntries();
 					// Entries arriving while hidden are kept and drawn on the first tick after
 					// showing.
@@ -48,7 +52,9 @@ namespace AppWriter.Windows
 			_rendered = true;
 			// Snapshot so the dispatcher callback rebuilds from fixed contents, unaffected by
 			// later adds or clears.
-			var logEntries = _logEntries.ToArray().ToList();
+			List<string> logEntries;
+			lock(_logEntries)
+				logEntries = _logEntries.ToArray().ToList();
 
 			Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.SystemIdle, new Action(() =>
 			{
@@ -80,16 +86,20 @@ namespace AppWriter.Windows
 
 		private void _appWriterService_OnLogEntryAdded(System.Object sender, LogEventArgs e)
 		{
-			_logEntries.Add(e.Message);
+			lock(_logEntries)
+			{
+				_logEntries.Add(e.Message);
 
-			if(_logEntries.Count() > 200)
-				_logEntries.RemoveRange(0, _logEntries.Count() - 200 + 1);
+				if(_logEntries.Count() > 200)
+					_logEntries.RemoveRange(0, _logEntries.Count() - 200 + 1);
+			}
 			_rendered = false;
 		}
 
 		private void ClickClear(object sender, RoutedEventArgs e)
 		{
-			_logEntries.Clear();
+			lock(_logEntries)
+				_logEntries.Clear();
 			_rendered = false;
 			RenderLogEntries();
 		}
@@ -114,10 +124,12 @@ namespace AppWriter.Windows
 
 		private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
+			_isVisible = (bool)e.NewValue;
 		}
 
 		private void Window_Closed(object sender, EventArgs e)
 		{
+			Logger.OnLogEntryAdded -= _appWriterService_OnLogEntryAddedHandler;
 			_shuttingDown = true;
 			// May block up to about a second while the loop finishes its sleep.
 			_renderThread.Wait();

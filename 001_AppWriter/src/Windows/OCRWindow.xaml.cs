@@ -149,17 +149,20 @@ namespace AppWriter.Windows
                 if (_ofd.ShowDialog() == true)
                 {
                     var fileName = _ofd.FileName;
-                    _inputFileExtension = Path.GetExtension(fileName).ToLower();
+                    // Taken into _inputFileExtension and _pdfPassword only once the file is
+                    // accepted, so a refused file leaves the previous selection whole.
+                    var inputFileExtension = Path.GetExtension(fileName).ToLower();
 
                    // The extension is lower-cased before this check, so "SCAN.PDF" matches ".pdf"
                    // in the list.
-                   if (_supportedOCRInputs.Where(x => x.Contains(_inputFileExtension)).ToList().Any())
+                   if (_supportedOCRInputs.Where(x => x.Contains(inputFileExtension)).ToList().Any())
                     {
                         if (!String.IsNullOrEmpty(fileName))
                         {
-                            if(_inputFileExtension.Contains("pdf") && PDFHelper.IsPasswordProtected(fileName))
+                            if(inputFileExtension.Contains("pdf") && PDFHelper.IsPasswordProtected(fileName))
                             {
                                 bool? _correctPassword = null;
+                                string password = null;
 
                                 // _correctPassword starts as null, so the first dialog shows no
                                 // error. After a wrong password it is false, and the next dialog
@@ -178,15 +181,18 @@ namespace AppWriter.Windows
                                         return;
                                     }
 
-                                    _pdfPassword = dialog.Password;
-                                    _correctPassword = PDFHelper.IsPasswordCorrect(fileName, _pdfPassword);
+                                    password = dialog.Password;
+                                    _correctPassword = PDFHelper.IsPasswordCorrect(fileName, password);
                                 }
+                                _pdfPassword = password;
+                                _inputFileExtension = inputFileExtension;
                                 SetSelectedFile(fileName);
                                 NextButton.IsEnabled = true;
                             }
                             else
                             {
                                 _pdfPassword = null;
+                                _inputFileExtension = inputFileExtension;
                                 SetSelectedFile(fileName);
                                 NextButton.IsEnabled = true;
                             }
@@ -214,9 +220,18 @@ namespace AppWriter.Windows
             {
                 InputFileThumbNailVectorImage.Visibility = Visibility.Hidden;
                 // Images show the original file as a thumbnail. PDFs show a vector icon instead.
-                ImageSource bitmapImageSource = new BitmapImage(new Uri(fileName, UriKind.Absolute));
-                InputFileThumbNailImage.Source = bitmapImageSource;
-                InputFileThumbNailImage.Visibility = Visibility.Visible;
+                try
+                {
+                    ImageSource bitmapImageSource = new BitmapImage(new Uri(fileName, UriKind.Absolute));
+                    InputFileThumbNailImage.Source = bitmapImageSource;
+                    InputFileThumbNailImage.Visibility = Visibility.Visible;
+                }
+                catch (NotSupportedException)
+                {
+                    // Some listed inputs (PCX, DjVu) are read by the OCR service but cannot be
+                    // decoded here; they get the vector icon.
+                    InputFileThumbNailVectorImage.Visibility = Visibility.Visible;
+                }
             }
             else
             {
@@ -394,6 +409,7 @@ namespace AppWriter.Windows
             TransitionButton1.IsChecked = false;
             TransitionButton2.IsEnabled = false;
             TransitionLabel2.IsEnabled = false;
+            TransitionLabel2.Opacity = 0.5;
         }
 
         private void StartOCR(object sender, RoutedEventArgs e)
@@ -513,6 +529,8 @@ namespace AppWriter.Windows
                     // takes effect at the next check, and success stays false.
                     if (_ocrCancelled)
                     {
+                        // A cancel during the upload found no job id to cancel.
+                        _service.ApiRequests.CancelOcrPdf(_ocrFileId);
                         return;
                     }
 
@@ -708,7 +726,11 @@ namespace AppWriter.Windows
 
             OcrStatusLabel.Content = Translations.Merging_files_into_one;
             _tmpPath = Path.Combine(_OCRedFilesDirectory, "tmp");
-            MergeTxt(ocrFiles, _tmpPath);
+            if (!MergeTxt(ocrFiles, _tmpPath))
+            {
+                Reset();
+                return;
+            }
 
             MoveOutputFile();
 
@@ -859,17 +881,19 @@ namespace AppWriter.Windows
         /// <summary>
         /// Joins the per-page text files into one, byte for byte, in list order. Each page except
         /// the last gets a newline appended to its own file. Before every page but the first, five
-        /// newlines are written to the target. It only acts when the output type is text.
+        /// newlines are written to the target. It only acts when the output type is text. False
+        /// when it failed; the error has then been shown.
         /// </summary>
-        private void MergeTxt(List<string> files, string outputFilePath)
+        private bool MergeTxt(List<string> files, string outputFilePath)
         {
+            FileStream sourceStream = null;
+            // Will contain the stream for output file
+            FileStream targetStream = null;
             try
             {
                 if (_outputFileExtension.ToLower().Contains("txt"))
                 {
-                    FileStream sourceStream;
-                    // Will contain the stream for output file
-                    FileStream targetStream = new FileStream(outputFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                    targetStream = new FileStream(outputFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
 
                     int offset = 1;
                     // Writting the source file buffer into target file. 
@@ -905,6 +929,7 @@ namespace AppWriter.Windows
                         offset++;
                     }
                     targetStream.Close();
+                    return true;
                 }
                 else
                 {
@@ -915,7 +940,14 @@ namespace AppWriter.Windows
             {
                 Logger.LogExeption(ex, ex.Message);
                 Logger.Log(ex.ToString());
+                MessageBox.Show(this, $"{Translations.Unexpected_error} ({ex.Message})", $"{Translations.Error}");
             }
+            finally
+            {
+                sourceStream?.Close();
+                targetStream?.Close();
+            }
+            return false;
         }
 
 

@@ -28,6 +28,11 @@ namespace AppWriter.Windows
         private IntPtr _handle;
         private bool _shuttingDown;
         private bool _isMoving;
+        /// <summary>
+        /// IsVisible as last seen on the window's thread, for the hook handlers, which run on the
+        /// hook's thread and cannot read the property.
+        /// </summary>
+        private bool _isVisible;
 
         /// <summary>
         /// Minimum time in ms between wheel-driven page changes.
@@ -181,12 +186,17 @@ namespace AppWriter.Windows
                     // Wait for a message to be added to the queue
                     _keydownResetEvent.WaitOne();
 
-                    // Check for a the shutdown signal
-                    if (_keydownQueue.Contains(null)) break;
+                    WithInjectedKeyEventArgs event_;
+                    lock (_keydownQueue)
+                    {
+                        // Check for a the shutdown signal
+                        if (_keydownQueue.Contains(null)) break;
 
-                    // Only the most recently added event is handled on each wake. Several Set
-                    // calls before the thread waits again release it only once.
-                    var event_ = _keydownQueue.LastOrDefault();
+                        // Only the most recently added event is handled on each wake. Several Set
+                        // calls before the thread waits again release it only once.
+                        event_ = _keydownQueue.LastOrDefault();
+                        _keydownQueue.Clear();
+                    }
                     if (event_ != null)
                     {
                         _keydownHandler(event_);
@@ -205,11 +215,15 @@ namespace AppWriter.Windows
                     // Wait for a message to be added to the queue
                     _showPredictionsResetEvent.WaitOne();
 
-                    // Check for a the shutdown signal
-                    if (_showPredictionsQueue.Contains(null)) break;
+                    PredictionResult event_;
+                    lock (_showPredictionsQueue)
+                    {
+                        // Check for a the shutdown signal
+                        if (_showPredictionsQueue.Contains(null)) break;
 
-                    var event_ = _showPredictionsQueue.LastOrDefault();
-                    _showPredictionsQueue.Clear();
+                        event_ = _showPredictionsQueue.LastOrDefault();
+                        _showPredictionsQueue.Clear();
+                    }
                     if (event_ != null)
                     {
                         // Converted with the profile flags read at draw time, so the column split
@@ -275,7 +289,6 @@ namespace AppWriter.Windows
         public void UpdateMute()
         {
             Mute.IconSource = ConfigurationManager.Configuration.ReadPredictions ? _muteOffSource : _muteOnSource;
-            _service.GoogleAnalyticsHelper.PostEvent("PredictionSpeechMuted", "Feature", "Prediction");
         }
 
         public void UpdatePin()
@@ -1100,6 +1113,8 @@ namespace AppWriter.Windows
         {
             ConfigurationManager.Configuration.ReadPredictions = !ConfigurationManager.Configuration.ReadPredictions;
             UpdateMute();
+            if (!ConfigurationManager.Configuration.ReadPredictions)
+                _service.GoogleAnalyticsHelper.PostEvent("PredictionSpeechMuted", "Feature", "Prediction");
         }
 
         private void Pin_Click(object sender, RoutedEventArgs e)
@@ -1244,7 +1259,8 @@ namespace AppWriter.Windows
             _service.NavigatingPredictions = false;
             _predictionsIsContextLimited = e.IsContextLimited;
             
-            _showPredictionsQueue.Add(e.Predictions);
+            lock (_showPredictionsQueue)
+                _showPredictionsQueue.Add(e.Predictions);
             _showPredictionsResetEvent.Set();
         }
 
@@ -1253,7 +1269,7 @@ namespace AppWriter.Windows
         /// </summary>
         private void _appWriterService_MouseDown(object sender, WinForms.HandledMouseEventArgs e)
         {
-            if (!IsVisible)
+            if (!_isVisible)
             {
                 return;
             }
@@ -1293,12 +1309,12 @@ namespace AppWriter.Windows
         /// </summary>
         private void _appWriterService_MouseWheel(object sender, WinForms.HandledMouseEventArgs e)
         {
-            if (!IsVisible)
+            if (!_isVisible)
             {
                 return;
             }
 
-            if (IsMouseOver)
+            if (Dispatcher.Invoke(() => IsMouseOver))
             {
                 // Ignore event, so user can't scroll down the application while
                 // predictions are shown
@@ -1446,7 +1462,7 @@ namespace AppWriter.Windows
         private void _appWriterService_KeyDown(object sender, WithInjectedKeyEventArgs e)
         {
             // While the box is hidden, any key ends navigation and passes through.
-            if (!IsVisible)
+            if (!_isVisible)
             {
                 _service.NavigatingPredictions = false;
                 _selectedPrediction = null;
@@ -1463,7 +1479,8 @@ namespace AppWriter.Windows
 
             // Handle key presses in main thread so predictions appear
             // in order
-            _keydownQueue.Add(e);
+            lock (_keydownQueue)
+                _keydownQueue.Add(e);
             _keydownResetEvent.Set();
 
             // Escape is swallowed here while the box is visible; the key thread then hides the
@@ -1475,8 +1492,9 @@ namespace AppWriter.Windows
             }
 
             // Key values 48–57 are the top-row digits and 96–105 the numpad digits. Both are
-            // swallowed with Alt so the target application never receives them.
-            if (e.Alt && !e.Control)
+            // swallowed with Alt so the target application never receives them, unless shortcuts
+            // are disabled, when the key thread ignores them.
+            if (e.Alt && !e.Control && !ConfigurationManager.Configuration.IsShortcutsDisabled)
             {
                 // Alt + 0..9 || Alt + Numpad0..9
                 if ((e.KeyValue >= 48 && e.KeyValue <= 57) || (e.KeyValue >= 96 && e.KeyValue <= 105))
@@ -1500,7 +1518,7 @@ namespace AppWriter.Windows
             }
             else
             {
-                if (e.Control)
+                if (e.Control && !ConfigurationManager.Configuration.IsShortcutsDisabled)
                 {
                     if (e.KeyCode == WinForms.Keys.Down || e.KeyCode == WinForms.Keys.Up)
                     {
@@ -1979,6 +1997,7 @@ namespace AppWriter.Windows
 
         private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            _isVisible = (bool)e.NewValue;
             if ((bool)e.NewValue == false)
             {
                 // Hiding the box always ends keyboard navigation.
@@ -2022,14 +2041,16 @@ namespace AppWriter.Windows
             Logger.Log($"Closing {nameof(PredictionsWindow)}.{nameof(_keyDownThread)}...");
 
             // Signal thread to shut down and wake
-            _keydownQueue.Add(null);
+            lock (_keydownQueue)
+                _keydownQueue.Add(null);
             _keydownResetEvent.Set();
             _keyDownThread.Shutdown();
             Logger.Log($"Closed {nameof(PredictionsWindow)}.{nameof(_keyDownThread)}.");
 
             Logger.Log($"Closing {nameof(PredictionsWindow)}.{nameof(_showPredictionsThread)}...");
             // A null entry is the queue's shutdown signal.
-            _showPredictionsQueue.Add(null);
+            lock (_showPredictionsQueue)
+                _showPredictionsQueue.Add(null);
             _showPredictionsResetEvent.Set();
             _showPredictionsThread.Shutdown();
             Logger.Log($"Closed {nameof(PredictionsWindow)}.{nameof(_showPredictionsThread)}.");

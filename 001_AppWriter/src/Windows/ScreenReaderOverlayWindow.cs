@@ -154,10 +154,12 @@ namespace AppWriter.Windows
         }
 
         /// <summary>
-        /// Closes the overlay windows
+        /// Closes the overlay windows and stops following the screen reader
         /// </summary>
         public void Close()
         {
+            AppWriterService.ScreenReader.ElementChanged -= ScreenReader_ElementChanged;
+            AppWriterService.ScreenReader.Reading -= ScreenReader_Reading;
             _borderTop.Close();
             _borderRight.Close();
             _borderBottom.Close();

@@ -131,6 +131,8 @@ namespace AppWriter.Windows
 
         private void BtnCancelSnippingReader_Click(object sender, RoutedEventArgs e)
         {
+            // Also ends a running OCR: its result is dropped when it arrives.
+            _status = SnippingStatus.Ready;
             SnippingTool.Cancel();
             _service.GoogleAnalyticsHelper.PostEvent("SnippingToolClosed", "Feature", "Snipping Tool");
             this.Hide();
@@ -165,6 +167,11 @@ namespace AppWriter.Windows
                     // empty OCR file gives "", which leads to ReadyNoText. Whitespace-only text
                     // still counts as text.
                     selectedText = string.Join("\n", File.ReadAllLines(screenSelectionOCRFileName));
+                    // Cancelled, or a new snip started, while the OCR ran.
+                    if (_status != SnippingStatus.OCRing)
+                    {
+                        return;
+                    }
 
                     if (string.IsNullOrEmpty(selectedText))
                     {
@@ -210,6 +217,21 @@ namespace AppWriter.Windows
                                 MessageBox.Show(this, string.Format(Translations.Unexpected_error_with_code, ex.Message), Translations.Error);
                             }));
                         }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // The OCR or its result file failed: the window leaves the OCR state and shows
+                    // the error, unless the user has cancelled meanwhile.
+                    Logger.LogExeption(ex, ex.Message);
+                    if (_status == SnippingStatus.OCRing)
+                    {
+                        _status = SnippingStatus.Ready;
+                        Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            UpdateWindow();
+                            MessageBox.Show(this, string.Format(Translations.Unexpected_error_with_code, ex.Message), Translations.Error);
+                        }));
                     }
                 }
                 finally

@@ -199,20 +199,23 @@ namespace AppWriter.Windows
                 };
                 _service.GoogleAnalyticsHelper.PostEvent("TextSelected", "Feature", "Audio File", customData);
 
+                // The flag is reset for each job, before its task starts, so a cancel that comes
+                // first still counts. It is set by CancelButton on the UI thread and checked only
+                // after SynthesizeJob returns.
+                _isCancelled = false;
                 Task.Factory.StartNew(() =>
                 {
+                    // Deleted at the end, whether the audio was saved or not.
+                    string tmpFilePath = null;
                     try
                     {
-                        // The flag is reset for each job. It is set by CancelButton on the UI
-                        // thread and checked only after SynthesizeJob returns.
-                        _isCancelled = false;
                         using (var csTtsResult = _service.SynthesizeJob(selectedText, 600))
                         {
                             if (!_isCancelled)
                             {
                                 // GetTempFileName creates an empty .tmp file; each branch below
                                 // fills it.
-                                var tmpFilePath = Path.GetTempFileName();
+                                tmpFilePath = Path.GetTempFileName();
 
                                 if (csTtsResult is UriTTSResult uriTtsResult)
                                 {
@@ -322,6 +325,10 @@ namespace AppWriter.Windows
                         {
                             UpdateWindow();
                         }));
+                        if (tmpFilePath != null)
+                        {
+                            File.Delete(tmpFilePath);
+                        }
                     }
                 });
             }
@@ -342,7 +349,7 @@ namespace AppWriter.Windows
         /// </summary>
         private void _service_MouseDown(object sender, System.Windows.Forms.HandledMouseEventArgs e)
         {
-            if(e.Button == System.Windows.Forms.MouseButtons.Left && StartButton.IsMouseOver)
+            if(e.Button == System.Windows.Forms.MouseButtons.Left && Dispatcher.Invoke(() => StartButton.IsMouseOver))
             {
                 _mouseDownButton = StartButton;
                 WinApi.SetWindowLong(_handle, WinApi.GWL_EXSTYLE,

@@ -610,26 +610,30 @@ namespace AppWriter.Windows
 			{
 				return;
 			}
-			if (PlayBtn.IsMouseOver)
+			// The hook calls this on its own thread; the buttons are read on theirs.
+			base.Dispatcher.Invoke(delegate
 			{
-				_mouseDownButton = PlayBtn;
-			}
-			else if (LoadingBtn.IsMouseOver)
-			{
-				_loadingButton = LoadingBtn;
-			}
-			else if (StopBtn.IsMouseOver)
-			{
-				_mouseDownButton = StopBtn;
-			}
-			else if (DictionaryLookUpBtn.IsMouseOver)
-			{
-				_mouseDownButton = DictionaryLookUpBtn;
-			}
-			else if (DictionaryLookUpLoadingBtn.IsMouseOver)
-			{
-				_loadingButton = DictionaryLookUpLoadingBtn;
-			}
+				if (PlayBtn.IsMouseOver)
+				{
+					_mouseDownButton = PlayBtn;
+				}
+				else if (LoadingBtn.IsMouseOver)
+				{
+					_loadingButton = LoadingBtn;
+				}
+				else if (StopBtn.IsMouseOver)
+				{
+					_mouseDownButton = StopBtn;
+				}
+				else if (DictionaryLookUpBtn.IsMouseOver)
+				{
+					_mouseDownButton = DictionaryLookUpBtn;
+				}
+				else if (DictionaryLookUpLoadingBtn.IsMouseOver)
+				{
+					_loadingButton = DictionaryLookUpLoadingBtn;
+				}
+			});
 
 			if (_mouseDownButton != null || _loadingButton != null)
 			{
@@ -1014,7 +1018,7 @@ namespace AppWriter.Windows
 						else
 						{
 							Dictionary<string, string> customProperties = new Dictionary<string, string> { { "word_count", "1" } };
-							_service.GoogleAnalyticsHelper.PostEvent("LookUpWordSelected", "Feature", "Look Up Word");
+							_service.GoogleAnalyticsHelper.PostEvent("LookUpWordSelected", "Feature", "Look Up Word", customProperties);
 							_dictionaryWindow.Dispatcher.Invoke(delegate
 							{
 								// The online dictionary is used only with a connection, the

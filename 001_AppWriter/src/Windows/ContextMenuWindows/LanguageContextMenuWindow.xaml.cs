@@ -18,12 +18,13 @@ namespace AppWriter.Windows.ContextMenuWindows
     {
         private AppWriterService _service;
         private DownloadWindow _downloadWindow;
+        private EventHandler _cultureChanged;
 
         /// <summary>
-        /// This list is static, so every instance shares the same LanguageClicked subscribers, and
-        /// a click in any instance raises all of them.
+        /// Each instance has its own list, so a click raises only that window's LanguageClicked
+        /// subscribers.
         /// </summary>
-        private static EventHandlerList Events = new EventHandlerList();
+        private EventHandlerList Events = new EventHandlerList();
         private static readonly object EventLanguageClicked = new object();
 
         public Thickness BorderMargin
@@ -48,7 +49,7 @@ namespace AppWriter.Windows.ContextMenuWindows
 
             // Culture events can arrive off the UI thread, so the re-sort is queued onto this
             // window's dispatcher.
-            TranslationManager.Current.CultureChanged += delegate
+            TranslationManager.Current.CultureChanged += _cultureChanged = delegate
                                                              {
                                                                  Dispatcher.BeginInvoke(new Action(SortLanguages));
                                                              };
@@ -120,6 +121,9 @@ namespace AppWriter.Windows.ContextMenuWindows
 
         private void Window_Closed(object sender, System.EventArgs e)
         {
+            _service.LoggedOut -= _service_LoggedOut;
+            _service.InternetConnectionStatusChanged -= _service_InternetConnectionStatusChanged;
+            TranslationManager.Current.CultureChanged -= _cultureChanged;
             _downloadWindow.Close();
         }
 

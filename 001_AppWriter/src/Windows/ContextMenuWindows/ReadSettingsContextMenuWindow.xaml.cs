@@ -26,6 +26,10 @@ namespace AppWriter.Windows.ContextMenuWindows
     {
         AppWriterService _service;
         System.Timers.Timer _prosodyRateTimer;
+        /// <summary>
+        /// Set while UpdateWindow moves the slider, so that no speed choice is reported.
+        /// </summary>
+        bool _refreshingSlider;
 
 
         #region Properties
@@ -153,11 +157,11 @@ namespace AppWriter.Windows.ContextMenuWindows
 
         private void _service_KeyDown(object sender, WithInjectedKeyEventArgs e)
         {
-            if ((e.KeyCode == Keys.Left || e.KeyCode == Keys.Right) && !e.Control && !e.Alt && !e.Shift && (_service.IsReadingFromWindow || IsVisible))
+            if ((e.KeyCode == Keys.Left || e.KeyCode == Keys.Right) && !e.Control && !e.Alt && !e.Shift && (_service.IsReadingFromWindow || Dispatcher.Invoke(() => IsVisible)))
             {
-                // The key is marked handled before the shortcut check, so Left and Right are
-                // swallowed even when shortcuts are disabled.
-                e.Handled = true;
+                // Left and Right are swallowed only while shortcuts are enabled; disabled, they
+                // pass through to the application.
+                e.Handled = !ConfigurationManager.Configuration.IsShortcutsDisabled;
 
                 if (ConfigurationManager.Configuration.IsShortcutsDisabled)
                     return;
@@ -197,8 +201,10 @@ namespace AppWriter.Windows.ContextMenuWindows
             {
                 var readSpeed = _service.NlpManager.ProsodyRateToReadSpeed(_service.Profile.ReaderVoice, _service.Profile.ProsodyRate);
                 // Setting Value here raises Slider_ValueChanged, which restarts the prosody-rate
-                // timer and posts the analytics event.
+                // timer; the analytics event is left out, as the user chose nothing.
+                _refreshingSlider = true;
                 Slider.Value = readSpeed;
+                _refreshingSlider = false;
                 Slider.SliderText = readSpeed.ToString();
             }
 
@@ -292,8 +298,9 @@ namespace AppWriter.Windows.ContextMenuWindows
 
         private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            // Posted on every value change, including each keyboard step.
-            _service.GoogleAnalyticsHelper.PostEvent("ReadingSpeedSelected", "Settings", "NA");
+            // Posted on every value change the user makes, including each keyboard step.
+            if (!_refreshingSlider)
+                _service.GoogleAnalyticsHelper.PostEvent("ReadingSpeedSelected", "Settings", "NA");
             Slider.SliderText = Slider.Value.ToString();
 
             _prosodyRateTimer.Stop();

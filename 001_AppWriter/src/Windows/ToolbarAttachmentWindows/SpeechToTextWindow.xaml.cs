@@ -151,8 +151,8 @@ namespace AppWriter.Windows.ToolbarAttachmentWindows
 						{
 							finalizedText += sttResult.Text;
 						}
-						// Log analytics, after splitting string
-						var wordCount = text.Split(new[] { ' ', '.', '?', '!' }).Length;
+						// Log analytics, after splitting string: the words of each final result, once
+						var wordCount = sttResult.IsFinal ? sttResult.Text.Split(new[] { ' ', '.', '?', '!' }, StringSplitOptions.RemoveEmptyEntries).Length : 0;
 						if (wordCount > 0)
 						{
 							var parameters = new Dictionary<string, string>
@@ -310,7 +310,7 @@ namespace AppWriter.Windows.ToolbarAttachmentWindows
 		// Set/remove no-activate mode (and remove tool window mode to enable take focus)
 		private void _service_MouseDown(object sender, System.Windows.Forms.HandledMouseEventArgs e)
 		{
-			if (e.Button == System.Windows.Forms.MouseButtons.Left && InsertBtn.IsMouseOver)
+			if (e.Button == System.Windows.Forms.MouseButtons.Left && Dispatcher.Invoke(() => InsertBtn.IsMouseOver))
 			{
 				AppWriterService.AddWindowToNonActivatableList(_handle);
 				// While the press over Insert is held, the window cannot take focus, so the caret
