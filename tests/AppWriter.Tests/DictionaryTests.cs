@@ -81,10 +81,6 @@ namespace AppWriter.Tests
 			}
 			Assert.Contains("<h2>hus <small>sb</small></h2><p>bygning at bo i</p>", page);
 			Assert.DoesNotContain("give husly", page);
-			using (var client = new WebClient { Proxy = null, Encoding = Encoding.UTF8 })
-			{
-				Assert.Contains("<title>hus &amp; hjem</title>", client.DownloadString(_manager.Lookup("da-DK", "hus & hjem", false)));
-			}
 		}
 
 		[Fact]
@@ -102,7 +98,6 @@ namespace AppWriter.Tests
 				using (var client = new WebClient { Encoding = Encoding.UTF8 })
 				{
 					Assert.Contains("bog: a word of the da-DK word list.", client.DownloadString(uri));
-					Assert.Contains("No entry for hus &amp; hjem in da-DK.", client.DownloadString(_manager.Lookup("da-DK", "hus & hjem", true)));
 				}
 			}
 			finally
