@@ -96,21 +96,29 @@ namespace AppWriter.Tests
 			public string GetLoginFailureHtml(string cultureName, string errorCode) => "refused: " + errorCode;
 		}
 
-		[Fact]
-		public void TheBrowserSignInsCallbackCarriesTheRefusal()
+		/// <summary>
+		/// Starts a browser sign-in as the login window does; the failures it reports come in the collection.
+		/// Mono here finds xdg-open but never runs it, so Process.Start throws and the test is the browser.
+		/// </summary>
+		private BlockingCollection<string> StartBrowserSignIn(double loginTimeout)
 		{
 			var failures = new BlockingCollection<string>();
 			_service.LoginFailed += (sender, e) => failures.Add(e.ErrorCode);
-
-			// As the login window starts it. Mono here finds xdg-open but never runs it, so Process.Start
-			// throws and the test is the browser: it opens the sign-in page with the local callback.
 			try
 			{
-				_service.BrowserLoginManager.Login(ThirdPartyLoginProvider.Google, new HtmlResponse(), 60000);
+				_service.BrowserLoginManager.Login(ThirdPartyLoginProvider.Google, new HtmlResponse(), loginTimeout);
 			}
 			catch (Win32Exception)
 			{
 			}
+			return failures;
+		}
+
+		[Fact]
+		public void TheBrowserSignInsCallbackCarriesTheRefusal()
+		{
+			// The test, as the browser, opens the sign-in page with the local callback.
+			var failures = StartBrowserSignIn(60000);
 			var listener = (HttpListener)typeof(BrowserLoginManager).GetField("_httpListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service.BrowserLoginManager);
 			var parameters = new JObject { { "provider", "Google" }, { "redirect", listener.Prefixes.First() + "login" }, { "direct", true } };
 			string page;
@@ -129,15 +137,7 @@ namespace AppWriter.Tests
 		[Fact]
 		public void AnUnfinishedBrowserSignInTimesOutOnce()
 		{
-			var failures = new BlockingCollection<string>();
-			_service.LoginFailed += (sender, e) => failures.Add(e.ErrorCode);
-			try
-			{
-				_service.BrowserLoginManager.Login(ThirdPartyLoginProvider.Google, new HtmlResponse(), 200);
-			}
-			catch (Win32Exception)
-			{
-			}
+			var failures = StartBrowserSignIn(200);
 
 			Assert.True(failures.TryTake(out var errorCode, 5000));
 			Assert.Equal("BROWSER_LOGIN_TIMEOUT", errorCode);
