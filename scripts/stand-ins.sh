@@ -9,7 +9,7 @@ cd "$(dirname "$0")/.."
 SUDO=; [ "$(id -u)" = 0 ] || SUDO=sudo
 dir=stubs/ServicesServer/build
 # The host the program is pointed at: App.config's appSetting AppWriterHost.
-host=$(sed -n 's/.*key="AppWriterHost" *value="\([^"]*\)".*/\1/p' 001_AppWriter/src/App.config 2>/dev/null | head -n1 || true)
+host=$(sed -n 's/.*key="AppWriterHost" *value="\([^"]*\)".*/\1/p' AppWriter/App.config 2>/dev/null | head -n1 || true)
 host=${host:-appwriter.test}
 names="services.$host $host downloads.example stats.appwriterlog.example"
 

@@ -1,5 +1,5 @@
 /*
- * Stand-in for Lib\nlp.dll, the native language engine that NlpManager (004_AppWriter/src/NLP)
+ * Stand-in for Lib\nlp.dll, the native language engine that NlpManager (AppWriter/NLP)
  * calls: sentences, SSML with replacements, marks mapped back to the text, and word and glossary
  * predictions. Text comes in as zero-terminated UTF-8; results go out as UTF-8 JSON that the
  * caller hands back to Free.

@@ -1,5 +1,5 @@
 /*
- * Stand-in for tts_engine.dll, the native offline speech engine that 003_nivonatts wraps
+ * Stand-in for tts_engine.dll, the native offline speech engine that nivonatts wraps
  * (QUAROTOCore.cs declares its 26 entry points; wrappers.cs reads its structs).
  * The engine's licence stays in force: tts_load_certificate and tts_load_certificate_file always
  * refuse with TTS_STATUS_INVALID_CERTIFICATE. Behind it, an instance made without a certificate
