@@ -368,8 +368,5 @@ public partial class NQuarotoVoice : IDisposable
     }
     pVoice = IntPtr.Zero;
   }   
-    
-  // The handle is kept in m_pVoice (api2.cs), which getpVoice returns and unload and Dispose clear.
-  private IntPtr pVoice { get { return m_pVoice; } set { m_pVoice = value; } }
 }
 }

@@ -1,0 +1,7 @@
+namespace nivonatts
+{
+	public interface IQuarotoFetch
+	{
+		FetchResponse fetch(FetchRequest request);
+	}
+}
