@@ -86,8 +86,6 @@ namespace nivonatts
 		/// <returns>Array of peers of InputWarning</returns>
 		public InputWarning[] getWarnings()
 		{
-			Encoding m_encUTF8 = Encoding.GetEncoding("UTF-8");
-
 			List<InputWarning> warnings_list = new List<InputWarning>();
 			tts_input_warning_code code = tts_input_warning_code.TTS_INPUT_WARNING_XML;
 			int offset = -1, line = -1;
@@ -164,7 +162,7 @@ namespace nivonatts
 			{
 				// A missing wave with tts_errno at 0 is not an error, and synth returns null
 				// instead of throwing.
-				if ((int)QUAROTOCore.tts_errno() != 0)
+				if (QUAROTOCore.tts_errno() != tts_status.TTS_STATUS_OK)
 					QUAROTOExceptions.throw_tts_engine_exception(QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
 				return null;
 			}

@@ -217,7 +217,7 @@ public partial class NQuarotoVoice : IDisposable
     
     voice = QUAROTOStructs.PtrToTTSVoice(pVoice);
     
-    return (int)voice.sample_rate;
+    return voice.sample_rate;
   }
   
   
@@ -225,7 +225,6 @@ public partial class NQuarotoVoice : IDisposable
   {
     String param = "get:";
     int res;
-    String result = "";
     
     if(pVoice == IntPtr.Zero)
     {
@@ -246,8 +245,7 @@ public partial class NQuarotoVoice : IDisposable
       QUAROTOExceptions.throw_tts_engine_exception(
                   QUAROTOCore.tts_errno(), QUAROTOCore.tts_errmsg());
     }
-    result = QUAROTOStructs.PtrToString(ptr, m_encUTF8);
-    return result;
+    return QUAROTOStructs.PtrToString(ptr, m_encUTF8);
   }
   
   
@@ -273,8 +271,7 @@ public partial class NQuarotoVoice : IDisposable
     }
     
     // The returned lexicon keeps the number the engine assigned and a reference to this voice.
-    NQuarotoPlsLexicon res = new NQuarotoPlsLexicon(this, lexicon);
-    return res;
+    return new NQuarotoPlsLexicon(this, lexicon);
   }
   
   

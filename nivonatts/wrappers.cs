@@ -209,7 +209,7 @@ namespace nivonatts
 
 		public unsafe static tts_wave PtrToTTSWave(IntPtr p)
 		{
-			Encoding m_encUTF8 = Encoding.GetEncoding("UTF-8");
+			Encoding enc = Encoding.GetEncoding("UTF-8");
 			QUAROTOCoreStructs.tts_wave_core wave_core = (QUAROTOCoreStructs.tts_wave_core)Marshal.PtrToStructure(p, typeof(QUAROTOCoreStructs.tts_wave_core));
 			tts_wave wave = new tts_wave();
 			wave.sample_rate = wave_core.sample_rate;
@@ -221,7 +221,7 @@ namespace nivonatts
 			int samples_len = (int)wave_core.num_samples * 2;
 			// The byte count is num_samples times two, so 16000 samples give 32000 bytes. They are
 			// copied out so that the native wave can be deleted afterwards.
-			byte* samples = (byte*)((IntPtr)wave_core.samples).ToPointer();
+			byte* samples = (byte*)wave_core.samples.ToPointer();
 			wave.samples = new byte[samples_len];
 			for (int i = 0; i < samples_len; i++)
 				wave.samples[i] = samples[i];
@@ -232,11 +232,11 @@ namespace nivonatts
 			{
 				// Typed pointer arithmetic advances by sizeof(tts_mark_core), so mark 3 is read at
 				// marks + 3 * sizeof. That struct must match the native mark layout exactly.
-				IntPtr currentMark = (IntPtr)((QUAROTOCoreStructs.tts_wave_core.tts_mark_core*)((IntPtr)wave_core.marks).ToPointer() + i);
+				IntPtr currentMark = (IntPtr)((QUAROTOCoreStructs.tts_wave_core.tts_mark_core*)wave_core.marks.ToPointer() + i);
 				QUAROTOCoreStructs.tts_wave_core.tts_mark_core mark_core = (QUAROTOCoreStructs.tts_wave_core.tts_mark_core)Marshal.PtrToStructure(currentMark, typeof(QUAROTOCoreStructs.tts_wave_core.tts_mark_core));
 				wave.marks[i].type = mark_core.type;
 				// Names are decoded as UTF-8, and a null name pointer gives null.
-				wave.marks[i].name = PtrToString(mark_core.name, m_encUTF8);
+				wave.marks[i].name = PtrToString(mark_core.name, enc);
 				wave.marks[i].start_text_offset = mark_core.start_text_offset;
 				wave.marks[i].end_text_offset = mark_core.end_text_offset;
 				wave.marks[i].sample_offset = mark_core.sample_offset;
@@ -247,7 +247,7 @@ namespace nivonatts
 
 		public static tts_voice PtrToTTSVoice(IntPtr p)
 		{
-			Encoding m_encUTF8 = Encoding.GetEncoding("UTF-8");
+			Encoding enc = Encoding.GetEncoding("UTF-8");
 			tts_voice voice = new tts_voice();
 			QUAROTOCoreStructs.tts_voice_core voice_core = (QUAROTOCoreStructs.tts_voice_core)Marshal.PtrToStructure(p, typeof(QUAROTOCoreStructs.tts_voice_core));
 			// voice_core.tts and voice_core.voice are dereferenced unchecked, so both must be
@@ -256,16 +256,16 @@ namespace nivonatts
 
 			QUAROTOCoreStructs.tts_voice_lib_core voice_lib_core = (QUAROTOCoreStructs.tts_voice_lib_core)Marshal.PtrToStructure(voice_core.voice, typeof(QUAROTOCoreStructs.tts_voice_lib_core));
 
-			voice.voice.name = PtrToString(voice_lib_core.name, m_encUTF8);
-			voice.voice.language = PtrToString(voice_lib_core.language, m_encUTF8);
-			voice.voice.lang_codes = PtrToString(voice_lib_core.lang_codes, m_encUTF8);
-			voice.voice.gender = PtrToString(voice_lib_core.gender, m_encUTF8);
-			voice.voice.lector = PtrToString(voice_lib_core.lector, m_encUTF8);
-			voice.voice.version = PtrToString(voice_lib_core.version, m_encUTF8);
-			voice.voice.vox_internals = PtrToString(voice_lib_core.vox_internals, m_encUTF8);
-			voice.voice.vox_data = PtrToString(voice_lib_core.vox_data, m_encUTF8);
+			voice.voice.name = PtrToString(voice_lib_core.name, enc);
+			voice.voice.language = PtrToString(voice_lib_core.language, enc);
+			voice.voice.lang_codes = PtrToString(voice_lib_core.lang_codes, enc);
+			voice.voice.gender = PtrToString(voice_lib_core.gender, enc);
+			voice.voice.lector = PtrToString(voice_lib_core.lector, enc);
+			voice.voice.version = PtrToString(voice_lib_core.version, enc);
+			voice.voice.vox_internals = PtrToString(voice_lib_core.vox_internals, enc);
+			voice.voice.vox_data = PtrToString(voice_lib_core.vox_data, enc);
 
-			voice.vox_name = m_encUTF8.GetString(PtrToByte(voice_core.vox_name));
+			voice.vox_name = enc.GetString(PtrToByte(voice_core.vox_name));
 			voice.sample_rate = voice_core.sample_rate;
 			voice.voice_feats = voice_core.voice_feats;
 			voice.voice_specific = voice_core.voice_specific;
