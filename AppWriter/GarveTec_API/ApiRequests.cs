@@ -1150,9 +1150,6 @@ namespace AppWriter.GarveTec_API
 				return new UriTTSResult( cachedResult.Text,cachedResult.Marks,Codec.MP3,new Uri( cachedResult.Url ) );
 			}
 
-			// txt holds the already null-normalised text so the cache entry and the result use the
-			// same string the server received.
-			string txt = text;
 			var parameters = new JObject();
 			parameters.Add( "voice",voice );
 			parameters.Add( "text",text );
@@ -1190,9 +1187,9 @@ namespace AppWriter.GarveTec_API
 
 			// The cache has no size limit and no expiry; each distinct request adds one entry for
 			// the lifetime of this object.
-			_ttsCachedResults.Add( new TTSCachedResult( (string)response["data"]["url"],voice,txt,prosodyRate,string.Join( ",", replacementCategories ),marks ) );
+			_ttsCachedResults.Add( new TTSCachedResult( (string)response["data"]["url"],voice,text,prosodyRate,string.Join( ",", replacementCategories ),marks ) );
 
-			return new UriTTSResult(txt,marks,Codec.MP3,new Uri( (string)response["data"]["url"] ));
+			return new UriTTSResult(text,marks,Codec.MP3,new Uri( (string)response["data"]["url"] ));
 		}
 
 		public TtsJob StartTtsJob( string voice,string text,int prosodyRate,ICollection<string> replacementCategories )
