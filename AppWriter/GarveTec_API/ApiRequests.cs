@@ -163,13 +163,11 @@ namespace AppWriter.GarveTec_API
 			{
 				throw new Exception( _errorCode );
 			}
-			PredictionEndpoint Endpoint = new PredictionEndpoint()
+			return new PredictionEndpoint()
 			{
 				Url = (string)response["data"]["wordPredictionUrl"],
 				Api = (string)response["data"]["wordPredictionApi"] == "wordPrediction" ? PredictionApi.WordPrediction : PredictionApi.GarveTec,
 			};
-
-			return Endpoint;
 		}
 
 		public string ActivateSolmerixLicense( string licenseKey, bool isPortable )
