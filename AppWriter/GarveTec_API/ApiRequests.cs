@@ -1445,7 +1445,7 @@ namespace AppWriter.GarveTec_API
 
 				// The download must finish before removeFile is sent, because the server copy is
 				// deleted afterwards. The removeFile reply is not checked.
-				SendOCRLoadDownFileReQuest( outputfile,parameters );
+				SendOCRGetFileRequest( outputfile,parameters );
 
 				SendRequest( "ocr","removeFile",parameters );
 			}
@@ -1461,7 +1461,7 @@ namespace AppWriter.GarveTec_API
 		/// Streams the OCR result straight to disk in 8 KB chunks; File.Create truncates any
 		/// existing file at that path.
 		/// </summary>
-		private bool SendOCRLoadDownFileReQuest( string outputFilePath,JObject parameters = null )
+		private bool SendOCRGetFileRequest( string outputFilePath,JObject parameters = null )
 		{
 			string serviceUrl = ( AppWriterService.APPWRITER_SCHEME + "://services." + AppWriterService.APPWRITER_HOST + "/ocr/getFile" );
 
