@@ -213,7 +213,7 @@ namespace AppWriter.GarveTec_API
 				throw new Exception( _errorCode );
 			}
 			AppWriter.Core.ConfigurationManager.Configuration.SessionId = (string)response["data"]["sessionId"];
-			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] ); ;
+			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] );
 
 			return userInfo;
 		}
@@ -230,7 +230,7 @@ namespace AppWriter.GarveTec_API
 				throw new Exception( _errorCode );
 			}
 			AppWriter.Core.ConfigurationManager.Configuration.SessionId = (string)response["data"]["sessionId"];
-			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] ); ;
+			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] );
 
 			return userInfo;
 		}
