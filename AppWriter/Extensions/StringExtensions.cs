@@ -42,8 +42,7 @@ namespace AppWriter.Extensions
         {
 
             // A count past the end returns the whole string, as "ab".Left(5) gives "ab".
-            string x = s.Substring(0, Math.Min(chars, s.Length));
-            return x;
+            return s.Substring(0, Math.Min(chars, s.Length));
         }
 
         /// <summary>
@@ -56,8 +55,7 @@ namespace AppWriter.Extensions
             // "abc"; chars must not be negative.
             int startIndex = Math.Max(0, s.Length - chars);
             int length = Math.Min(s.Length, chars);
-            string x = s.Substring(startIndex, length);
-            return x;
+            return s.Substring(startIndex, length);
         }
     }
 }
