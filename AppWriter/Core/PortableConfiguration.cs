@@ -302,8 +302,7 @@ namespace AppWriter.Core
             try
             {
                 var json = File.ReadAllText(_filePath);
-                var jObject = JObject.Parse(json);
-                return jObject;
+                return JObject.Parse(json);
             }
             catch (Exception exception)
             {
