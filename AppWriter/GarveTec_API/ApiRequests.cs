@@ -163,13 +163,11 @@ namespace AppWriter.GarveTec_API
 			{
 				throw new Exception( _errorCode );
 			}
-			PredictionEndpoint Endpoint = new PredictionEndpoint()
+			return new PredictionEndpoint()
 			{
 				Url = (string)response["data"]["wordPredictionUrl"],
 				Api = (string)response["data"]["wordPredictionApi"] == "wordPrediction" ? PredictionApi.WordPrediction : PredictionApi.GarveTec,
 			};
-
-			return Endpoint;
 		}
 
 		public string ActivateSolmerixLicense( string licenseKey, bool isPortable )
@@ -215,7 +213,7 @@ namespace AppWriter.GarveTec_API
 				throw new Exception( _errorCode );
 			}
 			AppWriter.Core.ConfigurationManager.Configuration.SessionId = (string)response["data"]["sessionId"];
-			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] ); ;
+			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] );
 
 			return userInfo;
 		}
@@ -232,7 +230,7 @@ namespace AppWriter.GarveTec_API
 				throw new Exception( _errorCode );
 			}
 			AppWriter.Core.ConfigurationManager.Configuration.SessionId = (string)response["data"]["sessionId"];
-			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] ); ;
+			var userInfo = UserInfoFromJson( (JObject)response["data"]["user"] );
 
 			return userInfo;
 		}
@@ -1150,9 +1148,6 @@ namespace AppWriter.GarveTec_API
 				return new UriTTSResult( cachedResult.Text,cachedResult.Marks,Codec.MP3,new Uri( cachedResult.Url ) );
 			}
 
-			// txt holds the already null-normalised text so the cache entry and the result use the
-			// same string the server received.
-			string txt = text;
 			var parameters = new JObject();
 			parameters.Add( "voice",voice );
 			parameters.Add( "text",text );
@@ -1190,9 +1185,9 @@ namespace AppWriter.GarveTec_API
 
 			// The cache has no size limit and no expiry; each distinct request adds one entry for
 			// the lifetime of this object.
-			_ttsCachedResults.Add( new TTSCachedResult( (string)response["data"]["url"],voice,txt,prosodyRate,string.Join( ",", replacementCategories ),marks ) );
+			_ttsCachedResults.Add( new TTSCachedResult( (string)response["data"]["url"],voice,text,prosodyRate,string.Join( ",", replacementCategories ),marks ) );
 
-			return new UriTTSResult(txt,marks,Codec.MP3,new Uri( (string)response["data"]["url"] ));
+			return new UriTTSResult(text,marks,Codec.MP3,new Uri( (string)response["data"]["url"] ));
 		}
 
 		public TtsJob StartTtsJob( string voice,string text,int prosodyRate,ICollection<string> replacementCategories )
@@ -1450,7 +1445,7 @@ namespace AppWriter.GarveTec_API
 
 				// The download must finish before removeFile is sent, because the server copy is
 				// deleted afterwards. The removeFile reply is not checked.
-				SendOCRLoadDownFileReQuest( outputfile,parameters );
+				SendOCRGetFileRequest( outputfile,parameters );
 
 				SendRequest( "ocr","removeFile",parameters );
 			}
@@ -1466,7 +1461,7 @@ namespace AppWriter.GarveTec_API
 		/// Streams the OCR result straight to disk in 8 KB chunks; File.Create truncates any
 		/// existing file at that path.
 		/// </summary>
-		private bool SendOCRLoadDownFileReQuest( string outputFilePath,JObject parameters = null )
+		private bool SendOCRGetFileRequest( string outputFilePath,JObject parameters = null )
 		{
 			string serviceUrl = ( AppWriterService.APPWRITER_SCHEME + "://services." + AppWriterService.APPWRITER_HOST + "/ocr/getFile" );
 
