@@ -70,11 +70,11 @@ namespace AppWriter
         public event EventHandler<EventArgs> ProfileChanged;
         public event EventHandler<EventArgs> ProfileUpdateDone;
 
-        /// <summary>Part 2's start: at the end of the constructor.</summary>
+        /// <summary>The reading and writing half's set-up: at the end of the constructor.</summary>
         partial void OnCreated();
-        /// <summary>Part 2's start: at the end of Initialize.</summary>
+        /// <summary>The reading and writing half's start: at the end of Initialize.</summary>
         partial void OnInitialized();
-        /// <summary>Part 2's end: at the start of Close.</summary>
+        /// <summary>The reading and writing half's end: at the start of Close.</summary>
         partial void OnClosing();
         /// <summary>The profile or one of its read settings changed (voice, speed, math, latin, highlight).</summary>
         partial void OnReadSettingsChanged();
