@@ -306,7 +306,7 @@ namespace AppWriter.OfflineContent
 					var folder = Path.Combine(VoicesFolder, folderName);
                     if (!File.Exists(Path.Combine(folder, OfflineContentHelper.GetVoiceLangFilename(folderName))) ||
                         !File.Exists(Path.Combine(folder, OfflineContentHelper.GetVoiceVoxFilename(folderName))) ||
-                        !File.Exists(Path.Combine(folder, "x86-win", OfflineContentHelper.GetVoiceDllFilename(folderName))))
+                        !File.Exists(Path.Combine(folder, OfflineContentHelper.VoiceDllSubFolder, OfflineContentHelper.GetVoiceDllFilename(folderName))))
                         continue;
 					else
 					{

@@ -91,7 +91,7 @@ namespace AppWriter.TTS
 
             if (Globals.Voices.Any(v => v.Name == voice && v.IsDownloadable))
             {
-                _quarotoVoiceDllFilePath = Path.Combine(AppWriterService.OfflineContentManager.VoicesFolder, _voice, "x86-win", OfflineContentHelper.GetVoiceDllFilename(_voice));
+                _quarotoVoiceDllFilePath = Path.Combine(AppWriterService.OfflineContentManager.VoicesFolder, _voice, OfflineContentHelper.VoiceDllSubFolder, OfflineContentHelper.GetVoiceDllFilename(_voice));
                 _quarotoVoxFilePath = Path.Combine(AppWriterService.OfflineContentManager.VoicesFolder, _voice, OfflineContentHelper.GetVoiceVoxFilename(_voice));
             }
         }
