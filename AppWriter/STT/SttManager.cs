@@ -84,7 +84,7 @@ namespace AppWriter.STT
                 {
                     // 1000 is a normal close and 1005 means no status was given; any other code
                     // counts as a failure.
-                    if (e.Code != 1000 && e.Code != 1005) // normal, no error
+                    if (e.Code != (int)CloseCode.NormalClosure && e.Code != (int)CloseCode.NoStatusReceived)
                     {
                         webSocketException = new Exception(e.Reason);
                     }
