@@ -20,7 +20,7 @@ namespace AppWriter.STT
         private string _sttWebSocketUrl;
         private AppWriterService _service;
         /// <summary>
-        /// Declared but not used by the code shown here.
+        /// Not used.
         /// </summary>
         private int _webSocketTimeout = 5000; // ms
 
