@@ -75,10 +75,10 @@ namespace AppWriter.Readers
 
                 try
                 {
-                    var end = (int)BindingWrapper.GetProperty(range, "Length");
+                    var length = (int)BindingWrapper.GetProperty(range, "Length");
                     // The end is the selection start plus the live selection length. For example,
                     // start 10 with length 3 gives 13.
-                    return SelectionStart + end;
+                    return SelectionStart + length;
                 }
                 catch (Exception ex)
                 {
@@ -95,14 +95,14 @@ namespace AppWriter.Readers
         /// </summary>
         public PowerPointReader(IntPtr hWnd) : base(hWnd)
         {
-            IntPtr lParam = IntPtr.Zero;
+            IntPtr hPowerPointWindow = IntPtr.Zero;
             EnumChildCallback enumProc = EnumChildProc;
 
-            EnumChildWindows(_hWnd, enumProc, ref lParam);
+            EnumChildWindows(_hWnd, enumProc, ref hPowerPointWindow);
 
-            if (lParam != IntPtr.Zero)
+            if (hPowerPointWindow != IntPtr.Zero)
             {
-                _powerPointApp = GetApplication(lParam);
+                _powerPointApp = GetApplication(hPowerPointWindow);
 
                 if (_powerPointApp != null)
                 {
@@ -113,19 +113,19 @@ namespace AppWriter.Readers
 
         private static bool EnumChildProc(IntPtr hWndChild, ref IntPtr lParam)
         {
-            var cls = new StringBuilder(128);
+            var classNameBuffer = new StringBuilder(128);
 
-            WinApi.GetClassName(hWndChild, cls, cls.Capacity);
-            var clas = cls.ToString();
+            WinApi.GetClassName(hWndChild, classNameBuffer, classNameBuffer.Capacity);
+            var className = classNameBuffer.ToString();
 
             // A match on mdiClass is stored but enumeration goes on. A match on paneClassDC stops
             // it. The result is paneClassDC if one exists, and otherwise the last mdiClass seen.
-            if (clas == "mdiClass")
+            if (className == "mdiClass")
             {
                 lParam = hWndChild;
                 return true;
             }
-            else if (clas == "paneClassDC")
+            else if (className == "paneClassDC")
             {
                 lParam = hWndChild;
                 return false;
@@ -140,19 +140,17 @@ namespace AppWriter.Readers
             {
                 Guid iid = new Guid("{00020400-0000-0000-C000-000000000046}");
 
-                IPowerPointWindow usoo;          
+                IPowerPointWindow powerPointWindow;          
 
                 //Get the PowerPoint window object
-                int lResult = AccessibleObjectFromWindow(hPowerPointWindow, WinApi.OBJID_NATIVEOM, iid.ToByteArray(), out usoo);
+                int lResult = AccessibleObjectFromWindow(hPowerPointWindow, WinApi.OBJID_NATIVEOM, iid.ToByteArray(), out powerPointWindow);
 
                 // A negative HRESULT means failure, and null is returned.
                 if (lResult >= 0)
                 {
                     //Get the PowerPoint application object
-                    var PowerPointApp = usoo.GetType().InvokeMember("Application",
-                        BindingFlags.GetProperty, null, usoo, null);
-
-                    return PowerPointApp;
+                    return powerPointWindow.GetType().InvokeMember("Application",
+                        BindingFlags.GetProperty, null, powerPointWindow, null);
                 }
             }
             catch (Exception ex)
