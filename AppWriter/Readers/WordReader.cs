@@ -76,15 +76,13 @@ namespace AppWriter.Readers
 				Guid guid = new Guid("{00020400-0000-0000-C000-000000000046}");
 				const uint OBJID_NATIVEOM = 0xFFFFFFF0;
 
-                int hr = AccessibleObjectFromWindow(hWordWindow, OBJID_NATIVEOM, guid.ToByteArray(), out IWordWindow ipDoc);
+                int hr = AccessibleObjectFromWindow(hWordWindow, OBJID_NATIVEOM, guid.ToByteArray(), out IWordWindow wordWindow);
 
-                // A negative HRESULT is a failure, so ipDoc is not used then.
+                // A negative HRESULT is a failure, so wordWindow is not used then.
                 if (hr >= 0)
 				{
 
-					object objApp = ipDoc.GetType().InvokeMember("Application", BindingFlags.GetProperty, null, ipDoc, null);
-
-					return objApp;
+					return wordWindow.GetType().InvokeMember("Application", BindingFlags.GetProperty, null, wordWindow, null);
 				}
 
 			} catch (Exception exc)
@@ -259,8 +257,6 @@ namespace AppWriter.Readers
 
 			try
 			{
-                var start = DateTime.Now;
-
                 var range = GetRange();
 
                 int caretStart = (int)BindingWrapper.GetProperty(range, "Start");
@@ -328,8 +324,6 @@ namespace AppWriter.Readers
         {
 			if (_wordApp == null)
 				return false;
-
-            var start = DateTime.Now;
 
 			try
 			{
