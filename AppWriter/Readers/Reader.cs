@@ -70,38 +70,38 @@ namespace AppWriter.Readers
 
             try 
             {
-                var textFromWordDelimiter = ReadFromCaret(charactersAfter, out sentences);
+                var textFromCaret = ReadFromCaret(charactersAfter, out sentences);
 
-                if (textFromWordDelimiter == null)
+                if (textFromCaret == null)
                     return null;
 
-                if (textFromWordDelimiter == "")
+                if (textFromCaret == "")
                     return new TextFromWordDelimiter(0, "");
 
                 // A delimiter right after the caret means the caret is not inside a word, so
                 // nothing before it is needed.
-                if (Regex.Match(textFromWordDelimiter.Substring(0, 1), @"[^\w\p{Pd}]").Success)
-                    return new TextFromWordDelimiter(0, textFromWordDelimiter);
+                if (Regex.Match(textFromCaret.Substring(0, 1), @"[^\w\p{Pd}]").Success)
+                    return new TextFromWordDelimiter(0, textFromCaret);
 
-                var textToWordDelimiter = ReadToCaret(100);
-                var match = Regex.Match(textToWordDelimiter, @"[^\w\p{Pd}]", RegexOptions.RightToLeft);
+                var textToCaret = ReadToCaret(100);
+                var match = Regex.Match(textToCaret, @"[^\w\p{Pd}]", RegexOptions.RightToLeft);
 
                 if (match.Success)
                 {
                     // Delimiter is the last character before the caret: the caret is at a word
                     // start, so offset stays 0.
-                    if (match.Index == textToWordDelimiter.Length - 1)
-                        return new TextFromWordDelimiter(0, textFromWordDelimiter);
+                    if (match.Index == textToCaret.Length - 1)
+                        return new TextFromWordDelimiter(0, textFromCaret);
 
                     // Example: before "the cat", after "s sat" gives match at 3, offset 7-3-1=3,
                     // text "cats sat".
-                    return new TextFromWordDelimiter(textToWordDelimiter.Length - match.Index - 1, 
-                        textToWordDelimiter.Substring(match.Index + 1) + textFromWordDelimiter);
+                    return new TextFromWordDelimiter(textToCaret.Length - match.Index - 1, 
+                        textToCaret.Substring(match.Index + 1) + textFromCaret);
                 }
 
                 // No delimiter in the last 100 characters: all of them are treated as part of the
                 // word.
-                return new TextFromWordDelimiter(textToWordDelimiter.Length, textToWordDelimiter + textFromWordDelimiter);
+                return new TextFromWordDelimiter(textToCaret.Length, textToCaret + textFromCaret);
             } catch (Exception exc)
             {
                 Logger.LogExeption(exc, exc.Message);
