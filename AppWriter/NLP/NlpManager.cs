@@ -442,9 +442,9 @@ namespace AppWriter.NLP
                 var locale = Globals.Voices.FirstOrDefault(v => v.Name == voice)?.Locale;
                 // replacementCategories must not be null, or Contains throws inside this filter.
                 var replacements = _ttsReplacements.Where(r => (r.LocaleOrVoice == locale || r.LocaleOrVoice == voice) && replacementCategories.Contains(r.Category)).ToList();
-                var csvTtsReaplcement = TtsReplacementsToCsv(replacements);
+                var csvTtsReplacements = TtsReplacementsToCsv(replacements);
 
-                var resultPtr = InnerGenerateSsml(Encoding.UTF8.GetBytes(text + "\0"), prosodyRate, Encoding.UTF8.GetBytes(csvTtsReaplcement + "\0"));
+                var resultPtr = InnerGenerateSsml(Encoding.UTF8.GetBytes(text + "\0"), prosodyRate, Encoding.UTF8.GetBytes(csvTtsReplacements + "\0"));
                 var jsonString = resultPtr.PtrToStringUTF8();
                 Free(resultPtr);
 
