@@ -412,9 +412,6 @@ namespace AppWriter.TTS
                         shouldReadMore = false;
                     }
 
-                    // This value is not used below.
-                    var canSynthesise = AppWriterService.OfflineContentManager.OfflineVoices.Contains(_voice);
-
                     // Words are counted by splitting on spaces only, so other white space does not
                     // separate words here.
                     var wordCount = sentences.Sum(s => s.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length);
