@@ -340,9 +340,9 @@ namespace AppWriter.OfflineContent
 		{
 			// Works on a copy, because UpdateOfflineContent at the end clears and refills
 			// DeprecatedLanguages.
-			var list = DeprecatedLanguages.ToArray();
+			var deprecatedLanguages = DeprecatedLanguages.ToArray();
 
-			foreach (string lang in list)
+			foreach (string lang in deprecatedLanguages)
 			{
 				// A failure for one language is logged, and the loop goes on to the next. Folders
 				// deleted before the failure stay deleted.
