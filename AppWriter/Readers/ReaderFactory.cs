@@ -70,8 +70,7 @@ namespace AppWriter.Readers
             }
 
             // DefaultReader is returned without a TryParse check, so this never returns null.
-            reader = new DefaultReader(hWnd);
-            return reader;
+            return new DefaultReader(hWnd);
         }
     }
 }
