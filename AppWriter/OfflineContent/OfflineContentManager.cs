@@ -353,8 +353,8 @@ namespace AppWriter.OfflineContent
 						Directory.Delete(langFolder, true);
 
             // UninitializeNlpManager runs before the dictionary folder is deleted, as in
-            // RemoveOfflineDictionary. This suggests the loaded dictionary files have to be
-            // released before Directory.Delete can remove them.
+            // RemoveOfflineDictionary: the loaded dictionary files have to be released before
+            // Directory.Delete can remove them.
             _service.UninitializeNlpManager();
 					var dictFolder = Path.Combine(DictionariesFolder, lang);
 					if (Directory.Exists(dictFolder))
