@@ -65,9 +65,7 @@ namespace AppWriter.Readers
             {
                 var result = _webSocket?.SendRequest(method, parameters);
 
-                // Casting to object makes this a reference null check, not the JToken-valued
-                // comparison.
-                return (object)result != null ? (T)Convert.ChangeType(result, typeof(T)) : defaultValue;
+                return result != null ? (T)Convert.ChangeType(result, typeof(T)) : defaultValue;
             } catch (Exception exc)
             {
                 Logger.LogExeption(exc, exc.Message);
