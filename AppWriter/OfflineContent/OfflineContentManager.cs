@@ -306,7 +306,7 @@ namespace AppWriter.OfflineContent
 					var folder = Path.Combine(VoicesFolder, folderName);
                     if (!File.Exists(Path.Combine(folder, OfflineContentHelper.GetVoiceLangFilename(folderName))) ||
                         !File.Exists(Path.Combine(folder, OfflineContentHelper.GetVoiceVoxFilename(folderName))) ||
-                        !File.Exists(Path.Combine(folder, "x86-win", OfflineContentHelper.GetVoiceDllFilename(folderName))))
+                        !File.Exists(Path.Combine(folder, OfflineContentHelper.VoiceDllSubFolder, OfflineContentHelper.GetVoiceDllFilename(folderName))))
                         continue;
 					else
 					{
@@ -340,9 +340,9 @@ namespace AppWriter.OfflineContent
 		{
 			// Works on a copy, because UpdateOfflineContent at the end clears and refills
 			// DeprecatedLanguages.
-			var list = DeprecatedLanguages.ToArray();
+			var deprecatedLanguages = DeprecatedLanguages.ToArray();
 
-			foreach (string lang in list)
+			foreach (string lang in deprecatedLanguages)
 			{
 				// A failure for one language is logged, and the loop goes on to the next. Folders
 				// deleted before the failure stay deleted.
@@ -353,8 +353,8 @@ namespace AppWriter.OfflineContent
 						Directory.Delete(langFolder, true);
 
             // UninitializeNlpManager runs before the dictionary folder is deleted, as in
-            // RemoveOfflineDictionary. This suggests the loaded dictionary files have to be
-            // released before Directory.Delete can remove them.
+            // RemoveOfflineDictionary: the loaded dictionary files have to be released before
+            // Directory.Delete can remove them.
             _service.UninitializeNlpManager();
 					var dictFolder = Path.Combine(DictionariesFolder, lang);
 					if (Directory.Exists(dictFolder))

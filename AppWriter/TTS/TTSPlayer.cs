@@ -91,7 +91,7 @@ namespace AppWriter.TTS
 
             if (Globals.Voices.Any(v => v.Name == voice && v.IsDownloadable))
             {
-                _quarotoVoiceDllFilePath = Path.Combine(AppWriterService.OfflineContentManager.VoicesFolder, _voice, "x86-win", OfflineContentHelper.GetVoiceDllFilename(_voice));
+                _quarotoVoiceDllFilePath = Path.Combine(AppWriterService.OfflineContentManager.VoicesFolder, _voice, OfflineContentHelper.VoiceDllSubFolder, OfflineContentHelper.GetVoiceDllFilename(_voice));
                 _quarotoVoxFilePath = Path.Combine(AppWriterService.OfflineContentManager.VoicesFolder, _voice, OfflineContentHelper.GetVoiceVoxFilename(_voice));
             }
         }
@@ -411,9 +411,6 @@ namespace AppWriter.TTS
                         sentences = sentences.Take(1).ToList();
                         shouldReadMore = false;
                     }
-
-                    // This value is not used below.
-                    var canSynthesise = AppWriterService.OfflineContentManager.OfflineVoices.Contains(_voice);
 
                     // Words are counted by splitting on spaces only, so other white space does not
                     // separate words here.
