@@ -514,9 +514,9 @@ namespace AppWriter
                     Maximize.Visibility = Visibility.Visible;
                 }));
             }
-            catch (Exception love)
+            catch (Exception ex)
             {
-                Logger.LogExeption(love, love.Message);
+                Logger.LogExeption(ex, ex.Message);
                 
                 _service.Logout();
 
@@ -529,18 +529,18 @@ namespace AppWriter
                         if (!_service.IsLoggedIn)
                         {
                             _solmerixActivationWindow.Show();
-                            if (!String.IsNullOrEmpty(love.Message))
+                            if (!String.IsNullOrEmpty(ex.Message))
                             {
-                                _solmerixActivationWindow.SetErrorMessage(love.Message);
+                                _solmerixActivationWindow.SetErrorMessage(ex.Message);
                             }
                         }
                     }
                     else
                     {
                         _loginWindow.Show();
-                        if (!String.IsNullOrEmpty(love.Message))
+                        if (!String.IsNullOrEmpty(ex.Message))
                         {
-                            _loginWindow.SetErrorMessage(love.Message);
+                            _loginWindow.SetErrorMessage(ex.Message);
                         }
                     }
                 }));
