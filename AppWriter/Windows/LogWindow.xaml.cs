@@ -22,14 +22,14 @@ namespace AppWriter.Windows
 		/// </summary>
 		private bool _isVisible;
 		private Task _renderThread;
-		private EventHandler<LogEventArgs> _appWriterService_OnLogEntryAddedHandler;
+		private EventHandler<LogEventArgs> _logEntryAddedHandler;
 
 		public LogWindow(AppWriterService service)
 		{
 			InitializeComponent();
 			_service = service;
-			_appWriterService_OnLogEntryAddedHandler = _appWriterService_OnLogEntryAdded;
-			Logger.OnLogEntryAdded += _appWriterService_OnLogEntryAddedHandler;
+			_logEntryAddedHandler = Logger_OnLogEntryAdded;
+			Logger.OnLogEntryAdded += _logEntryAddedHandler;
 
 			_renderThread = Task.Factory.StartNew(() =>
 			{
@@ -74,8 +74,8 @@ namespace AppWriter.Windows
 					var item = new System.Windows.Controls.TextBlock();
 					item.Text = msg;
 
-					var brush = new System.Windows.Media.BrushConverter();
-					item.Foreground = (System.Windows.Media.Brush)brush.ConvertFrom("#000000");
+					var brushConverter = new System.Windows.Media.BrushConverter();
+					item.Foreground = (System.Windows.Media.Brush)brushConverter.ConvertFrom("#000000");
 
 					panel.Children.Add(item);
 				}
@@ -84,7 +84,7 @@ namespace AppWriter.Windows
 			}));
 		}
 
-		private void _appWriterService_OnLogEntryAdded(System.Object sender, LogEventArgs e)
+		private void Logger_OnLogEntryAdded(System.Object sender, LogEventArgs e)
 		{
 			lock(_logEntries)
 			{
@@ -129,7 +129,7 @@ namespace AppWriter.Windows
 
 		private void Window_Closed(object sender, EventArgs e)
 		{
-			Logger.OnLogEntryAdded -= _appWriterService_OnLogEntryAddedHandler;
+			Logger.OnLogEntryAdded -= _logEntryAddedHandler;
 			_shuttingDown = true;
 			// May block up to about a second while the loop finishes its sleep.
 			_renderThread.Wait();
