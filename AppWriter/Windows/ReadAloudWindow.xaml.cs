@@ -59,15 +59,15 @@ namespace AppWriter.Windows
 	        // GetWindow returns this window, since the text box lives in its tree. WPF text boxes
 	        // have no HWND of their own, so the key below is this window's handle, created early
 	        // by EnsureHandle.
-	        var xBoxWindow = Window.GetWindow(ReadAloudTextBox);
+	        var textBoxWindow = Window.GetWindow(ReadAloudTextBox);
 	        
 	        // Access ReadAloudTextBox handle
-	        var interopHelper = new WindowInteropHelper(xBoxWindow);
-	        var xBoxHandle = interopHelper.EnsureHandle();
+	        var interopHelper = new WindowInteropHelper(textBoxWindow);
+	        var textBoxWindowHandle = interopHelper.EnsureHandle();
 	        
-	        Logger.Log($"InternalTextBoxes hWnd {xBoxHandle} ");
+	        Logger.Log($"InternalTextBoxes hWnd {textBoxWindowHandle} ");
 	        // Add it to our readers for reading the contents of the textbox
-	        AppWriterService.InternalTextBoxes.Add(xBoxHandle, new WpfInternalTextBoxReader(ReadAloudTextBox));
+	        AppWriterService.InternalTextBoxes.Add(textBoxWindowHandle, new WpfInternalTextBoxReader(ReadAloudTextBox));
         }
         
         
