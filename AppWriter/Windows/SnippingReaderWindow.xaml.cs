@@ -286,9 +286,9 @@ namespace AppWriter.Windows
         {
             _handle = new WindowInteropHelper(this).Handle;
             // The handle exists from Loaded onwards. The OR keeps every existing extended style
-            // bit and only adds 0x80.
+            // bit and only adds WS_EX_TOOLWINDOW.
             WinApi.SetWindowLong(_handle, WinApi.GWL_EXSTYLE,
-                WinApi.GetWindowLong(_handle, WinApi.GWL_EXSTYLE) | 0x80);
+                WinApi.GetWindowLong(_handle, WinApi.GWL_EXSTYLE) | WinApi.WS_EX_TOOLWINDOW);
         }
 
         private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
