@@ -209,7 +209,7 @@ namespace AppWriter.Windows
                     string tmpFilePath = null;
                     try
                     {
-                        using (var csTtsResult = _service.SynthesizeJob(selectedText, 600))
+                        using (var ttsResult = _service.SynthesizeJob(selectedText, 600))
                         {
                             if (!_isCancelled)
                             {
@@ -217,22 +217,22 @@ namespace AppWriter.Windows
                                 // fills it.
                                 tmpFilePath = Path.GetTempFileName();
 
-                                if (csTtsResult is UriTTSResult uriTtsResult)
+                                if (ttsResult is UriTTSResult uriTtsResult)
                                 {
                                     using (var client = new WebClient())
                                     {
                                         client.DownloadFile(uriTtsResult.Uri, tmpFilePath);
                                     }
                                 }
-                                else if (csTtsResult is StreamTTSResult streamTtsResult)
+                                else if (ttsResult is StreamTTSResult streamTtsResult)
                                 {
-                                    using (var m = new MemoryStream())
+                                    using (var memoryStream = new MemoryStream())
                                     {
-                                        streamTtsResult.Stream.CopyTo(m);
-                                        File.WriteAllBytes(tmpFilePath, m.ToArray());
+                                        streamTtsResult.Stream.CopyTo(memoryStream);
+                                        File.WriteAllBytes(tmpFilePath, memoryStream.ToArray());
                                     }
                                 }
-                                else if (csTtsResult is FileTTSResult fileTtsResult)
+                                else if (ttsResult is FileTTSResult fileTtsResult)
                                 {
                                     // GetTempFileName already created this file, and File.Move
                                     // throws when the destination exists, so it is deleted first.
@@ -250,7 +250,7 @@ namespace AppWriter.Windows
                                 // MP3 goes next to the temp file with the same base name, e.g.
                                 // tmpAB12.tmp becomes tmpAB12.mp3. If conversion fails, the path
                                 // and codec stay WAVE and the file is saved as .wav.
-                                if ((csTtsResult.SoundCodec == Codec.WAVE) && (WaveToMp3Converter.CanConvert(tmpFilePath)))
+                                if ((ttsResult.SoundCodec == Codec.WAVE) && (WaveToMp3Converter.CanConvert(tmpFilePath)))
                                 {
                                     /// Take WAVE => MP3
                                     try
@@ -266,7 +266,7 @@ namespace AppWriter.Windows
                                         tmpFilePath = tmpMp3FilePath;
                                         // The codec is switched so that CreateFilePath picks the
                                         // .mp3 extension and filter.
-                                        csTtsResult.SoundCodec = Codec.MP3;
+                                        ttsResult.SoundCodec = Codec.MP3;
                                     }
                                     catch (Exception ex)
                                     {
@@ -279,7 +279,7 @@ namespace AppWriter.Windows
                                 // inside the using block. Done is set only after that step.
                                 Dispatcher.Invoke(new Action(() =>
                                 {
-                                    var filePath = CreateFilePath(csTtsResult.SoundCodec);
+                                    var filePath = CreateFilePath(ttsResult.SoundCodec);
                                     _service.GoogleAnalyticsHelper.PostEvent("AudioFileDownloadSelected", "Feature", "Audio File");
                                     if (!string.IsNullOrEmpty(filePath))
                                     {
