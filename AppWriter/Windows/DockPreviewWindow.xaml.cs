@@ -32,7 +32,7 @@ namespace AppWriter.Windows
             var da = new DoubleAnimation(0, new Duration(TimeSpan.FromSeconds(_animationDuration)));
             // Close only after the fade finishes, otherwise the window disappears at once and the
             // fade is never seen.
-            da.Completed += (sender2, ee) => Close();
+            da.Completed += (sender, e) => Close();
 
             BeginAnimation(OpacityProperty, da);
         }
