@@ -66,8 +66,8 @@ namespace AppWriter.Windows
 
         private void Browser_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
         {
-            string noScroll = "document.body.setAttribute('scroll', 'auto');";
-            ((System.Windows.Controls.WebBrowser)sender).InvokeScript("execScript", noScroll, "JavaScript");
+            string autoScroll = "document.body.setAttribute('scroll', 'auto');";
+            ((System.Windows.Controls.WebBrowser)sender).InvokeScript("execScript", autoScroll, "JavaScript");
 
             var hostUrl = string.Format("{0}://{1}", AppWriterService.APPWRITER_SCHEME, AppWriterService.APPWRITER_HOST);
             // Reads MID back after every load, so a value changed by the page is adopted by the
