@@ -66,7 +66,7 @@ namespace AppWriter.Windows.ContextMenuWindows
             {
                 // Elapsed runs on a thread-pool thread, so the slider value has to be read through
                 // the window's dispatcher.
-                var readSpeed = (double)Dispatcher.Invoke(new Func<double>(() => { return Slider.Value; }));
+                var readSpeed = Dispatcher.Invoke(new Func<double>(() => { return Slider.Value; }));
 
                 // The slider holds a reading speed, which is converted to the prosody rate of the
                 // current reader voice. Casting to int drops any fraction.
