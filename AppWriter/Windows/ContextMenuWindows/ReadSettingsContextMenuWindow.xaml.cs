@@ -113,17 +113,17 @@ namespace AppWriter.Windows.ContextMenuWindows
             {
                 // Name carries the voice identifier that the click handler and UpdateWindow look
                 // up. Only voices that are not downloadable get the online-only suffix.
-                var template = new ContextMenuItem()
+                var voiceItem = new ContextMenuItem()
                 {
                     Name = voice.Name,
                     MenuItemContent = voice.DisplayName + (!voice.IsDownloadable ? " (" + Translations.Online_only.ToLower() + ")" : "")
                 };
-                template.PreviewMouseLeftButtonUp += Voice_PreviewMouseLeftButtonUp;
+                voiceItem.PreviewMouseLeftButtonUp += Voice_PreviewMouseLeftButtonUp;
 
-                Voices.Children.Add(template);
+                Voices.Children.Add(voiceItem);
 
                 // This must happen explitely before an addition to these elements might occur
-                template.ApplyTemplate();
+                voiceItem.ApplyTemplate();
             }
         }
 
