@@ -176,8 +176,8 @@ namespace AppWriter.Windows.ToolbarAttachmentWindows
 				{
 					Logger.LogExeption(ex, ex.Message);
 
-					// When an exception happens; .Flatened() unwraps aggregate exceptions and count the wrapped exceptions
-					var message = string.Join(" (", ex.Flatten().Where(ex_ => !(ex_ is AggregateException)).Select(ex_ => ex_.Message));
+					// When an exception happens; .Flatten() unwraps aggregate exceptions and count the wrapped exceptions
+					var message = string.Join(" (", ex.Flatten().Where(e => !(e is AggregateException)).Select(e => e.Message));
 					// One closing bracket per '(' so nested messages balance, e.g. "A", "B", "C"
 					// join to "A (B (C" and become "A (B (C))".
 					message = message + "".PadRight(message.Count(c => c == '('), ')');
@@ -298,9 +298,9 @@ namespace AppWriter.Windows.ToolbarAttachmentWindows
 		{
 			/// <see cref="Globals.SpeechToTextLanguages"/>
 			// See if the speech to text received mapping is supported
-			var result = Globals.SpeechToTextLanguages.Contains(ConfigurationManager.Configuration.ProfileName);
+			var isSupported = Globals.SpeechToTextLanguages.Contains(ConfigurationManager.Configuration.ProfileName);
 
-			if (!result)
+			if (!isSupported)
 			{
 				Dispatcher.BeginInvoke(new Action(Hide));
 				return;
