@@ -189,14 +189,14 @@ namespace AppWriter.Windows
                     _borderBottom.Left = e.ScreenReaderElement.BoundingRectangle.Left - _borderThickness;
                     _borderBottom.Top = e.ScreenReaderElement.BoundingRectangle.Bottom;
 
-                    // Offset by the full window width of 14, so in the example above the
-                    // right-aligned 3 px line covers x 97 to 100.
+                    // Offset by the full window width of 14, so for an element whose left edge is
+                    // at x 100 the right-aligned 3 px line covers x 97 to 100.
                     _borderLeft.Left = e.ScreenReaderElement.BoundingRectangle.Left - _windowMinSize;
                     _borderLeft.Top = e.ScreenReaderElement.BoundingRectangle.Top;
 
                     // The horizontal windows are 6 px wider than the element so they also fill the
-                    // four 3 px corners. The vertical ones span only the element's height, 50 to
-                    // 90 in the example.
+                    // four 3 px corners. The vertical ones span only the element's height, for
+                    // example 50 to 90.
                     _borderTop.Width = _borderBottom.Width = e.ScreenReaderElement.BoundingRectangle.Width + 2 * _borderThickness;
                     _borderLeft.Height = _borderRight.Height = e.ScreenReaderElement.BoundingRectangle.Height;
 
