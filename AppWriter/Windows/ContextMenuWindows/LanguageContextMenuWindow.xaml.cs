@@ -7,7 +7,6 @@ using System.Windows.Interop;
 using AppWriter.Xaml.Elements.Translation;
 using AppWriter.Extensions;
 using AppWriter.Resources;
-using AppWriter.Windows.Locators;
 
 namespace AppWriter.Windows.ContextMenuWindows
 {

@@ -9,7 +9,7 @@ using AppWriter.OfflineContent;
 using AppWriter.Resources;
 using LanguageItemStatus = AppWriter.OfflineContent.OfflineContentManager.LanguageItemStatus;
 
-namespace AppWriter.Windows.Locators
+namespace AppWriter.Windows
 {
     /// <summary>
     /// The licensed languages that can be had offline: each one's dictionaries and voices are
