@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using AppWriter.Xaml.Elements.Translation;
 using AppWriter.Extensions;
 using AppWriter.Resources;
+using AppWriter.Windows.Locators;
 
 namespace AppWriter.Windows.ContextMenuWindows
 {

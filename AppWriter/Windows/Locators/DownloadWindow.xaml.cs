@@ -9,7 +9,7 @@ using AppWriter.OfflineContent;
 using AppWriter.Resources;
 using LanguageItemStatus = AppWriter.OfflineContent.OfflineContentManager.LanguageItemStatus;
 
-namespace AppWriter.Windows
+namespace AppWriter.Windows.Locators
 {
     /// <summary>
     /// The licensed languages that can be had offline: each one's dictionaries and voices are
