@@ -310,9 +310,8 @@ namespace AppWriter.Windows
 			// style, AdjustPosition and DockHelper all need it or a PresentationSource.
 			_handle = new WindowInteropHelper(this).Handle;
 			AppWriterService.AddWindowToIgnoreList(_handle);
-			// -20 and 128 are GWL_EXSTYLE and WS_EX_TOOLWINDOW. The tool-window style keeps the
-			// toolbar off the taskbar and the Alt+Tab list.
-			SetWindowLong(_handle, -20, GetWindowLong(_handle, -20) | 128);
+			// The tool-window style keeps the toolbar off the taskbar and the Alt+Tab list.
+			SetWindowLong(_handle, GWL_EXSTYLE, GetWindowLong(_handle, GWL_EXSTYLE) | WS_EX_TOOLWINDOW);
 			// Owner is set only for windows created on this thread. WPF refuses an owner that
 			// lives on another dispatcher thread, so the dictionary, read-aloud, speech-to-text
 			// and snipping windows are never owned.
@@ -638,8 +637,8 @@ namespace AppWriter.Windows
 			if (_mouseDownButton != null || _loadingButton != null)
 			{
 				AppWriterService.AddWindowToNonActivatableList(_handle);
-				int exstyle = GetWindowLong(_handle, -20);
-				SetWindowLong(_handle, -20, exstyle | 134217728);
+				int exstyle = GetWindowLong(_handle, GWL_EXSTYLE);
+				SetWindowLong(_handle, GWL_EXSTYLE, exstyle | WS_EX_NOACTIVATE);
 			}
 		}
 
@@ -649,10 +648,10 @@ namespace AppWriter.Windows
 			if (_mouseDownButton != null || _loadingButton != null)
 			{
 				AppWriterService.RemoveWindowsFromNonActivatableList(_handle);
-				int exstyle = GetWindowLong(_handle, -20);
+				int exstyle = GetWindowLong(_handle, GWL_EXSTYLE);
 				// The mask is the bitwise complement of WS_EX_NOACTIVATE, so only that style bit
 				// is cleared.
-				SetWindowLong(_handle, -20, exstyle & -134217729);
+				SetWindowLong(_handle, GWL_EXSTYLE, exstyle & WS_EX_NOACTIVATE_OFF);
 				_mouseDownButton = null;
 				_loadingButton = null;
 				if (_focusOutTimer == null)
