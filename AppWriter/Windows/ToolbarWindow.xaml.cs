@@ -713,8 +713,8 @@ namespace AppWriter.Windows
 			{
 				double mSX = screen.Bounds.X;
 				double mSY = screen.Bounds.Y;
-				double mEX = mSX + (double)screen.Bounds.Width;
-				double mEY = mSY + (double)screen.Bounds.Height;
+				double mEX = mSX + screen.Bounds.Width;
+				double mEY = mSY + screen.Bounds.Height;
 				// The screen with the largest overlap with the toolbar wins. If the toolbar
 				// overlaps no screen, the primary screen is used with maxArea 0.
 				if (winX <= mEX && mSX <= winEX && winY <= mEY && mSY <= winEY)
@@ -738,8 +738,8 @@ namespace AppWriter.Windows
 			{
 				double mSX2 = maxAreaScreen.Bounds.X;
 				double mSY2 = maxAreaScreen.Bounds.Y;
-				double mEX2 = mSX2 + (double)maxAreaScreen.Bounds.Width;
-				double mEY2 = mSY2 + (double)maxAreaScreen.Bounds.Height;
+				double mEX2 = mSX2 + maxAreaScreen.Bounds.Width;
+				double mEY2 = mSY2 + maxAreaScreen.Bounds.Height;
 				if (winX < mSX2)
 				{
 					Left = mSX2 / scale;
@@ -1398,9 +1398,9 @@ namespace AppWriter.Windows
 			{
 				// 96 / DpiX converts pixels to DIPs. At 144 DPI the factor is 0.667, so a screen
 				// 1920 px wide is 1280 DIPs.
-				dpiScale = 96.0 / (double)g.DpiX;
+				dpiScale = 96.0 / g.DpiX;
 			}
-			Rect scr = new Rect(new Point((double)screen.Bounds.Left * dpiScale, (double)screen.Bounds.Top * dpiScale), new Size((double)screen.Bounds.Width * dpiScale, (double)screen.Bounds.Height * dpiScale));
+			Rect scr = new Rect(new Point(screen.Bounds.Left * dpiScale, screen.Bounds.Top * dpiScale), new Size(screen.Bounds.Width * dpiScale, screen.Bounds.Height * dpiScale));
 			double left = Left + button.TranslatePoint(new Point(0.0, 0.0), this).X;
 			double top = Top + button.TranslatePoint(new Point(0.0, button.Height), this).Y;
 			Thickness borderMargins = default(Thickness);
