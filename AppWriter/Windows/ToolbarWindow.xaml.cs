@@ -719,10 +719,10 @@ namespace AppWriter.Windows
 				// overlaps no screen, the primary screen is used with maxArea 0.
 				if (winX <= mEX && mSX <= winEX && winY <= mEY && mSY <= winEY)
 				{
-					double w = (Math.Min(winEX, mEX) - Math.Max(winX, mSX)) * (Math.Min(winEY, mEY) - Math.Max(winY, mSY));
-					if (w > maxArea)
+					double overlapArea = (Math.Min(winEX, mEX) - Math.Max(winX, mSX)) * (Math.Min(winEY, mEY) - Math.Max(winY, mSY));
+					if (overlapArea > maxArea)
 					{
-						maxArea = w;
+						maxArea = overlapArea;
 						maxAreaScreen = screen;
 					}
 				}
@@ -782,8 +782,8 @@ namespace AppWriter.Windows
 			{
 				if (_service.SelectedPDF_Url_In_IE != null && _service.SelectedPDF_Url_In_IE.Contains("pdf"))
 				{
-					string pdfURL = Translations.If_you_want_PDF_to_work_better_with_AppWriter;
-					pdfURL += Translations.download_it_and_open_it_in_the_AppWriter_PDF_Viewer_instead;
+					string message = Translations.If_you_want_PDF_to_work_better_with_AppWriter;
+					message += Translations.download_it_and_open_it_in_the_AppWriter_PDF_Viewer_instead;
 					string caption = Translations.PDFinIENotSupported;
 					TimeSpan time = DateTime.Now - _latestPDFMessage;
 					double daysSince = time.TotalDays;
@@ -795,7 +795,7 @@ namespace AppWriter.Windows
 						System.Windows.Forms.MessageBox.Show(new System.Windows.Forms.Form
 						{
 							TopMost = true
-						}, pdfURL, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+						}, message, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
 					}
 					_service.ClearPDFURL();
 				}
@@ -810,8 +810,8 @@ namespace AppWriter.Windows
 			_isPlaying = true;
 			try
 			{
-				Reader win = await _service.GetLastNonIgnoredWindowReaderAsync();
-				if (win.CanSelect)
+				Reader reader = await _service.GetLastNonIgnoredWindowReaderAsync();
+				if (reader.CanSelect)
 				{
 					Dispatcher.FromThread(_readAloudWindowThread).Invoke(delegate
 					{
@@ -820,11 +820,11 @@ namespace AppWriter.Windows
 							_readAloudWindow.Hide();
 						}
 					});
-					await _service.ReadFromLastNonIgnoredWindowAsync(win);
+					await _service.ReadFromLastNonIgnoredWindowAsync(reader);
 				}
 				else
 				{
-					string selectedText = win.ReadSelection(out var _);
+					string selectedText = reader.ReadSelection(out var _);
 					if (!string.IsNullOrEmpty(selectedText))
 					{
 						// In this highlight mode the selection is copied into the read-aloud box,
@@ -843,7 +843,7 @@ namespace AppWriter.Windows
 						}
 						else
 						{
-							await _service.ReadFromLastNonIgnoredWindowAsync(win);
+							await _service.ReadFromLastNonIgnoredWindowAsync(reader);
 						}
 					}
 					else if (_snippingReaderWindow.IsVisible)
@@ -1428,10 +1428,10 @@ namespace AppWriter.Windows
 			// That happens only when the flipped top still lies below the screen top.
 			if (bottom > scr.Bottom)
 			{
-				double p = Top - button.TranslatePoint(new Point(0.0, 0.0), this).Y - windowHeight + borderMargins.Bottom + borderMargins.Top + BorderMargin.Top + 4.0;
-				if (p > scr.Top)
+				double aboveTop = Top - button.TranslatePoint(new Point(0.0, 0.0), this).Y - windowHeight + borderMargins.Bottom + borderMargins.Top + BorderMargin.Top + 4.0;
+				if (aboveTop > scr.Top)
 				{
-					top = p;
+					top = aboveTop;
 				}
 			}
 			if (left < scr.Left)
