@@ -1192,12 +1192,11 @@ namespace AppWriter.Windows
 			{
 				foreach (Window attachmentWindow in _attachmentWindows)
 				{
-					Window w = attachmentWindow;
 					attachmentWindow.Dispatcher.BeginInvoke((Action)delegate
 					{
-						if (w != sender)
+						if (attachmentWindow != sender)
 						{
-							w.Hide();
+							attachmentWindow.Hide();
 						}
 					});
 				}
