@@ -952,7 +952,7 @@ namespace AppWriter.Windows
 			});
 		}
 
-		private void SpeechToTextBtn_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+		private void SpeechToTextBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			try
 			{
