@@ -389,8 +389,8 @@ namespace AppWriter.Windows
 
                         // Adjust last prediction height to let blur window sizes match
                         var predictionNumber = ((Border)PredictionNumbers.Children[i]);
-                        // The literal 10 caps the number rows at the ten rows in the XAML.
-                        if (i == Math.Min(predictionsCount, 10) - 1)
+                        // The cap is the ten number rows in the XAML.
+                        if (i == Math.Min(predictionsCount, _maxVisiblePredictions) - 1)
                         {
                             predictionNumber.Height = 26;
                             predictionNumber.BorderThickness = new Thickness(0);
@@ -478,7 +478,7 @@ namespace AppWriter.Windows
                     }
 
                     // Last prediction
-                    if (absoluteIndex % _maxVisiblePredictions == Math.Min(predictionsCount, 10) - 1)
+                    if (absoluteIndex % _maxVisiblePredictions == Math.Min(predictionsCount, _maxVisiblePredictions) - 1)
                     {
                         // predictionsCount is the longer column, so the bottom border is dropped
                         // only on the shared last row in both columns.
@@ -534,7 +534,7 @@ namespace AppWriter.Windows
                     }
 
                     // Last prediction
-                    if (absoluteIndex % _maxVisiblePredictions == Math.Min(predictionsCount, 10) - 1)
+                    if (absoluteIndex % _maxVisiblePredictions == Math.Min(predictionsCount, _maxVisiblePredictions) - 1)
                     {
                         predictionBorder.BorderThickness = new Thickness(0);
                     }
