@@ -215,20 +215,20 @@ namespace AppWriter.Windows
                     // Wait for a message to be added to the queue
                     _showPredictionsResetEvent.WaitOne();
 
-                    PredictionResult event_;
+                    PredictionResult predictionResult;
                     lock (_showPredictionsQueue)
                     {
                         // Check for a the shutdown signal
                         if (_showPredictionsQueue.Contains(null)) break;
 
-                        event_ = _showPredictionsQueue.LastOrDefault();
+                        predictionResult = _showPredictionsQueue.LastOrDefault();
                         _showPredictionsQueue.Clear();
                     }
-                    if (event_ != null)
+                    if (predictionResult != null)
                     {
                         // Converted with the profile flags read at draw time, so the column split
                         // follows the current word/glossary settings.
-                        var predictions = InternalPredictionResult.FromPredictionResult(event_, _service.Profile.WordPredictions, _service.Profile.GlossaryPredictions);
+                        var predictions = InternalPredictionResult.FromPredictionResult(predictionResult, _service.Profile.WordPredictions, _service.Profile.GlossaryPredictions);
                         ShowPredictions(predictions);
                     }
                 }
@@ -426,27 +426,27 @@ namespace AppWriter.Windows
                         continue;
                     }
 
-                    var predictions_Prediction = predictions.PrimaryPredictions[absoluteIndex];
+                    var primaryPrediction = predictions.PrimaryPredictions[absoluteIndex];
 
                     var wordTextBlock = (TextBlock)prediction.Children[0];
                     // Typed "hel" with "Hello" shows "Hel" in bold followed by "lo". The bold part
                     // keeps the prediction's own casing. Clearing Text first drops the inlines
                     // left from the previous draw.
-                    if (predictions_Prediction.Word.ToLower().StartsWith(predictions.LastWord.ToLower()))
+                    if (primaryPrediction.Word.ToLower().StartsWith(predictions.LastWord.ToLower()))
                     {
                         wordTextBlock.Text = string.Empty;
 
                         // Min keeps both Substring calls within the word's length.
-                        var maxLength = Math.Min(predictions.LastWord.Length, predictions_Prediction.Word.Length);
-                        var bold = predictions_Prediction.Word.Substring(0, maxLength);
-                        var run = predictions_Prediction.Word.Substring(maxLength);
+                        var maxLength = Math.Min(predictions.LastWord.Length, primaryPrediction.Word.Length);
+                        var bold = primaryPrediction.Word.Substring(0, maxLength);
+                        var run = primaryPrediction.Word.Substring(maxLength);
 
                         wordTextBlock.Inlines.Add(new Bold(new Run(bold)));
                         wordTextBlock.Inlines.Add(run);
                     }
                     else
                     {
-                        wordTextBlock.Text = predictions_Prediction.Word;
+                        wordTextBlock.Text = primaryPrediction.Word;
                     }
 
                     wordTextBlock.Foreground = Brushes.Black;
@@ -456,7 +456,7 @@ namespace AppWriter.Windows
                     // and takes the glossary colour.
                     if (_service.Profile.WordPredictions)
                     {
-                        if (predictions_Prediction.ErrorTypes.Count() == 0)
+                        if (primaryPrediction.ErrorTypes.Count() == 0)
                         {
                             prediction.Background = Brushes.White;
                         }
@@ -1555,8 +1555,8 @@ namespace AppWriter.Windows
                 }
 
                 // These count only rows visible on the current page, 0 to 10 per column.
-                var itemCount1 = PrimaryPredictions.Children.ToList().Count(item => item.IsVisible);
-                var itemCount2 = SecondaryPredictions.Children.ToList().Count(item => item.IsVisible);
+                var visiblePrimaryCount = PrimaryPredictions.Children.ToList().Count(item => item.IsVisible);
+                var visibleSecondaryCount = SecondaryPredictions.Children.ToList().Count(item => item.IsVisible);
 
                 if (e.Alt && !e.Control)
                 {
@@ -1587,13 +1587,13 @@ namespace AppWriter.Windows
                             if (number == index)
                             {
                                 // Allow switch predictions
-                                if (type == InternalPredictionType.Primary && itemCount2 > number)
+                                if (type == InternalPredictionType.Primary && visibleSecondaryCount > number)
                                 {
                                     _altInserting = true;
                                     _service.NavigatingPredictions = true;
                                     _selectedPrediction = (DockPanel)((Border)SecondaryPredictions.Children[number]).Child;
                                 }
-                                else if (type == InternalPredictionType.Secondary && itemCount1 > number)
+                                else if (type == InternalPredictionType.Secondary && visiblePrimaryCount > number)
                                 {
                                     _altInserting = true;
                                     _service.NavigatingPredictions = true;
@@ -1617,11 +1617,11 @@ namespace AppWriter.Windows
                         // column, or in the secondary column if the primary page is shorter.
                         if (_selectedPrediction == prevSelectedPrediction)
                         {
-                            if (itemCount1 > number)
+                            if (visiblePrimaryCount > number)
                             {
                                 _selectedPrediction = (DockPanel)((Border)PrimaryPredictions.Children[number]).Child;
                             }
-                            else if (itemCount2 > number)
+                            else if (visibleSecondaryCount > number)
                             {
                                 _selectedPrediction = (DockPanel)((Border)SecondaryPredictions.Children[number]).Child;
                             }
@@ -1737,15 +1737,15 @@ namespace AppWriter.Windows
                         e.Handled = true;
                         // Right moves to the same row in the secondary column, or to its last
                         // visible row when that column is shorter.
-                        if (type == InternalPredictionType.Primary && itemCount2 > 0)
+                        if (type == InternalPredictionType.Primary && visibleSecondaryCount > 0)
                         {
-                            if (elementsIndex < itemCount2)
+                            if (elementsIndex < visibleSecondaryCount)
                             {
                                 _selectedPrediction = (DockPanel)((Border)SecondaryPredictions.Children[elementsIndex]).Child;
                             }
                             else
                             {
-                                _selectedPrediction = (DockPanel)((Border)SecondaryPredictions.Children[itemCount2 - 1]).Child;
+                                _selectedPrediction = (DockPanel)((Border)SecondaryPredictions.Children[visibleSecondaryCount - 1]).Child;
                             }
                         }
                     }
@@ -1754,13 +1754,13 @@ namespace AppWriter.Windows
                         e.Handled = true;
                         if (type == InternalPredictionType.Secondary && _currentPredictions.PrimaryPredictions.Count > 0)
                         {
-                            if (elementsIndex < itemCount1)
+                            if (elementsIndex < visiblePrimaryCount)
                             {
                                 _selectedPrediction = (DockPanel)((Border)PrimaryPredictions.Children[elementsIndex]).Child;
                             }
                             else
                             {
-                                _selectedPrediction = (DockPanel)((Border)PrimaryPredictions.Children[itemCount1 - 1]).Child;
+                                _selectedPrediction = (DockPanel)((Border)PrimaryPredictions.Children[visiblePrimaryCount - 1]).Child;
                             }
                         }
                     }
@@ -1821,11 +1821,11 @@ namespace AppWriter.Windows
                             {
                                 if (_currentPredictions.PrimaryPredictions.Count > 0)
                                 {
-                                    _selectedPrediction = (DockPanel)((Border)PrimaryPredictions.Children[itemCount1 - 1]).Child;
+                                    _selectedPrediction = (DockPanel)((Border)PrimaryPredictions.Children[visiblePrimaryCount - 1]).Child;
                                 }
                                 else if (_currentPredictions.SecondaryPredictions.Count > 0)
                                 {
-                                    _selectedPrediction = (DockPanel)((Border)SecondaryPredictions.Children[itemCount2 - 1]).Child;
+                                    _selectedPrediction = (DockPanel)((Border)SecondaryPredictions.Children[visibleSecondaryCount - 1]).Child;
                                 }
                             }
                             e.Handled = true;
