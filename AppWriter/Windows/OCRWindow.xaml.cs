@@ -1025,9 +1025,9 @@ namespace AppWriter.Windows
             {
                 if (Directory.Exists(directoryPath))
                 {
-                    var files2 = Directory.GetFiles(directoryPath);
+                    var files = Directory.GetFiles(directoryPath);
 
-                    foreach (var file in files2)
+                    foreach (var file in files)
                     {
                         File.Delete(file);
                     }
