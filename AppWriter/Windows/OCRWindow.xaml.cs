@@ -719,7 +719,7 @@ namespace AppWriter.Windows
                 // Page progress fills 5–95: 5 for splitting, then 90 spread evenly over the pages.
                 // For example, page 2 of 4 gives round(2 / 4 * 90) + 5 = 50, and the last page
                 // always gives 95.
-                percent = (int)Math.Round(((float)(i + 1) / (float)inputFiles.Count) * 90) + 5;
+                percent = (int)Math.Round(((float)(i + 1) / inputFiles.Count) * 90) + 5;
                 Progressbar.Value = percent;
                 OcrProgressLabel.Content = percent.ToString() + "%";
             }
