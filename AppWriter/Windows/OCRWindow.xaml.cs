@@ -161,19 +161,19 @@ namespace AppWriter.Windows
                         {
                             if(inputFileExtension.Contains("pdf") && PDFHelper.IsPasswordProtected(fileName))
                             {
-                                bool? _correctPassword = null;
+                                bool? correctPassword = null;
                                 string password = null;
 
-                                // _correctPassword starts as null, so the first dialog shows no
+                                // correctPassword starts as null, so the first dialog shows no
                                 // error. After a wrong password it is false, and the next dialog
                                 // shows HasError. Dismissing the dialog leaves the previous
                                 // selection as it was.
-                                while(_correctPassword != true)
+                                while(correctPassword != true)
                                 {
                                     var dialog = new PasswordDialog(fileName)
                                     {
                                         Owner = this,
-                                        HasError = !(_correctPassword ?? true)
+                                        HasError = !(correctPassword ?? true)
                                     };
 
                                     if (dialog.ShowDialog() != true)
@@ -182,7 +182,7 @@ namespace AppWriter.Windows
                                     }
 
                                     password = dialog.Password;
-                                    _correctPassword = PDFHelper.IsPasswordCorrect(fileName, password);
+                                    correctPassword = PDFHelper.IsPasswordCorrect(fileName, password);
                                 }
                                 _pdfPassword = password;
                                 _inputFileExtension = inputFileExtension;
