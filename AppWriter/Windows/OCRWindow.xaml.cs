@@ -319,7 +319,7 @@ namespace AppWriter.Windows
             _exportFormat = "pdf";
             ChooseSaveLocationButton.IsEnabled = true;
 
-            FixOutputLocationLabelLength(_outputFileExtension);
+            ChangeOutputFileExtension(_outputFileExtension);
 
             OutputFileThumbNailPDF.Visibility = Visibility.Visible;
             OutputFileThumbNailWORD.Visibility = Visibility.Collapsed;
@@ -333,7 +333,7 @@ namespace AppWriter.Windows
             _exportFormat = "word";
             ChooseSaveLocationButton.IsEnabled = true;
 
-            FixOutputLocationLabelLength(_outputFileExtension);
+            ChangeOutputFileExtension(_outputFileExtension);
 
             OutputFileThumbNailPDF.Visibility = Visibility.Collapsed;
             OutputFileThumbNailWORD.Visibility = Visibility.Visible;
@@ -347,7 +347,7 @@ namespace AppWriter.Windows
             _exportFormat = "text";
             ChooseSaveLocationButton.IsEnabled = true;
 
-            FixOutputLocationLabelLength(_outputFileExtension);
+            ChangeOutputFileExtension(_outputFileExtension);
 
             OutputFileThumbNailPDF.Visibility = Visibility.Collapsed;
             OutputFileThumbNailWORD.Visibility = Visibility.Collapsed;
@@ -392,7 +392,7 @@ namespace AppWriter.Windows
                 _outputFilePath = _sfd.FileName;
                 ChooseSaveLocationButton.Visibility = Visibility.Collapsed;
                 OutputLocationBorder.Visibility = Visibility.Visible;
-                FixOutputLocationLabelLength(_outputFileExtension);
+                ChangeOutputFileExtension(_outputFileExtension);
                 StartOCRButton.IsEnabled = true;
             }
             catch (Exception ex)
@@ -1044,7 +1044,7 @@ namespace AppWriter.Windows
         /// example, "C:\out\scan OCR.pdf" with ".docx" becomes "C:\out\scan OCR.docx". Before a
         /// path is chosen it does nothing.
         /// </summary>
-        private void FixOutputLocationLabelLength(string extension)
+        private void ChangeOutputFileExtension(string extension)
         {
             if (!String.IsNullOrEmpty(_outputFilePath))
             {
