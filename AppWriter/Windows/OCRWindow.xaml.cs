@@ -1054,7 +1054,7 @@ namespace AppWriter.Windows
                 }
                 _outputFilePath = _outputFilePath + extension;
                 OutputLocationLabel.Text = _outputFilePath;
-                OutputFileLabel.Text = Path.GetFileName(_outputFilePath); ;
+                OutputFileLabel.Text = Path.GetFileName(_outputFilePath);
             }
         }
 
