@@ -1960,7 +1960,7 @@ namespace AppWriter.Windows
 
             // Prevent the window from being activated
             int extendedStyle = WinApi.GetWindowLong(_handle, GWL_EXSTYLE);
-            extendedStyle = extendedStyle | 0x08000000; // WS_EX_NOACTIVATE
+            extendedStyle = extendedStyle | WinApi.WS_EX_NOACTIVATE;
             WinApi.SetWindowLong(_handle, GWL_EXSTYLE, extendedStyle);
 
             // The hook answers WM_MOUSEACTIVATE with MA_NOACTIVATE, so clicks in the box do not
