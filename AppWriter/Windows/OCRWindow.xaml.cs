@@ -161,19 +161,19 @@ namespace AppWriter.Windows
                         {
                             if(inputFileExtension.Contains("pdf") && PDFHelper.IsPasswordProtected(fileName))
                             {
-                                bool? _correctPassword = null;
+                                bool? correctPassword = null;
                                 string password = null;
 
-                                // _correctPassword starts as null, so the first dialog shows no
+                                // correctPassword starts as null, so the first dialog shows no
                                 // error. After a wrong password it is false, and the next dialog
                                 // shows HasError. Dismissing the dialog leaves the previous
                                 // selection as it was.
-                                while(_correctPassword != true)
+                                while(correctPassword != true)
                                 {
                                     var dialog = new PasswordDialog(fileName)
                                     {
                                         Owner = this,
-                                        HasError = !(_correctPassword ?? true)
+                                        HasError = !(correctPassword ?? true)
                                     };
 
                                     if (dialog.ShowDialog() != true)
@@ -182,7 +182,7 @@ namespace AppWriter.Windows
                                     }
 
                                     password = dialog.Password;
-                                    _correctPassword = PDFHelper.IsPasswordCorrect(fileName, password);
+                                    correctPassword = PDFHelper.IsPasswordCorrect(fileName, password);
                                 }
                                 _pdfPassword = password;
                                 _inputFileExtension = inputFileExtension;
@@ -319,7 +319,7 @@ namespace AppWriter.Windows
             _exportFormat = "pdf";
             ChooseSaveLocationButton.IsEnabled = true;
 
-            FixOutputLocationLabelLength(_outputFileExtension);
+            ChangeOutputFileExtension(_outputFileExtension);
 
             OutputFileThumbNailPDF.Visibility = Visibility.Visible;
             OutputFileThumbNailWORD.Visibility = Visibility.Collapsed;
@@ -333,7 +333,7 @@ namespace AppWriter.Windows
             _exportFormat = "word";
             ChooseSaveLocationButton.IsEnabled = true;
 
-            FixOutputLocationLabelLength(_outputFileExtension);
+            ChangeOutputFileExtension(_outputFileExtension);
 
             OutputFileThumbNailPDF.Visibility = Visibility.Collapsed;
             OutputFileThumbNailWORD.Visibility = Visibility.Visible;
@@ -347,7 +347,7 @@ namespace AppWriter.Windows
             _exportFormat = "text";
             ChooseSaveLocationButton.IsEnabled = true;
 
-            FixOutputLocationLabelLength(_outputFileExtension);
+            ChangeOutputFileExtension(_outputFileExtension);
 
             OutputFileThumbNailPDF.Visibility = Visibility.Collapsed;
             OutputFileThumbNailWORD.Visibility = Visibility.Collapsed;
@@ -392,7 +392,7 @@ namespace AppWriter.Windows
                 _outputFilePath = _sfd.FileName;
                 ChooseSaveLocationButton.Visibility = Visibility.Collapsed;
                 OutputLocationBorder.Visibility = Visibility.Visible;
-                FixOutputLocationLabelLength(_outputFileExtension);
+                ChangeOutputFileExtension(_outputFileExtension);
                 StartOCRButton.IsEnabled = true;
             }
             catch (Exception ex)
@@ -719,7 +719,7 @@ namespace AppWriter.Windows
                 // Page progress fills 5–95: 5 for splitting, then 90 spread evenly over the pages.
                 // For example, page 2 of 4 gives round(2 / 4 * 90) + 5 = 50, and the last page
                 // always gives 95.
-                percent = (int)Math.Round(((float)(i + 1) / (float)inputFiles.Count) * 90) + 5;
+                percent = (int)Math.Round(((float)(i + 1) / inputFiles.Count) * 90) + 5;
                 Progressbar.Value = percent;
                 OcrProgressLabel.Content = percent.ToString() + "%";
             }
@@ -1025,9 +1025,9 @@ namespace AppWriter.Windows
             {
                 if (Directory.Exists(directoryPath))
                 {
-                    var files2 = Directory.GetFiles(directoryPath);
+                    var files = Directory.GetFiles(directoryPath);
 
-                    foreach (var file in files2)
+                    foreach (var file in files)
                     {
                         File.Delete(file);
                     }
@@ -1044,7 +1044,7 @@ namespace AppWriter.Windows
         /// example, "C:\out\scan OCR.pdf" with ".docx" becomes "C:\out\scan OCR.docx". Before a
         /// path is chosen it does nothing.
         /// </summary>
-        private void FixOutputLocationLabelLength(string extension)
+        private void ChangeOutputFileExtension(string extension)
         {
             if (!String.IsNullOrEmpty(_outputFilePath))
             {
@@ -1054,7 +1054,7 @@ namespace AppWriter.Windows
                 }
                 _outputFilePath = _outputFilePath + extension;
                 OutputLocationLabel.Text = _outputFilePath;
-                OutputFileLabel.Text = Path.GetFileName(_outputFilePath); ;
+                OutputFileLabel.Text = Path.GetFileName(_outputFilePath);
             }
         }
 

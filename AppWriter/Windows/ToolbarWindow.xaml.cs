@@ -310,9 +310,8 @@ namespace AppWriter.Windows
 			// style, AdjustPosition and DockHelper all need it or a PresentationSource.
 			_handle = new WindowInteropHelper(this).Handle;
 			AppWriterService.AddWindowToIgnoreList(_handle);
-			// -20 and 128 are GWL_EXSTYLE and WS_EX_TOOLWINDOW. The tool-window style keeps the
-			// toolbar off the taskbar and the Alt+Tab list.
-			SetWindowLong(_handle, -20, GetWindowLong(_handle, -20) | 128);
+			// The tool-window style keeps the toolbar off the taskbar and the Alt+Tab list.
+			SetWindowLong(_handle, GWL_EXSTYLE, GetWindowLong(_handle, GWL_EXSTYLE) | WS_EX_TOOLWINDOW);
 			// Owner is set only for windows created on this thread. WPF refuses an owner that
 			// lives on another dispatcher thread, so the dictionary, read-aloud, speech-to-text
 			// and snipping windows are never owned.
@@ -638,8 +637,8 @@ namespace AppWriter.Windows
 			if (_mouseDownButton != null || _loadingButton != null)
 			{
 				AppWriterService.AddWindowToNonActivatableList(_handle);
-				int exstyle = GetWindowLong(_handle, -20);
-				SetWindowLong(_handle, -20, exstyle | 134217728);
+				int exstyle = GetWindowLong(_handle, GWL_EXSTYLE);
+				SetWindowLong(_handle, GWL_EXSTYLE, exstyle | WS_EX_NOACTIVATE);
 			}
 		}
 
@@ -649,10 +648,10 @@ namespace AppWriter.Windows
 			if (_mouseDownButton != null || _loadingButton != null)
 			{
 				AppWriterService.RemoveWindowsFromNonActivatableList(_handle);
-				int exstyle = GetWindowLong(_handle, -20);
+				int exstyle = GetWindowLong(_handle, GWL_EXSTYLE);
 				// The mask is the bitwise complement of WS_EX_NOACTIVATE, so only that style bit
 				// is cleared.
-				SetWindowLong(_handle, -20, exstyle & -134217729);
+				SetWindowLong(_handle, GWL_EXSTYLE, exstyle & WS_EX_NOACTIVATE_OFF);
 				_mouseDownButton = null;
 				_loadingButton = null;
 				if (_focusOutTimer == null)
@@ -714,16 +713,16 @@ namespace AppWriter.Windows
 			{
 				double mSX = screen.Bounds.X;
 				double mSY = screen.Bounds.Y;
-				double mEX = mSX + (double)screen.Bounds.Width;
-				double mEY = mSY + (double)screen.Bounds.Height;
+				double mEX = mSX + screen.Bounds.Width;
+				double mEY = mSY + screen.Bounds.Height;
 				// The screen with the largest overlap with the toolbar wins. If the toolbar
 				// overlaps no screen, the primary screen is used with maxArea 0.
 				if (winX <= mEX && mSX <= winEX && winY <= mEY && mSY <= winEY)
 				{
-					double w = (Math.Min(winEX, mEX) - Math.Max(winX, mSX)) * (Math.Min(winEY, mEY) - Math.Max(winY, mSY));
-					if (w > maxArea)
+					double overlapArea = (Math.Min(winEX, mEX) - Math.Max(winX, mSX)) * (Math.Min(winEY, mEY) - Math.Max(winY, mSY));
+					if (overlapArea > maxArea)
 					{
-						maxArea = w;
+						maxArea = overlapArea;
 						maxAreaScreen = screen;
 					}
 				}
@@ -739,8 +738,8 @@ namespace AppWriter.Windows
 			{
 				double mSX2 = maxAreaScreen.Bounds.X;
 				double mSY2 = maxAreaScreen.Bounds.Y;
-				double mEX2 = mSX2 + (double)maxAreaScreen.Bounds.Width;
-				double mEY2 = mSY2 + (double)maxAreaScreen.Bounds.Height;
+				double mEX2 = mSX2 + maxAreaScreen.Bounds.Width;
+				double mEY2 = mSY2 + maxAreaScreen.Bounds.Height;
 				if (winX < mSX2)
 				{
 					Left = mSX2 / scale;
@@ -783,8 +782,8 @@ namespace AppWriter.Windows
 			{
 				if (_service.SelectedPDF_Url_In_IE != null && _service.SelectedPDF_Url_In_IE.Contains("pdf"))
 				{
-					string pdfURL = Translations.If_you_want_PDF_to_work_better_with_AppWriter;
-					pdfURL += Translations.download_it_and_open_it_in_the_AppWriter_PDF_Viewer_instead;
+					string message = Translations.If_you_want_PDF_to_work_better_with_AppWriter;
+					message += Translations.download_it_and_open_it_in_the_AppWriter_PDF_Viewer_instead;
 					string caption = Translations.PDFinIENotSupported;
 					TimeSpan time = DateTime.Now - _latestPDFMessage;
 					double daysSince = time.TotalDays;
@@ -796,7 +795,7 @@ namespace AppWriter.Windows
 						System.Windows.Forms.MessageBox.Show(new System.Windows.Forms.Form
 						{
 							TopMost = true
-						}, pdfURL, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+						}, message, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
 					}
 					_service.ClearPDFURL();
 				}
@@ -811,8 +810,8 @@ namespace AppWriter.Windows
 			_isPlaying = true;
 			try
 			{
-				Reader win = await _service.GetLastNonIgnoredWindowReaderAsync();
-				if (win.CanSelect)
+				Reader reader = await _service.GetLastNonIgnoredWindowReaderAsync();
+				if (reader.CanSelect)
 				{
 					Dispatcher.FromThread(_readAloudWindowThread).Invoke(delegate
 					{
@@ -821,11 +820,11 @@ namespace AppWriter.Windows
 							_readAloudWindow.Hide();
 						}
 					});
-					await _service.ReadFromLastNonIgnoredWindowAsync(win);
+					await _service.ReadFromLastNonIgnoredWindowAsync(reader);
 				}
 				else
 				{
-					string selectedText = win.ReadSelection(out var _);
+					string selectedText = reader.ReadSelection(out var _);
 					if (!string.IsNullOrEmpty(selectedText))
 					{
 						// In this highlight mode the selection is copied into the read-aloud box,
@@ -844,7 +843,7 @@ namespace AppWriter.Windows
 						}
 						else
 						{
-							await _service.ReadFromLastNonIgnoredWindowAsync(win);
+							await _service.ReadFromLastNonIgnoredWindowAsync(reader);
 						}
 					}
 					else if (_snippingReaderWindow.IsVisible)
@@ -953,7 +952,7 @@ namespace AppWriter.Windows
 			});
 		}
 
-		private void SpeechToTextBtn_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+		private void SpeechToTextBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			try
 			{
@@ -1193,12 +1192,11 @@ namespace AppWriter.Windows
 			{
 				foreach (Window attachmentWindow in _attachmentWindows)
 				{
-					Window w = attachmentWindow;
 					attachmentWindow.Dispatcher.BeginInvoke((Action)delegate
 					{
-						if (w != sender)
+						if (attachmentWindow != sender)
 						{
-							w.Hide();
+							attachmentWindow.Hide();
 						}
 					});
 				}
@@ -1399,9 +1397,9 @@ namespace AppWriter.Windows
 			{
 				// 96 / DpiX converts pixels to DIPs. At 144 DPI the factor is 0.667, so a screen
 				// 1920 px wide is 1280 DIPs.
-				dpiScale = 96.0 / (double)g.DpiX;
+				dpiScale = 96.0 / g.DpiX;
 			}
-			Rect scr = new Rect(new Point((double)screen.Bounds.Left * dpiScale, (double)screen.Bounds.Top * dpiScale), new Size((double)screen.Bounds.Width * dpiScale, (double)screen.Bounds.Height * dpiScale));
+			Rect scr = new Rect(new Point(screen.Bounds.Left * dpiScale, screen.Bounds.Top * dpiScale), new Size(screen.Bounds.Width * dpiScale, screen.Bounds.Height * dpiScale));
 			double left = Left + button.TranslatePoint(new Point(0.0, 0.0), this).X;
 			double top = Top + button.TranslatePoint(new Point(0.0, button.Height), this).Y;
 			Thickness borderMargins = default(Thickness);
@@ -1429,10 +1427,10 @@ namespace AppWriter.Windows
 			// That happens only when the flipped top still lies below the screen top.
 			if (bottom > scr.Bottom)
 			{
-				double p = Top - button.TranslatePoint(new Point(0.0, 0.0), this).Y - windowHeight + borderMargins.Bottom + borderMargins.Top + BorderMargin.Top + 4.0;
-				if (p > scr.Top)
+				double aboveTop = Top - button.TranslatePoint(new Point(0.0, 0.0), this).Y - windowHeight + borderMargins.Bottom + borderMargins.Top + BorderMargin.Top + 4.0;
+				if (aboveTop > scr.Top)
 				{
-					top = p;
+					top = aboveTop;
 				}
 			}
 			if (left < scr.Left)
