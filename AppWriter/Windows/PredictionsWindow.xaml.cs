@@ -874,7 +874,7 @@ namespace AppWriter.Windows
 
                 if(_limitedContextPopup.IsVisible)
                 {
-                    UpdatedLimitedContextPopupPosition();
+                    UpdateLimitedContextPopupPosition();
                 }
             });
         }
@@ -883,7 +883,7 @@ namespace AppWriter.Windows
         /// Centres the popup over the info icon and places its bottom edge 2 units above the icon's
         /// top, adjusted by WindowBottomMargin.
         /// </summary>
-        private void UpdatedLimitedContextPopupPosition()
+        private void UpdateLimitedContextPopupPosition()
         {
             // Center tooltip to icon
             System.Windows.Point iconPosition = IsContextLimitedInfoIcon.TransformToAncestor(this).Transform(new Point(IsContextLimitedInfoIcon.ActualWidth / 2, 0));
@@ -1106,7 +1106,7 @@ namespace AppWriter.Windows
         private void IsContextLimitedInfoIcon_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             _limitedContextPopup.Show();
-            UpdatedLimitedContextPopupPosition();
+            UpdateLimitedContextPopupPosition();
         }
 
         private void Mute_Click(object sender, RoutedEventArgs e)
@@ -2021,7 +2021,7 @@ namespace AppWriter.Windows
 
             if(_limitedContextPopup.IsVisible)
             {
-                UpdatedLimitedContextPopupPosition();
+                UpdateLimitedContextPopupPosition();
             }
         }
 
