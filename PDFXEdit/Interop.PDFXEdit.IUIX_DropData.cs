@@ -11,7 +11,7 @@ namespace PDFXEdit
     [Guid("05967c74-c2ab-4944-80e9-b21159d3748b")]
     [ComImport]
     [ComConversionLoss]
-    [InterfaceType(1)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IUIX_DropData
     {
         [DispId(1610678272)]

@@ -8,9 +8,9 @@ namespace PDFXEdit
     /// slot.
     /// </summary>
     [Guid("f3a88e81-7d24-4b55-828e-b4bbc5ea6d8f")]
-    [TypeLibType(128)]
+    [TypeLibType(TypeLibTypeFlags.FNonExtensible)]
     [ComImport]
-    [InterfaceType(1)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IUIX_DropTargetSupport
     {
         [MethodImpl(MethodImplOptions.InternalCall)]
