@@ -1407,7 +1407,7 @@ namespace AppWriter.GarveTec_API
 				HttpFormUpload request = new HttpFormUpload( serviceUrl );
 				string fileId = "";
 				request.CookieContainer = this._cookieJar;
-				request.Headers.Add( "GarveTec-Application","appwriter_windows" );
+				request.Headers.Add( "GarveTec-Application",ApplicationName );
 				request.Headers.Add( "GarveTec-User-Session-ID",AppWriter.Core.ConfigurationManager.Configuration.SessionId );
 
 				JObject parameters = new JObject();
@@ -1550,7 +1550,7 @@ namespace AppWriter.GarveTec_API
 
 				HttpFormUpload request = new HttpFormUpload( serviceUrl );
 				request.CookieContainer = this._cookieJar;
-				request.Headers.Add( "GarveTec-Application","appwriter_windows" );
+				request.Headers.Add( "GarveTec-Application",ApplicationName );
 				request.Headers.Add( "GarveTec-User-Session-ID",AppWriter.Core.ConfigurationManager.Configuration.SessionId );
 
 				JObject parameters = new JObject();
