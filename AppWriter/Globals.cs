@@ -460,6 +460,6 @@ namespace AppWriter
 
             new Voice("zh-HK", "zh_hk_sinji",       "Sin-Ji",   null,                           null,                           false),
         });
-    };
+    }
  
 }
