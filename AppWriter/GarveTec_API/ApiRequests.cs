@@ -975,15 +975,14 @@ namespace AppWriter.GarveTec_API
 
 				PredictionResult res = new PredictionResult( text );
 				var glossary = (JArray)response["glossary"];
-				var directs = (JArray)response["speechModel"];
+				var speechModel = (JArray)response["speechModel"];
 
 				foreach( JToken jt in glossary )
 				{
-					var g = (string)jt;
-					res.GlossaryPredictions.Add( g );
+					res.GlossaryPredictions.Add( (string)jt );
 				}
 
-				foreach( JObject jo in directs )
+				foreach( JObject jo in speechModel )
 				{
 					// The errorTypes parameter is reused as a fresh list for each returned word;
 					// the caller's collection is not changed.
@@ -1058,15 +1057,14 @@ namespace AppWriter.GarveTec_API
 			}
 			PredictionResult res = new PredictionResult( text );
 			var glossary = (JArray)response["data"]["glossary"];
-			var directs = (JArray)response["data"]["speechModel"];
+			var speechModel = (JArray)response["data"]["speechModel"];
 
 			foreach( JToken jt in glossary )
 			{
-				var g = (string)jt;
-				res.GlossaryPredictions.Add( g );
+				res.GlossaryPredictions.Add( (string)jt );
 			}
 
-			foreach( JObject jo in directs )
+			foreach( JObject jo in speechModel )
 			{
 				errorTypes = new ErrorTypes();
 				var ets = (JArray)jo["transforms"];
