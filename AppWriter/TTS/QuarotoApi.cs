@@ -197,7 +197,7 @@ namespace AppWriter.TTS
                         {
                             // The last word lasts until the end of the audio. E.g. 44100 samples
                             // at 22050 Hz is 2.0 s, so a word starting at 1.6 s lasts 0.4 s.
-                            parts[iCountParts - 1].AudioDuration = (float)iTotSamples / (float)sampleRate - parts[iCountParts - 1].AudioTime;
+                            parts[iCountParts - 1].AudioDuration = (float)iTotSamples / sampleRate - parts[iCountParts - 1].AudioTime;
                         }
                     }
                     finally
@@ -314,7 +314,7 @@ namespace AppWriter.TTS
             uint uiSmplDataLen32 = BitConverter.ToUInt32(byteBuffer, 0);
 
             // Two bytes per 16-bit sample, e.g. 2205 samples add 4410 bytes.
-            uint uiSmplDataAddSize32 = (short)16 / 8 * iNumSamples;
+            uint uiSmplDataAddSize32 = 16 / 8 * iNumSamples;
 
 
             // 8 plus the RIFF size is the current end of the file, where the new samples go.
