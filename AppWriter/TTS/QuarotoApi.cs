@@ -126,7 +126,7 @@ namespace AppWriter.TTS
                 // is never inspected, so a failed request does not block later ones.
                 task = _lastTask.ContinueWith(t =>
                 {
-                    List<TTSMark> parts = new List<TTSMark>();
+                    List<TTSMark> marks = new List<TTSMark>();
                     NQuarotoInstance instance = null;
                     NQuarotoVoice voice = null;
                     NQuarotoStreamer streamer = null;
@@ -147,7 +147,7 @@ namespace AppWriter.TTS
                         RiffInit(outStream, sampleRate);
 
                         int iTotSamples = 0;
-                        int iCountParts = 0;
+                        int iCountMarks = 0;
 
                         NQuarotoWave waveObj;
                         // Each synth call yields about a tenth of a second of audio, e.g. 2205
@@ -158,23 +158,23 @@ namespace AppWriter.TTS
                             {
                                 if (boundaryMark.getType() == NQuarotoBoundaryMark.Type.WORD)
                                 {
-                                    TTSMark part = new TTSMark();
-                                    part.TextIndex = boundaryMark.getStartTextOffset();
+                                    TTSMark mark = new TTSMark();
+                                    mark.TextIndex = boundaryMark.getStartTextOffset();
                                     // Mark offsets are relative to the current chunk, so samples
                                     // already written are added. E.g. 4410 earlier samples plus
                                     // offset 1102 at 22050 Hz gives 0.25 s.
-                                    part.AudioTime = ((float)boundaryMark.getSampleOffset() + iTotSamples) / sampleRate;
-                                    part.TextLength = boundaryMark.getEndTextOffset() - part.TextIndex;
+                                    mark.AudioTime = ((float)boundaryMark.getSampleOffset() + iTotSamples) / sampleRate;
+                                    mark.TextLength = boundaryMark.getEndTextOffset() - mark.TextIndex;
 
-                                    if (iCountParts > 0)
+                                    if (iCountMarks > 0)
                                     {
                                         // A word's duration is only known once the next word
                                         // starts, so it includes any pause before that word.
-                                        parts[iCountParts - 1].AudioDuration = part.AudioTime - parts[iCountParts - 1].AudioTime;
+                                        marks[iCountMarks - 1].AudioDuration = mark.AudioTime - marks[iCountMarks - 1].AudioTime;
                                     }
-                                    parts.Add(part);
+                                    marks.Add(mark);
 
-                                    iCountParts++;
+                                    iCountMarks++;
                                 }
                             }
 
@@ -193,11 +193,11 @@ namespace AppWriter.TTS
                             return null;
                         }
 
-                        if (parts.Count() > 0 && parts.Count() > iCountParts - 1)
+                        if (marks.Count() > 0 && marks.Count() > iCountMarks - 1)
                         {
                             // The last word lasts until the end of the audio. E.g. 44100 samples
                             // at 22050 Hz is 2.0 s, so a word starting at 1.6 s lasts 0.4 s.
-                            parts[iCountParts - 1].AudioDuration = (float)iTotSamples / sampleRate - parts[iCountParts - 1].AudioTime;
+                            marks[iCountMarks - 1].AudioDuration = (float)iTotSamples / sampleRate - marks[iCountMarks - 1].AudioTime;
                         }
                     }
                     finally
@@ -209,7 +209,7 @@ namespace AppWriter.TTS
                     }
                     // Rewound so the caller reads the WAV from its first byte.
                     outStream.Position = 0;
-                    return new StreamTTSResult(ssmlResult.Text, parts, Codec.WAVE, outStream);
+                    return new StreamTTSResult(ssmlResult.Text, marks, Codec.WAVE, outStream);
                 });
                 _lastTask = task;
             }
