@@ -47,7 +47,7 @@ namespace AppWriter.NLP
         private static extern IntPtr InnerGenerateSsml(byte[] text, int prosodyRate, byte[] csvReplacements);
 
         [DllImport(@"Lib\nlp.dll", EntryPoint = "ConvertTtsMarks")]
-        private static extern IntPtr InnerConvertTtsMarks(byte[] csvTtsMarks, byte[] commaSeparatedOriginalindices);
+        private static extern IntPtr InnerConvertTtsMarks(byte[] csvTtsMarks, byte[] commaSeparatedOriginalIndices);
 
         public NlpManager(AppWriterService service)
         {
@@ -472,8 +472,8 @@ namespace AppWriter.NLP
                 // Each mark becomes one CSV line ending in "\n", including the last. No marks
                 // gives an empty string.
                 var csvTtsMarks = string.Join("", ttsMarks.Select(m => m.ToCsv() + "\n"));
-                var commaSeparatedOriginalindices = string.Join(",", ssmlResult.OriginalIndices);
-                var resultPtr = InnerConvertTtsMarks(Encoding.UTF8.GetBytes(csvTtsMarks + "\0"), Encoding.UTF8.GetBytes(commaSeparatedOriginalindices + "\0"));
+                var commaSeparatedOriginalIndices = string.Join(",", ssmlResult.OriginalIndices);
+                var resultPtr = InnerConvertTtsMarks(Encoding.UTF8.GetBytes(csvTtsMarks + "\0"), Encoding.UTF8.GetBytes(commaSeparatedOriginalIndices + "\0"));
                 var jsonString = resultPtr.PtrToStringUTF8();
                 Free(resultPtr);
 
