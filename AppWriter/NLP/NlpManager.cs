@@ -234,8 +234,7 @@ namespace AppWriter.NLP
             // readSpeed is clamped to 1..17 and used 1-based, so readSpeed 1 reads index 0 and 17
             // reads index 16, the last of the 17 entries every table holds. For example, "default"
             // at speed 9 gives 134, and speed 0 or 40 is treated as 1 or 17.
-            var prosodyRate = _readSpeedProsodyRates[voice][readSpeed - 1];
-            return prosodyRate;
+            return _readSpeedProsodyRates[voice][readSpeed - 1];
         }
 
         public int ProsodyRateToReadSpeed(string voice, int prosodyRate)
@@ -321,8 +320,7 @@ namespace AppWriter.NLP
                 return new List<string>();
 
             var json = JObject.Parse(jsonString);
-            var glossary = json["glossary"].Select(g => (string)g).ToList();
-            return glossary;
+            return json["glossary"].Select(g => (string)g).ToList();
         }
 
         private PredictionResult OfflineGetPredictions(string text, string language, Glossaries glossaries, ErrorTypes errorTypes)
@@ -415,8 +413,7 @@ namespace AppWriter.NLP
                 var json = JObject.Parse(jsonString);
                 // "sentences" is the list of split sentences. "lastCharEndsSentence" tells whether
                 // the text's final character closes a sentence.
-                var parsedText = new ParsedText(json["sentences"].ToObject<IEnumerable<string>>(), (bool)json["lastCharEndsSentence"]);
-                return parsedText;
+                return new ParsedText(json["sentences"].ToObject<IEnumerable<string>>(), (bool)json["lastCharEndsSentence"]);
             }
             catch (Exception ex)
             {
@@ -449,13 +446,12 @@ namespace AppWriter.NLP
                 Free(resultPtr);
 
                 var json = JObject.Parse(jsonString);
-                var result = new SsmlResult
+                return new SsmlResult
                 {
                     Text = text,
                     Ssml = (string)json["ssml"],
                     OriginalIndices = ((JArray)json["originalIndices"]).ToObject<int[]>()
                 };
-                return result;
             }
             catch (Exception ex)
             {
@@ -481,8 +477,7 @@ namespace AppWriter.NLP
                 // The native side returns the marks already mapped to text positions. textIndex
                 // and textLength refer to the original text, while audioTime and audioDuration are
                 // taken over unchanged.
-                var ttsMarksResult = jsonArray.Select(mark => new TTSMark {TextIndex = (int)mark["textIndex"], TextLength = (int)mark["textLength"], AudioTime = (float)mark["audioTime"], AudioDuration = (float)mark["audioDuration"] }).ToList();
-                return ttsMarksResult;
+                return jsonArray.Select(mark => new TTSMark {TextIndex = (int)mark["textIndex"], TextLength = (int)mark["textLength"], AudioTime = (float)mark["audioTime"], AudioDuration = (float)mark["audioDuration"] }).ToList();
             }
             catch (Exception ex)
             {
