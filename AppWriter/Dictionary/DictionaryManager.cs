@@ -185,9 +185,7 @@ namespace AppWriter.Dictionary
                 reader.Read(encryptedResult, 0, index.Length);
             }
 
-            var result = Cryptography.DecryptBytes(encryptedResult, Encoding.ASCII.GetBytes(EncryptionKey), Encoding.ASCII.GetBytes(index.DictionaryId.ToString().PadLeft(16, '0')));
-
-            return result;
+            return Cryptography.DecryptBytes(encryptedResult, Encoding.ASCII.GetBytes(EncryptionKey), Encoding.ASCII.GetBytes(index.DictionaryId.ToString().PadLeft(16, '0')));
         }
     }
 }
