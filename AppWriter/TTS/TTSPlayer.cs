@@ -257,11 +257,11 @@ namespace AppWriter.TTS
         private MemoryStream GetLetterMp3(string voice, string letter, ReadLettersType readLettersType)
         {
             var assembly = typeof(TTSPlayer).Assembly;
-            var resourceName = (readLettersType == ReadLettersType.Name ? "name" : "sound");
+            var soundKind = (readLettersType == ReadLettersType.Name ? "name" : "sound");
             // The resource name is built from the voice, the kind of sound and the lower-cased
             // letter; when there is no match the stream is null and a
             // MissingLetterSoundFileException is raised.
-            using (var stream = assembly.GetManifestResourceStream("AppWriter.Resources.Sound_files."+voice+"."+resourceName+"_" + letter.ToLower() + ".mp3"))
+            using (var stream = assembly.GetManifestResourceStream("AppWriter.Resources.Sound_files."+voice+"."+soundKind+"_" + letter.ToLower() + ".mp3"))
             {
                 if (stream == null)
                 {
