@@ -419,7 +419,7 @@ namespace AppWriter.TTS
                     {
                         var eventProperty = new Dictionary<string, string>()
                         {
-                            {"word_count", (wordCount).ToString()},
+                            {"word_count", wordCount.ToString()},
                             {"voice_selected", _voice}
                         };
                         _appWriterService.GoogleAnalyticsHelper.PostEvent("SpeechStarted", "Feature", "Read Aloud", eventProperty);
