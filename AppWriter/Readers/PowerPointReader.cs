@@ -247,21 +247,21 @@ namespace AppWriter.Readers
 
                 for (int i = 1; i <= slideCount; i++)
                 {
-                    var activeSlide = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
-                    var shapes = BindingWrapper.GetProperty(activeSlide, "Shapes");
+                    var slideItem = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
+                    var shapes = BindingWrapper.GetProperty(slideItem, "Shapes");
                     var shapeCount = (int)BindingWrapper.GetProperty(shapes, "Count");
 
                     for (int j = 1; j <= shapeCount; j++)
                     {
-                        var activeShape = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
+                        var shapeItem = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
 
                         // All slides are walked, but only shapes on the slide shown in the view,
                         // and only those with a text frame, are collected. The comparison is on
                         // the COM wrapper references.
-                        if (slide != activeSlide || (MsoTriState)BindingWrapper.GetProperty(activeShape, "HasTextFrame") != MsoTriState.msoTrue)
+                        if (slide != slideItem || (MsoTriState)BindingWrapper.GetProperty(shapeItem, "HasTextFrame") != MsoTriState.msoTrue)
                             continue;
 
-                        var textFrame = BindingWrapper.GetProperty(activeShape, "TextFrame");
+                        var textFrame = BindingWrapper.GetProperty(shapeItem, "TextFrame");
                         var textRange = BindingWrapper.GetProperty(textFrame, "TextRange");
                         var text = (string)BindingWrapper.GetProperty(textRange, "Text");
 
@@ -270,7 +270,7 @@ namespace AppWriter.Readers
                         // The reference match marks the frame holding the selection. From this
                         // frame on, every later entry gets HasCaret true, because caretFound stays
                         // set.
-                        if (shape == activeShape)
+                        if (shape == shapeItem)
                         {
                             caretFound = true;
 
@@ -320,24 +320,24 @@ namespace AppWriter.Readers
                     {
                         for (int i = 1; i <= slideCount; i++)
                         {
-                            var activeSlide = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
+                            var slideItem = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
 
-                            if (slide == activeSlide)
+                            if (slide == slideItem)
                             {
-                                var notesPage = BindingWrapper.GetProperty(activeSlide, "NotesPage");
+                                var notesPage = BindingWrapper.GetProperty(slideItem, "NotesPage");
                                 var shapes = BindingWrapper.GetProperty(notesPage, "Shapes");
                                 var shapeCount = (int)BindingWrapper.GetProperty(shapes, "Count");
 
                                 // Only notes-page shapes 1 to Count-1 are visited.
                                 for (int j = 1; j <= shapeCount - 1; j++)
                                 {
-                                    var activeShape = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
-                                    var hasTextFrame = (MsoTriState)BindingWrapper.GetProperty(activeShape, "HasTextFrame");
+                                    var shapeItem = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
+                                    var hasTextFrame = (MsoTriState)BindingWrapper.GetProperty(shapeItem, "HasTextFrame");
 
                                     if (hasTextFrame != MsoTriState.msoTrue)
                                         continue;
 
-                                    var textFrame = BindingWrapper.GetProperty(activeShape, "TextFrame");
+                                    var textFrame = BindingWrapper.GetProperty(shapeItem, "TextFrame");
                                     var textRange = BindingWrapper.GetProperty(textFrame, "TextRange");
                                     var text = (string)BindingWrapper.GetProperty(textRange, "Text");
 
