@@ -178,9 +178,7 @@ namespace AppWriter.Readers
             try
             {
                 var shapeRange = BindingWrapper.GetProperty(selection, "ShapeRange");
-                var shape = BindingWrapper.GetProperty(shapeRange, "Item", new object[] { 1 }); //parameters - indexes in array
-
-                return shape;
+                return BindingWrapper.GetProperty(shapeRange, "Item", new object[] { 1 }); //parameters - indexes in array
             }
             catch (Exception ex)
             {
@@ -189,8 +187,7 @@ namespace AppWriter.Readers
 
             try
             {
-                var range = BindingWrapper.GetProperty(selection, "TextRange");
-                return range;
+                return BindingWrapper.GetProperty(selection, "TextRange");
             }
             catch (Exception ex)
             {
@@ -208,9 +205,7 @@ namespace AppWriter.Readers
             {
                 var activeWindow = BindingWrapper.GetProperty(_powerPointApp, "ActiveWindow");
                 var selection = BindingWrapper.GetProperty(activeWindow, "Selection");
-                var range = BindingWrapper.GetProperty(selection, "TextRange");
-
-                return range;
+                return BindingWrapper.GetProperty(selection, "TextRange");
             }
             catch (Exception ex)
             {
