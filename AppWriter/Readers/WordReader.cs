@@ -146,9 +146,7 @@ namespace AppWriter.Readers
 			try
 			{
 				var selection = BindingWrapper.GetProperty(_wordApp, "Selection");
-				var range = BindingWrapper.GetProperty(selection, "Range");
-
-				return range;
+				return BindingWrapper.GetProperty(selection, "Range");
 			}
 			catch (Exception exc) 
 			{
