@@ -74,9 +74,8 @@ namespace AppWriter.Readers
 			try
 			{
 				Guid guid = new Guid("{00020400-0000-0000-C000-000000000046}");
-				const uint OBJID_NATIVEOM = 0xFFFFFFF0;
 
-                int hr = AccessibleObjectFromWindow(hWordWindow, OBJID_NATIVEOM, guid.ToByteArray(), out IWordWindow wordWindow);
+                int hr = AccessibleObjectFromWindow(hWordWindow, WinApi.OBJID_NATIVEOM, guid.ToByteArray(), out IWordWindow wordWindow);
 
                 // A negative HRESULT is a failure, so wordWindow is not used then.
                 if (hr >= 0)
