@@ -256,17 +256,16 @@ namespace AppWriter.Readers
 			{
                 var range = GetRange();
 
-                int caretStart = (int)BindingWrapper.GetProperty(range, "Start");
+                int start = (int)BindingWrapper.GetProperty(range, "Start");
                 int end = (int)BindingWrapper.GetProperty(range, "End");
 
-                if (caretStart == end) return "";
+                if (start == end) return "";
 
-                BindingWrapper.InvokeMethod(range, "SetRange", caretStart, end);
+                BindingWrapper.InvokeMethod(range, "SetRange", start, end);
 
-                var caretText = (string)BindingWrapper.GetProperty(range, "Text");
-                var text = FixText(caretText);
-                
-                return text;
+                var selectedText = (string)BindingWrapper.GetProperty(range, "Text");
+
+                return FixText(selectedText);
             }
 			catch (Exception exc)
 			{
@@ -326,12 +325,10 @@ namespace AppWriter.Readers
 			{
 				var range = GetRange();
 
-				int caretStart = (int)BindingWrapper.GetProperty(range, "Start");
+				int start = (int)BindingWrapper.GetProperty(range, "Start");
 				int end = (int)BindingWrapper.GetProperty(range, "End");
 
-				var hasSelection = caretStart != end;
-
-				return hasSelection;
+				return start != end;
 			}
 			catch (Exception exc)
 			{
