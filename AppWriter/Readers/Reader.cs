@@ -46,9 +46,7 @@ namespace AppWriter.Readers
                 var match = Regex.Match(text, @"[^\w\p{Pd}]");
                 // With no delimiter in the 100 characters read, the whole read length is returned,
                 // so the result is capped by that read.
-                var index = match.Success ? match.Index : text.Length;
-
-                return index;
+                return match.Success ? match.Index : text.Length;
             } catch (Exception exc) 
             {
                 Logger.LogExeption(exc, exc.Message);
