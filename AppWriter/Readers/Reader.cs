@@ -115,8 +115,8 @@ namespace AppWriter.Readers
         public abstract string ReadFromCaret(int charactersAfter, out List<Sentence> sentences);
 
         /// <summary>
-        /// Fallback copies the selection through the clipboard; the argument is passed to the
-        /// helper as is.
+        /// Fallback copies the selection through the clipboard, waiting up to 250 ms for the
+        /// copied text.
         /// </summary>
         public virtual string ReadSelection(out List<Sentence> sentences)
         {
