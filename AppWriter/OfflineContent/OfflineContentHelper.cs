@@ -52,12 +52,11 @@ namespace AppWriter.OfflineContent
         {
             if (IsValidGeneralDictionary(generalDictionaryName))
             {
-                string downloadUrl = string.Format(_downloadUrl + "?type={0}&version={1}&file={2}&hash={3}",
+                return string.Format(_downloadUrl + "?type={0}&version={1}&file={2}&hash={3}",
                     "generalDictionary",
                     GeneralDictionaryVersion,
                     AppWriter.Helpers.UriHelper.EscapeDataString(generalDictionaryName),
                     Helpers.Cryptography.MD5(Encoding.UTF8.GetBytes("generalDictionary" + generalDictionaryName + _downloadSecret)));
-                return downloadUrl;
             }
             else
             {
@@ -89,12 +88,11 @@ namespace AppWriter.OfflineContent
                     dictionaryName = "fr-FR";
 
                 // get dictionary file
-                string downloadUrl = string.Format(_downloadUrl+"?type={0}&version={1}&file={2}&hash={3}",
+                return string.Format(_downloadUrl+"?type={0}&version={1}&file={2}&hash={3}",
                     "dictionary",
                     DictionaryVersion,
                     AppWriter.Helpers.UriHelper.EscapeDataString(dictionaryName),
                     Helpers.Cryptography.MD5(Encoding.UTF8.GetBytes("dictionary" + dictionaryName + _downloadSecret)));
-                return downloadUrl;
             }
             else
             {
@@ -160,12 +158,11 @@ namespace AppWriter.OfflineContent
             {
                 // Generate download string
                 string voiceDownloadName = GetVoiceDownloadName(voiceName);
-                string downloadString = string.Format(_downloadUrl+"?type={0}&version={1}&file={2}&hash={3}",
+                return string.Format(_downloadUrl+"?type={0}&version={1}&file={2}&hash={3}",
                     "voice",
                     VoiceVersion,
                     AppWriter.Helpers.UriHelper.EscapeDataString(voiceDownloadName),
                     Helpers.Cryptography.MD5(Encoding.UTF8.GetBytes("voice" + voiceDownloadName + _downloadSecret)));
-                return downloadString;
             }
             else
             {
