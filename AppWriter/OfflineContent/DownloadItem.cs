@@ -337,7 +337,7 @@ namespace AppWriter.OfflineContent
                 try
                 {
                     if (System.IO.Directory.Exists(containingFolderPath))
-                        System.IO.Directory.Delete(Path.Combine(containingFolderPath), true);
+                        System.IO.Directory.Delete(containingFolderPath, true);
                     if (Type == DownloadItemType.Voice)
                         System.IO.Directory.CreateDirectory(containingFolderPath);
                     else
