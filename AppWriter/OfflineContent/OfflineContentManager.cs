@@ -751,7 +751,7 @@ namespace AppWriter.OfflineContent
                 // Avoids dividing by zero while every item's size is still unfetched.
                 if (size == 0)
                     return 0;
-                return ((double)downloaded / (double)size) * 100;
+                return ((double)downloaded / size) * 100;
             }
         }
 
