@@ -178,9 +178,7 @@ namespace AppWriter.Readers
             try
             {
                 var shapeRange = BindingWrapper.GetProperty(selection, "ShapeRange");
-                var shape = BindingWrapper.GetProperty(shapeRange, "Item", new object[] { 1 }); //parameters - indexes in array
-
-                return shape;
+                return BindingWrapper.GetProperty(shapeRange, "Item", new object[] { 1 }); //parameters - indexes in array
             }
             catch (Exception ex)
             {
@@ -189,8 +187,7 @@ namespace AppWriter.Readers
 
             try
             {
-                var range = BindingWrapper.GetProperty(selection, "TextRange");
-                return range;
+                return BindingWrapper.GetProperty(selection, "TextRange");
             }
             catch (Exception ex)
             {
@@ -208,9 +205,7 @@ namespace AppWriter.Readers
             {
                 var activeWindow = BindingWrapper.GetProperty(_powerPointApp, "ActiveWindow");
                 var selection = BindingWrapper.GetProperty(activeWindow, "Selection");
-                var range = BindingWrapper.GetProperty(selection, "TextRange");
-
-                return range;
+                return BindingWrapper.GetProperty(selection, "TextRange");
             }
             catch (Exception ex)
             {
@@ -247,21 +242,21 @@ namespace AppWriter.Readers
 
                 for (int i = 1; i <= slideCount; i++)
                 {
-                    var activeSlide = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
-                    var shapes = BindingWrapper.GetProperty(activeSlide, "Shapes");
+                    var slideItem = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
+                    var shapes = BindingWrapper.GetProperty(slideItem, "Shapes");
                     var shapeCount = (int)BindingWrapper.GetProperty(shapes, "Count");
 
                     for (int j = 1; j <= shapeCount; j++)
                     {
-                        var activeShape = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
+                        var shapeItem = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
 
                         // All slides are walked, but only shapes on the slide shown in the view,
                         // and only those with a text frame, are collected. The comparison is on
                         // the COM wrapper references.
-                        if (slide != activeSlide || (MsoTriState)BindingWrapper.GetProperty(activeShape, "HasTextFrame") != MsoTriState.msoTrue)
+                        if (slide != slideItem || (MsoTriState)BindingWrapper.GetProperty(shapeItem, "HasTextFrame") != MsoTriState.msoTrue)
                             continue;
 
-                        var textFrame = BindingWrapper.GetProperty(activeShape, "TextFrame");
+                        var textFrame = BindingWrapper.GetProperty(shapeItem, "TextFrame");
                         var textRange = BindingWrapper.GetProperty(textFrame, "TextRange");
                         var text = (string)BindingWrapper.GetProperty(textRange, "Text");
 
@@ -270,7 +265,7 @@ namespace AppWriter.Readers
                         // The reference match marks the frame holding the selection. From this
                         // frame on, every later entry gets HasCaret true, because caretFound stays
                         // set.
-                        if (shape == activeShape)
+                        if (shape == shapeItem)
                         {
                             caretFound = true;
 
@@ -320,24 +315,24 @@ namespace AppWriter.Readers
                     {
                         for (int i = 1; i <= slideCount; i++)
                         {
-                            var activeSlide = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
+                            var slideItem = BindingWrapper.GetProperty(slides, "Item", new object[] { i });
 
-                            if (slide == activeSlide)
+                            if (slide == slideItem)
                             {
-                                var notesPage = BindingWrapper.GetProperty(activeSlide, "NotesPage");
+                                var notesPage = BindingWrapper.GetProperty(slideItem, "NotesPage");
                                 var shapes = BindingWrapper.GetProperty(notesPage, "Shapes");
                                 var shapeCount = (int)BindingWrapper.GetProperty(shapes, "Count");
 
                                 // Only notes-page shapes 1 to Count-1 are visited.
                                 for (int j = 1; j <= shapeCount - 1; j++)
                                 {
-                                    var activeShape = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
-                                    var hasTextFrame = (MsoTriState)BindingWrapper.GetProperty(activeShape, "HasTextFrame");
+                                    var shapeItem = BindingWrapper.GetProperty(shapes, "Item", new object[] { j });
+                                    var hasTextFrame = (MsoTriState)BindingWrapper.GetProperty(shapeItem, "HasTextFrame");
 
                                     if (hasTextFrame != MsoTriState.msoTrue)
                                         continue;
 
-                                    var textFrame = BindingWrapper.GetProperty(activeShape, "TextFrame");
+                                    var textFrame = BindingWrapper.GetProperty(shapeItem, "TextFrame");
                                     var textRange = BindingWrapper.GetProperty(textFrame, "TextRange");
                                     var text = (string)BindingWrapper.GetProperty(textRange, "Text");
 

@@ -46,9 +46,7 @@ namespace AppWriter.Readers
                 var match = Regex.Match(text, @"[^\w\p{Pd}]");
                 // With no delimiter in the 100 characters read, the whole read length is returned,
                 // so the result is capped by that read.
-                var index = match.Success ? match.Index : text.Length;
-
-                return index;
+                return match.Success ? match.Index : text.Length;
             } catch (Exception exc) 
             {
                 Logger.LogExeption(exc, exc.Message);
@@ -117,8 +115,8 @@ namespace AppWriter.Readers
         public abstract string ReadFromCaret(int charactersAfter, out List<Sentence> sentences);
 
         /// <summary>
-        /// Fallback copies the selection through the clipboard; the argument is passed to the
-        /// helper as is.
+        /// Fallback copies the selection through the clipboard, waiting up to 250 ms for the
+        /// copied text.
         /// </summary>
         public virtual string ReadSelection(out List<Sentence> sentences)
         {

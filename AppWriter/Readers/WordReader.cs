@@ -74,9 +74,8 @@ namespace AppWriter.Readers
 			try
 			{
 				Guid guid = new Guid("{00020400-0000-0000-C000-000000000046}");
-				const uint OBJID_NATIVEOM = 0xFFFFFFF0;
 
-                int hr = AccessibleObjectFromWindow(hWordWindow, OBJID_NATIVEOM, guid.ToByteArray(), out IWordWindow wordWindow);
+                int hr = AccessibleObjectFromWindow(hWordWindow, WinApi.OBJID_NATIVEOM, guid.ToByteArray(), out IWordWindow wordWindow);
 
                 // A negative HRESULT is a failure, so wordWindow is not used then.
                 if (hr >= 0)
@@ -146,9 +145,7 @@ namespace AppWriter.Readers
 			try
 			{
 				var selection = BindingWrapper.GetProperty(_wordApp, "Selection");
-				var range = BindingWrapper.GetProperty(selection, "Range");
-
-				return range;
+				return BindingWrapper.GetProperty(selection, "Range");
 			}
 			catch (Exception exc) 
 			{
@@ -259,17 +256,16 @@ namespace AppWriter.Readers
 			{
                 var range = GetRange();
 
-                int caretStart = (int)BindingWrapper.GetProperty(range, "Start");
+                int start = (int)BindingWrapper.GetProperty(range, "Start");
                 int end = (int)BindingWrapper.GetProperty(range, "End");
 
-                if (caretStart == end) return "";
+                if (start == end) return "";
 
-                BindingWrapper.InvokeMethod(range, "SetRange", caretStart, end);
+                BindingWrapper.InvokeMethod(range, "SetRange", start, end);
 
-                var caretText = (string)BindingWrapper.GetProperty(range, "Text");
-                var text = FixText(caretText);
-                
-                return text;
+                var selectedText = (string)BindingWrapper.GetProperty(range, "Text");
+
+                return FixText(selectedText);
             }
 			catch (Exception exc)
 			{
@@ -329,12 +325,10 @@ namespace AppWriter.Readers
 			{
 				var range = GetRange();
 
-				int caretStart = (int)BindingWrapper.GetProperty(range, "Start");
+				int start = (int)BindingWrapper.GetProperty(range, "Start");
 				int end = (int)BindingWrapper.GetProperty(range, "End");
 
-				var hasSelection = caretStart != end;
-
-				return hasSelection;
+				return start != end;
 			}
 			catch (Exception exc)
 			{
