@@ -97,7 +97,7 @@ namespace nivonatts
 			// Reads warnings one at a time until the engine returns 0. Each call refreshes offset,
 			// line and message, and the message pointer is decoded as UTF-8 up to its first zero
 			// byte.
-			while ((code = QUAROTOCore.tts_get_input_warning(pStreamer, ref offset, ref line, ref pMessage)) != 0)
+			while ((code = QUAROTOCore.tts_get_input_warning(pStreamer, ref offset, ref line, ref pMessage)) != tts_input_warning_code.TTS_INPUT_WARNING_NONE)
 			{
 				message = QUAROTOStructs.PtrToString(pMessage, m_encUTF8);
 				// The value the engine writes to byte_offset is passed on as characterOffset.
