@@ -124,7 +124,6 @@ namespace nivonatts
 			UNSUPPORTED_AUDIO,
 			UNSUPPORTED_VOICE
 		}
-		;
 		private Type type;
 		private int line, characterOffset;
 		private string message;
