@@ -61,7 +61,7 @@ namespace nivonatts
 		/// <summary>
 		/// Retrieve description of a parameter associated with the voice.
 		/// </summary>
-		/// <param name="command">is a ?SPACE? separated list of commands and settings.</param>
+		/// <param name="command">is a “SPACE” separated list of commands and settings.</param>
 		/// <param name="val">is an input (and possibly output) value of the parameter.</param>
 		/// <returns>The return value is negative on error and nonnegative on success. If the command cannot be satisfied,
 		/// the “input status” is changed to NIVONA_TTS_STATUS_INV_CMD but the return value remains non-negative.</returns>
