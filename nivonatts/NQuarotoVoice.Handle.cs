@@ -7,7 +7,7 @@ namespace nivonatts
 	/// <summary>
 	/// TTS Voice object
 	/// 
-	/// QUAROTOVoice represents a TTS voice that has been loaded into memory from external files.
+	/// NQuarotoVoice represents a TTS voice that has been loaded into memory from external files.
 	/// To conserve memory, applications should destroy voices that are not being used.
 	/// </summary>
 	public partial class NQuarotoVoice : IDisposable
